@@ -79,10 +79,18 @@ class SpeedDialog : Form {
 }
 
 /// <summary>AxHost per WMP (Windows Media Player).</summary>
-class WmpHost : AxHost {
-    public WmpHost() : base("{6BF52A52-394A-11D3-B153-00C04F79FAA6}") { }
+class WmpHost : Control {
+    // Mono's AxHost can't create a handle or change visibility off Windows, so the ActiveX sits
+    // inside a plain control and exists on Windows only.
+    class Ocx : AxHost {
+        public Ocx() : base("{6BF52A52-394A-11D3-B153-00C04F79FAA6}") { }
+        public object Get() { return GetOcx(); }
+    }
+    readonly Ocx ocx = Environment.OSVersion.Platform == PlatformID.Win32NT ? new Ocx { Dock = DockStyle.Fill } : null;
+    public WmpHost() { if (ocx != null) Controls.Add(ocx); }
     /// <summary>
     /// The player object comes back untyped and has to be used late-bound.
     /// </summary>
-    public object Player { get { return GetOcx(); } }
+    public object Player { get { return (ocx != null ? ocx.Get() : null) ?? (standIn ?? (standIn = new StandInPlayer())); } }
+    object standIn;   // plain stand-in (stubs/StandInPlayer.cs) when the ActiveX is not there (Mono)
 }

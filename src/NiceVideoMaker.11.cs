@@ -465,7 +465,7 @@ internal partial class NiceVideoMaker : Form
     }
 
     // ---------------- VELOCITÀ DEL CLIP ----------------
-    async void SpeedClicked()
+    public async void SpeedClicked()
     {
         if (Busy || Sel < 0 || Sel >= Clips.Count) return;
         Clip c = Clips[Sel];

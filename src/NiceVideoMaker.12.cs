@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 partial class NiceVideoMaker : Form {
-  async void AddAudioFiles(string[] files, double start, int lane) {
+  public async void AddAudioFiles(string[] files, double start, int lane) {
     if (Busy) return;
     var list = new List<AClip>();
     double at = start;

@@ -374,7 +374,7 @@ partial class NiceVideoMaker : Form
             "Scorciatoie da tastiera");
         titleLbl = new Label { AutoEllipsis = true, Left = 700, Top = 14, Width = 400, Height = 22,
             ForeColor = Theme.Dim, Font = Theme.BodyFont };
-        exportBtn = Btn("Esporta MP4  ▸", 0, 8, 150, 32, Theme.Accent, () => ExportProject(),
+        exportBtn = Btn("Esporta MP4  ▸", 0, 8, 150, 32, Theme.Accent, () => DoExport(),
             "Esporta il montaggio in MP4 (Ctrl+E)", Theme.BodyFontBold);
         // With the right anchor the export button keeps its distance from the right edge when the
         // header resizes. LayoutTitle also runs on every resize.

@@ -65,7 +65,7 @@ internal partial class NiceVideoMaker : Form
         Button bPrev  = Btn("◀", 0, 36, 40, 34, Theme.BackgroundMid,
           () => Step(-1), "Fotogramma indietro (←)", Theme.SymbolFont);
         playBtn = Btn("▶", 0, 32, 54, 42, Theme.Accent,
-          () => TogglePlay(), "Riproduci / Pausa (Spazio)", Theme.SymbolFontLarge);
+          () => ShowPreview(), "Riproduci / Pausa (Spazio)", Theme.SymbolFontLarge);
         Button bNext  = Btn("▶", 0, 36, 40, 34, Theme.BackgroundMid,
           () => Step(+1), "Fotogramma avanti (→)", Theme.SymbolFont);
         Button bEnd   = Btn("▶|", 0, 36, 40, 34, Theme.BackgroundMid,
@@ -96,44 +96,11 @@ internal partial class NiceVideoMaker : Form
         transport.Controls.AddRange(new Control[]{ seekBar, timeLbl,
           bStart, bPrev, playBtn, bNext, bEnd, brightLbl, brightBar, brightReset,
           viewZoomBtn });
-        Action layout = () => {
-          int W = transport.ClientSize.Width;
-          // Five button slots share what is left after the 270 px time label, each between 42 and
-          // 64 px. For example, W=600 gives (600-280)/5=64, so slot=64 and bw=56, while W=400
-          // gives 24, which is raised to slot=42 and bw=34.
-          int slot = Math.Max(42, Math.Min(64, (W-280) / 5));
-          int bw = Math.Max(34, slot-8);
-          // The play button shrinks with the bar height and is capped at 42. At the default height
-          // of 84 it is 40 px tall and sits at y=38.
-          int bh = Math.Min(42, transport.ClientSize.Height-44);
-          // Centres the 34 px buttons in the 44 px band below the seek bar: 36+5=41.
-          int bt = 36 + (44-34)/2;
-          // Each button is centred at x0+slot*i. The extra offset keeps the first one clear of the
-          // time label, e.g. slot 64 and bw 56 give x0=274.
-          int x0 = 270 + Math.Max(0, slot/2 - bw/2);
-          bStart.Location = new Point(x0+slot*0-bw/2, bt);
-          bPrev.Location  = new Point(x0+slot*1-bw/2, bt);
-          playBtn.Location= new Point(x0+slot*2-bw/2, 36+(44-bh)/2);
-          playBtn.Size    = new Size(bw, bh);
-          bNext.Location  = new Point(x0+slot*3-bw/2, bt);
-          bEnd.Location   = new Point(x0+slot*4-bw/2, bt);
-          brightLbl.Location = new Point(W-150, 36);
-          brightBar.Location = new Point(W-150, 52);
-          brightReset.Location = new Point(W-40, 36);
-          viewZoomBtn.Location = new Point(W-118, 38);
-          int barW = Math.Max(80, W-12-160);
-          seekBar.Width = barW;
-          timeLbl.Width = Math.Max(120, W-12-100);
-          int cw = ContentW();
-          // The timeline time label depends on ContentW(), so it is redrawn only when that width
-          // has really changed.
-          if (tlTimeLabel != null && tlTimeLabel.ClientSize.Width != cw) {
-            tlTimeLabel.Invalidate(); UpdateTimeCursor();
-          }
-        };
+        var tc = new TransportContext { bStart = bStart, bPrev = bPrev, bNext = bNext, bEnd = bEnd, owner = this };
+        Action layout = tc.LayoutTransport; tc.layoutTransport = layout;
         // Kept so the layout can be run again from outside the resize event.
         layoutTransportHook = layout;
-        transport.Resize += (s,e) => layout();
+        transport.Resize += tc.OnLayoutRequested;
 
         pv.Controls.Add(viewerHost);
         pv.Controls.Add(transport);
@@ -335,7 +302,7 @@ internal partial class NiceVideoMaker : Form
         cmbOMode.SelectedIndex = 2;
         p.Controls.Add(cmbOMode); y+=36;
         bOFollow = Btn("Segui il video", x, y, 124, 32, Theme.AccentDark, () =>
-          StartTracking(),
+          FollowVideoClicked(),
           "Analizza il movimento del video a partire dal fotogramma "
           + "attuale (i movimenti fatti a mano nei fotogrammi chiave vengono "
           + "annullati, i ridisegni restano)", null);
@@ -395,10 +362,7 @@ internal partial class NiceVideoMaker : Form
         /* Posizione in percento del video: 50 = centro. */
         double x=(double)numOX.Value/100.0, y=(double)numOY.Value/100.0;
         double r=(double)numORot.Value;
-        OvEdit(() => { OClip m = OvWork(o);
-          m.FadeIn=(double)fiv; m.FadeOut=(double)fov;
-          m.Start=st; m.Duration=du; m.CenterX=x; m.CenterY=y; m.Rot=r;
-          OvStore(o,m); });
+        OvEdit(new KeyframeApplier { o = o, fiv = (double)fiv, fov = (double)fov, st = st, du = du, x = x, y = y, r = r, owner = this }.ApplyKeyframe);
     }
 
     void UpdateOvInspector()

@@ -245,13 +245,7 @@ partial class NiceVideoMaker : Form {
         panning=true;panIdx=idx;panStart=e.Location;panPX0=c.PosX;panPY0=c.PosY;panBefore=Snap();
         SelectClip(idx);
         preview.Capture=true;
-        LoadPanThumb(c);
-    }
-    async void LoadPanThumb(Clip c) { //frame "nudo" sotto gli effetti per il riquadro di selezione
-        // Errors are ignored: without a thumb the inset shows a plain fill.
-        try {var b=await FrameAsync(c.File,c.SrcIn,-1,null);
-            if(panThumb!=null)panThumb.Dispose();panThumb=b;preview.Invalidate();}
-        catch {}
+        ZoomThumb(c);
     }
     void PreviewMouseMove(object s,MouseEventArgs e) {
         if(viewPanning) {

@@ -77,7 +77,7 @@ partial class NiceVideoMaker : Form
                 // Moves the playhead into the selected clip, inside [start, start + Dur), so the
                 // preview shows the frame being zoomed.
                 if (Playhead < st || Playhead >= st + Clips[Sel].Dur) SetPlayhead(st);
-                LoadPanThumb(Clips[Sel]);
+                ZoomThumb(Clips[Sel]);
             }
         };
         zoomClip.ValueChanged += (s, e) => {
@@ -102,7 +102,7 @@ partial class NiceVideoMaker : Form
 
         Button bFades = Btn("Azzera audio (taglio, punti volume, fade)", pad, y, 252, 28, Theme.BackgroundLight, () => ResetAudioSel(), "Ripristina l'audio del clip: toglie tagli, punti di volume e dissolvenze");
         p.Controls.Add(bFades); y += 36;
-        bSpeed = Btn("Velocità del clip…", pad, y, 252, 30, Theme.BackgroundLight, () => ChangeSpeed(), "Accelera o rallenta il clip (anche solo un tratto: prima dividilo con S). L'audio mantiene il tono");
+        bSpeed = Btn("Velocità del clip…", pad, y, 252, 30, Theme.BackgroundLight, () => SpeedClicked(), "Accelera o rallenta il clip (anche solo un tratto: prima dividilo con S). L'audio mantiene il tono");
         p.Controls.Add(bSpeed); y += 38;
         bDetach = Btn("Separa audio dal video", pad, y, 252, 30, Theme.AccentDark, () => ToggleDetach(), "Trasforma l'audio del clip in un clip indipendente (corsia AUDIO 2) che puoi spostare, tagliare ed eliminare da solo");
         p.Controls.Add(bDetach); y += 40;
@@ -114,7 +114,7 @@ partial class NiceVideoMaker : Form
         Button bSplit = Btn("✂  Dividi", pad, y, 124, 32, Theme.BackgroundLight, () => Split(), "Divide il clip nella posizione del cursore (S)", Theme.BodyFont);
         Button bDup = Btn("Duplica", pad + 130, y, 122, 32, Theme.BackgroundLight, () => DuplicateSel(), "Duplica il clip (Ctrl+D)"); y += 38;
         Button bDel = Btn("✕  Elimina", pad, y, 124, 32, Theme.BackgroundLight, () => DeleteSel(), "Elimina il clip selezionato (Canc)");
-        bFrame = Btn("Fotogramma", pad + 130, y, 122, 32, Theme.BackgroundLight, () => ExtractFrame(), "Salva il fotogramma corrente come immagine JPEG"); y += 48;
+        bFrame = Btn("Fotogramma", pad + 130, y, 122, 32, Theme.BackgroundLight, () => SnapshotFrame(), "Salva il fotogramma corrente come immagine JPEG"); y += 48;
         p.Controls.AddRange(new Control[] { bSplit, bDup, bDel, bFrame });
         // These controls are enabled and disabled together by UpdateInspector.
         clipCtrls = new Control[] { numFrom, numTo, volClip, numTrans, numVideoFadeIn, numVideoFadeOut, numAFi, numAFo, bFades, bSpeed, bSplit, bDup, bDel, bFrame };
@@ -346,31 +346,6 @@ partial class NiceVideoMaker : Form
     /// </summary>
     static decimal Dec(double n) { return (decimal)Math.Max(0, Math.Min(99999, n)); }
 
-    /// <summary>Fissa la velocità del clip selezionato (anche solo un ritaglio: prima dividilo).</summary>
-    public async void ChangeSpeed()
-    {
-        if (Busy) return;
-        if (Sel < 0 || Sel >= Clips.Count) { timeline.ShowToast("Prima seleziona un clip video"); return; }
-        string cur = Clips[Sel].Speed.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-        string r = Prompt("Velocità del clip", "Valore compreso fra 0,25 (rallentatore) e 4 (accelerato).\r\nL'audio mantiene il tono originale.", cur);
-        if (r == null) return;
-        double v;
-        // A comma is accepted as the decimal separator. Zero and negative values are rejected, not
-        // clamped.
-        if (!double.TryParse(r.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) || v <= 0)
-        { timeline.ShowToast("Valore non valido"); return; }
-        string before = Snap();
-        // Valid values outside 0.25..4 are clamped, so 10 becomes 4.
-        double vv = Math.Max(0.25, Math.Min(4.0, v));
-        Clips[Sel].Speed = vv;
-        timeline.Invalidate();
-        await RefreshMedia();
-        // The snapshot taken before the change is committed only after the media refresh, as one
-        // undo step.
-        Commit(before);
-        // The tolerance treats values that round to 1 as normal speed.
-        timeline.ShowToast(Math.Abs(vv - 1.0) < 0.005 ? "Velocità normale" : "Velocità " + vv.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "×");
-    }
 
     void SetBusy(bool b)
     {
@@ -407,14 +382,9 @@ partial class NiceVideoMaker : Form
             // most once per kind. Until the build finishes callers get null and must cope with it.
             if (!loading.Add("w|" + f)) return null;
         }
-        Task.Run(() =>
-        {
-            Wave r = Wave.Build(FfmpegRunner.Ffmpeg, f);
-            // This runs on a pool thread. The cache is written under the same lock the readers
-            // use, and the repaint is marshalled to the UI thread by Redraw.
-            lock (cacheLock) waves[f] = r;
-            Redraw();
-        });
+        // This runs on a pool thread. The cache is written under the same lock the readers
+        // use, and the repaint is marshalled to the UI thread by Redraw.
+        Task.Run(new WaveLoader { owner = this, f = f }.LoadWaveform);
         return null;
     }
 
@@ -426,12 +396,7 @@ partial class NiceVideoMaker : Form
             if (strips.TryGetValue(f, out s)) return s;
             if (!loading.Add("s|" + f)) return null;
         }
-        Task.Run(() =>
-        {
-            Strip r = Strip.Build(f);
-            lock (cacheLock) strips[f] = r;
-            Redraw();
-        });
+        Task.Run(new StripLoader { owner = this, f = f }.LoadStrip);
         return null;
     }
 

@@ -284,29 +284,6 @@ partial class NiceVideoMaker : Form {
  }
 
  // ==================== IMPORT ====================
- public async void AddAudioFiles(string[] files, double start, int lane = 2) {
-  Busy = true; progress.Visible = true; SetStatus("Aggiungo audio alla timeline…");
-  try {
-   List<AClip> news = new List<AClip>();
-   foreach(string f in files) {
-    // Probing runs off the UI thread; any failure ends the whole batch in the catch below.
-    Media m = await Task.Run(delegate(){ return FfmpegRunner.Info(f); });
-    news.Add(new AClip() { File = f, From = 0, To = m.Duration, Start = 0, Volume = 1, Lane = lane });
-   }
-   // A return inside try still runs the finally, which clears Busy and hides progress.
-   if(news.Count == 0) return;
-   Busy = false;
-   Edit(delegate() {
-    double t = Math.Max(0, start);
-    // Dropped files are laid end to end from the drop point.
-    foreach(AClip a in news) { a.Start = t; t += a.Dur; AClips.Add(a); }   // one after the other from the drop point
-    AudioSel = AClips.IndexOf(news[0]);
-   });
-   Playhead = Math.Max(0, start); UpdateTime(); timeline.EnsureVisible(Playhead); RequestFrame();
-   SetStatus("Audio aggiunto (corsia AUDIO 2): trascinalo per spostarlo, oppure lascialo sopra la corsia VIDEO per sostituire il sonoro del filmato.");
-  } catch(Exception ex) { Error(ex.Message); }
-  finally { Busy = false; progress.Visible = false; RequestFrame(); }
- }
 
  void ApplyFx() {
   if(uiSet || Busy) return;
@@ -401,42 +378,4 @@ partial class NiceVideoMaker : Form {
   else { string txt = d.GetDataPresent(DataFormats.StringFormat) ? (string)d.GetData(DataFormats.StringFormat) : null; if(txt != null && txt.StartsWith("EVFILE|")) AddClipAt(txt.Substring(7), index); }
  }
 
- async void ImportFiles(string[] files, bool addToTimeline, int index) {
-  Busy = true; progress.Visible = true;
-  List<string> added = new List<string>();
-  foreach(string f in files) {
-   try {
-    SetStatus("Analizzo " + Path.GetFileName(f) + "…");
-    Media m = await Task.Run(delegate(){ return FfmpegRunner.Info(f); });
-    // Audio becomes a lane-3 clip only when the timeline already has clips. On an empty timeline
-    // it is added as a regular clip.
-    if(!startupImport && IsAudioExt(f) && m.Kind == MediaKind.Audio && addToTimeline && Clips.Count > 0) {   // dragged onto the filmstrip: it becomes a timeline audio, not a clip to slide to the end
-     double at = 0;
-     // The audio is placed after the clip at the snap index if there is one, otherwise at the
-     // playhead. From the file picker (index -1) it starts at 0.
-     if(index >= 0 && timeline != null) { int k = timeline.SnapIndex(); at = Playhead; if(k >= 0 && k < Clips.Count) at = ClipStart(k) + Clips[k].Dur; }
-     AddAudioFiles(new string[]{ f }, at, 3);
-     continue;
-    }
-    if(addToTimeline) {
-     // Files without audio get volume 0.
-     Clip c = new Clip(); c.File = f; c.From = 0; c.To = m.Duration; c.Volume = m.HasAudio ? 1 : 0;
-     // Startup imports and picker imports always append.
-     bool insAt = !startupImport && Clips.Count > 0 && index >= 0 && index <= Clips.Count;   // drag & drop: insert at the chosen position
-     // Busy is cleared so Edit will run, then set again for the remaining files.
-     Busy = false;
-     Edit(delegate() { Clips.Insert(insAt ? index : Clips.Count, c); });
-     Busy = true;
-    }
-    AddRecent(f);
-    added.Add(f);
-   } catch(Exception ex) { Error(Path.GetFileName(f) + ": " + ex.Message); }
-  }
-  // Errors are reported per file, so one failure does not stop the others from importing.
-  Busy = false; progress.Visible = false;
-  if(addToTimeline && added.Count > 0 && Clips.Count > 0) {
-   Playhead = 0; UpdateTime(); timeline.EnsureVisible(0); RequestFrame();
-   SetStatus(added.Count == 1 ? "Importato: " + Path.GetFileName(added[0]) + " — trascinalo per ordinare le sequenze." : added.Count + " file importati — trascinali per ordinare le sequenze.");
-  }
- }
 }

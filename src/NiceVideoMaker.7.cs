@@ -9,18 +9,6 @@ using System.Windows.Forms;
 // ------------------------- MAIN FORM -------------------------
 internal partial class NiceVideoMaker : Form
 {
-    // AUDIO aggiunto da file: viene mescolato in fase di esportazione (mai sulla timeline video)
-    async void AddToPool(string f, Media m)
-    {
-        // A conversion failure is ignored and the file is still added to the pool.
-        await Task.Run(() => { try { FfmpegRunner.Transform(f, "aac", 160, 0, 4.0, "same"); } catch { } });
-        DelToolAudio(f);
-        AudioPool.Add(new AudioAsset { File = f, Dur = m.Dur });
-        // Undo history is reset before the first audio clip is placed automatically.
-        if (AudioPool.Count == 1)          // primo audio: lo metto in automatico sulla corsia AUDIO 3
-        { UndoLimit = 0; UndoStack.Clear(); Snapshot(); AClips.Add(new AClip { Asset = 0, Tl = 0, Vol = 100 }); AudioSel = AClips.Count - 1; Tool = "pointer"; }
-        SetToolCursor(); timeline.Invalidate(); RefreshAudioPanel();
-    }
     void PickAudio()   // aggiunge file audio alla corsia AUDIO 3 alla posizione della testina
     {
         using (OpenFileDialog d = new OpenFileDialog { Filter = "Audio|*.mp3;*.wav;*.m4a;*.aac;*.flac;*.ogg;*.wma|Tutti i file|*.*", Title = "Scegli i file audio per AUDIO 3", Multiselect = true })
@@ -121,55 +109,13 @@ internal partial class NiceVideoMaker : Form
     // Fermo / in scorrimento mostro il fotogramma esatto; a play reale passo al lettore WMP
     void ShowFrameLayer() { if (media != null && media.Visible) media.Visible = false; preview.Visible = true; }
 
-    async void RequestFrame()
+    void RequestFrame()
     {
         int idx; double src;
         if (!Locate(Playhead, out idx, out src)) { preview.Image = null; return; }
-        Bitmap bmp = await FfmpegRunner.FrameAsync(Clips[idx].File, src);
-        // The frame arrives after an await, so it is applied on the UI thread.
-        if (InvokeRequired) { BeginInvoke(new Action(() => ApplyFrame(bmp))); return; }
-        ApplyFrame(bmp);
+        RenderPreviewFrame();
     }
 
-    // avvia o ferma la riproduzione dell'anteprima nel lettore integrato
-    async void TogglePlay()
-    {
-        if (playing)
-        {
-            if (proxyLoaded) { PausePlayback(); return; }          // anteprima gia' caricata: frinata istantanea
-            playing = false; timer.Stop(); playBtn.Text = "▶";     // interrotto prima del play reale: solo ferma
-            return;
-        }
-        int idx; double src;
-        if (!Locate(Playhead, out idx, out src)) return;
-        bool hq = Y(hqCb);
-        // Total and the playhead are read before the await so that StartPlayingIfFree compares
-        // them with the state at the moment of the click.
-        double total = Total;
-        double p0 = Playhead;
-        string file = Clips[idx].File;
-        double from = Clips[idx].From;
-        Media mm = FfmpegRunner.Cached(file);
-        // Without cached media info, 600 seconds of source is extracted from From.
-        double dur = mm != null ? mm.Dur : 600;
-        // stessa clip + stessa qualita' gia' estratte? ripartenza istantanea, zero attesa
-        if (proxyCache.ContainsKey(playCacheKey(file, from, dur, hq)))
-        { proxyFile = proxyCache[playCacheKey(file, from, dur, hq)]; StartWmp(src); return; }
-        SetStatus("Preparo l'anteprima...");
-        try
-        {
-            proxyFile = await Task.Run(() => FfmpegRunner.PlayProxy(file, from, from + dur, hq));
-        }
-        catch (Exception e)
-        {
-            SetStatus("Posso solo avviare la riproduzione: " + e.Message);
-            Logger.Log("TogglePlay PlayProxy", e);
-            DiagWrite("TogglePlay PlayProxy: " + e.ToString());
-            return;
-        }
-        if (InvokeRequired) { BeginInvoke((System.Windows.Forms.MethodInvoker)delegate { StartPlayingIfFree(p0, total, src); }); return; }
-        StartPlayingIfFree(p0, total, src);
-    }
 
     void StartWmp(double start)
     {
@@ -208,8 +154,6 @@ internal partial class NiceVideoMaker : Form
             catch { Error(e.Message); }
         }
     }
-    // cancella un file temporaneo dopo un attimo, senza bloccare l'interfaccia
-    static void DeleteSoon(string f) { Task.Run(() => { try { System.Threading.Thread.Sleep(3000); if (File.Exists(f)) File.Delete(f); } catch { } }); }
 
     // cancellazione rimandata a quando Windows avra' definitivamente lasciato il file (at-avvio)
     static void DeleteAfterExit(string f)

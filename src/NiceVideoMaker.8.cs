@@ -141,22 +141,7 @@ partial class NiceVideoMaker : Form
         splash.Refresh();
         var splashWatch = System.Diagnostics.Stopwatch.StartNew();
         var main = new NiceVideoMaker();
-        main.Shown += delegate
-        {
-            // Finestra chiara solo dopo lo splash minimo: uscita a dissolvenza.
-            int left = (int)(800 - splashWatch.ElapsedMilliseconds);
-            var t = new Timer();
-            t.Interval = Math.Max(1, left);
-            t.Tick += delegate
-            {
-                // The timer is stopped on its first tick, so the fade-out and the opacity change
-                // happen exactly once.
-                t.Stop();
-                splash.FadeOutAndClose();
-                main.Opacity = 1;
-            };
-            t.Start();
-        };
+        main.Shown += new LaunchState { splash = splash, Clock = splashWatch, main = main }.StartCloseTimer;
         Application.Run(main);
         // Keeps the mutex referenced, and so held, until the message loop ends.
         GC.KeepAlive(single);
@@ -299,7 +284,7 @@ partial class NiceVideoMaker : Form
         // The duration may be cut short so the new drawing ends where the next one begins. snapped
         // reports when that happened.
         bool snapped; double dur = NewOverlayDur(start, out snapped);
-        Edit(() => { var o = new OClip { File = path, Start = start, Dur = dur }; KeyNew(o); OClips.Add(o); OverlaySel = OClips.Count - 1; ovFocus = 0; });
+        Edit(new NewPaintLayerContext { path = path, start = start, dur = dur, Owner = this }.AddOverlay);
         if (snapped) SetStatus("Il disegno dura fino al fotogramma del disegno successivo (" + FfmpegRunner.FormatTimecode(dur) + "); allungalo trascinando il bordo destro.");
         EnterPaint();
     }

@@ -59,75 +59,12 @@ partial class NiceVideoMaker : Form
         {
             // A negative fraction means done and hides the bar. For example, 0.456 shows 45%, and
             // anything above 1 is capped at 100.
-            if (frac < 0) { progBar.Visible = false; SetStatus("Rendering: fatto."); }
-            else { progBar.Visible = true; progBar.Value = Math.Min(100, (int)(frac * 100)); SetStatus("Rendering: " + progBar.Value + "%"); }
+            if (frac < 0) { progress.Visible = false; SetStatus("Rendering: fatto."); }
+            else { progress.Visible = true; progress.Value = Math.Min(1000, (int)(frac * 1000)); SetStatus("Rendering: " + progress.Value / 10 + "%"); }
         }));
     }
 
-    // export di progetto completo: corsie video, audio, testi, disegni
-    async System.Threading.Tasks.Task<bool> RunRender(string output, RenderOpt o, string what)
-    {
-        // Progress reports go through SetProgress, which marshals itself to the UI thread.
-        var prog = new Progress<double>(SetProgress);
-        try
-        {
-            int code;
-            using (var cts = new System.Threading.CancellationTokenSource())
-            {
-                SetProgress(0);
-                code = await FfmpegRunner.RenderProject(Clips, AClips, Total, output, o, prog, cts, progBar);
-            }
-            // The bar is hidden before the exit code is checked, so success, failure and cancel
-            // all hide it.
-            SetProgress(-1);
-            if (code != 0)
-            {
-                // An exit code of -1 is reported as a cancel, not as a path or disk-space problem.
-                Error("Errore di " + what + (code == -1 ? " (annullato)." : ". Controlla il percorso e lo spazio su disco."));
-                return false;
-            }
-            if (MessageBox.Show(this, "Finito!  Video salvato in:\n" + output + "\n\nVuoi aprire la cartella?",
-                    Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                OpenFolder(output);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            SetProgress(-1);
-            Error(ex.Message);
-            return false;
-        }
-    }
 
-    // esporta l'INTERO progetto: tutte le corsie video, audio, testi e disegni
-    async void ExportProject()
-    {
-        // Nothing to render when both the video and audio lanes are empty.
-        if (Clips.Count == 0 && AClips.Count == 0)
-        {
-            MessageBox.Show(this, "Il montaggio è vuoto: aggiungi almeno un video, un'immagine o un audio.",
-                Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
-        SaveFileDialog dlg = null;
-        RenderOpt o;
-        try
-        {
-            dlg = new SaveFileDialog();
-            dlg.Filter = "Video MP4|*.mp4";
-            dlg.FileName = "video_finale.mp4";
-            dlg.InitialDirectory = Clips.Count > 0 ? Path.GetDirectoryName(Clips[0].File)
-                : Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            RelocatePaint();
-            o = await RenderDialog(dlg.FileName, "Esporta progetto (" + Clips.Count + " video)");
-            if (o == null) return;
-        }
-        finally { if (dlg != null) dlg.Dispose(); }
-        // The chosen file name is read after the dialog is disposed. The render runs outside the
-        // try so the dialog is not held open during it.
-        await RunRender(dlg.FileName, o, "esportazione");
-    }
 
     string AudioReport()
     {
@@ -146,48 +83,6 @@ partial class NiceVideoMaker : Form
         return sb.ToString();
     }
 
-    async void ExtractFrame()
-    {
-        if (Busy) return;
-        // Reset on every call so a previous answer does not carry over.
-        exportPaintSeparately = false;
-        if (AnyPaintHasContent(Playhead))
-        {
-            DialogResult dr = MessageBox.Show(this, "C'è qualcosa disegnato in questo momento.\n\n"
-                + "Salvando l'immagine, salva l'immagine di quest'area SENZA i disegni, e tieni il "
-                + "disegno nello strato trasparente per applicarlo su un'altra foto con Carica PNG?",
-                "Estrai immagine", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-            if (dr == DialogResult.Cancel) return;
-            exportPaintSeparately = dr == DialogResult.Yes;
-        }
-        SaveFileDialog dlg = new SaveFileDialog();
-        dlg.Filter = "Immagine PNG|*.png|Immagine JPG|*.jpg";
-        // Colons and dots in the timecode are replaced because colons are not allowed in Windows
-        // file names.
-        dlg.FileName = "fotogramma_" + TC(Playhead).Replace(":", "-").Replace(".", "_") + ".png";
-        dlg.InitialDirectory = Clips.Count > 0 ? Path.GetDirectoryName(Clips[0].File)
-            : Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        List<string> dlgs = Open("Scegli un fotogramma", true);
-        // Nothing is extracted unless the second picker returns at least one file.
-        if (dlgs.Count == 0) return;
-        Clip c = ClipAt(Playhead);
-        bool png = dlg.FileName.ToLower().EndsWith(".png");
-        // Performance mode and busy state are always restored in the finally block, even if
-        // extraction throws.
-        performanceMode = true;
-        SetBusy(true);
-        SetStatus("Estrazione del fotogramma...");
-        try
-        {
-            int code = await FfmpegRunner.ExtractFrame(TimeOf(Sel, Playhead), c.File, c.Effect, Pans(null), png, dlg.FileName,
-                dlgs[0], AClips, Playhead);
-            if (code != 0) Error("Non sono riuscito a salvare l'immagine. Controlla il percorso.");
-            else if (MessageBox.Show(this, "Immagine salvata:\n" + dlg.FileName + "\n\nVuoi aprire la cartella?",
-                    Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) OpenFolder(dlg.FileName);
-        }
-        finally { performanceMode = false; SetBusy(false); }
-    }
 
     // ---------- progetto .evp ----------
 
@@ -251,73 +146,6 @@ partial class NiceVideoMaker : Form
         UpdateTitle(); SetStatus("Nuovo progetto.");
     }
 
-    async void OpenProject(string path)
-    {
-        if (Busy || !ConfirmDiscard()) return;
-        if (path == null)
-        {
-            OpenFileDialog dlg = new OpenFileDialog();
-            dlg.Filter = "Progetto Nice Video Maker|*.evp";
-            dlg.InitialDirectory = projectPath != null ? Path.GetDirectoryName(projectPath)
-                : Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-            if (dlg.ShowDialog() != DialogResult.OK) return;
-            path = dlg.FileName;
-        }
-
-        string json;
-        // The file is read before SetBusy, so a read failure leaves the current project and busy
-        // state untouched.
-        try { json = File.ReadAllText(path, Encoding.UTF8); }
-        catch (Exception ex) { MessageBox.Show(this, "Progetto non leggibile:\n" + ex.Message, Text,
-            MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-
-        SetBusy(true);
-        try
-        {
-            var items = JsonParse(json) as List<object>;
-            List<Clip> loaded = items != null ? await DeserializeClips(items) : new List<Clip>();
-            // An empty or unparsable project leaves the current project as it was. The finally
-            // block still clears busy.
-            if (loaded == null || loaded.Count == 0)
-            {
-                MessageBox.Show(this, "Il progetto è vuoto o danneggiato.", Text,
-                    MessageBoxButtons.OK, MessageBoxIcon.Error); return;
-            }
-
-            PausePlayback();
-            // i testi e i disegni di ogni clip appartengono al loro montaggio:
-            // chiudili finché non sei dentro (così si salvano sul clip e non si mescolano)
-            FinishText(false);
-            FinishOverlay();
-            ShowFrameLayer();
-            // Audio and overlay lanes are parsed again from the raw JSON, separately from the clip
-            // list.
-            Clips = loaded; AClips = EvpAudio(json);
-            OClips = EvpOverlays(json); OverlaySel = -1;
-            timeline.LoadWaveforms(Clips);
-            AudioSel = -1;
-            // Selecting clip 0 is valid because at least one clip was loaded.
-            Sel = 0; Playhead = 0;
-            undo.Clear(); redo.Clear();
-            projectPath = path; dirty = false;
-
-            poolList.Items.Clear();
-            foreach (Clip c in Clips)
-            {
-                Media m = FfmpegRunner.Cached(c.File);
-                // Media not in the cache shows "?" for duration and blanks for size and
-                // resolution.
-                string[] row = { Path.GetFileName(c.File), m == null ? "?" : TC(m.Dur),
-                    m == null ? "" : SizeText(m.Bytes), m == null ? "" : ((int)m.Width) + "x" + ((int)m.Height) };
-                poolList.Items.Add(new ListViewItem(row) { Tag = c });
-            }
-
-            UpdateAll(); timeline.FitZoom(1);
-            UpdateTitle(); SetStatus("Progetto aperto: " + path);
-            RequestFrame();
-        }
-        finally { SetBusy(false); }
-    }
 
     void OnClosing(object s, FormClosingEventArgs e)
     {
@@ -377,7 +205,7 @@ partial class NiceVideoMaker : Form
         switch (k)
         {
             case Keys.I | Keys.Control: PickVideos(); return true;
-            case Keys.E | Keys.Control: ExportProject(); return true;
+            case Keys.E | Keys.Control: DoExport(); return true;
             case Keys.N | Keys.Control: NewProject(); return true;
         }
 
@@ -396,7 +224,7 @@ partial class NiceVideoMaker : Form
             {
                 // Space is swallowed in paint mode and when the view is zoomed in. The 1.001
                 // margin absorbs float error at 1x.
-                case Keys.Space: if (paintMode) return true; if (viewZoom > 1.001f) return true; TogglePlay(); return true;
+                case Keys.Space: if (paintMode) return true; if (viewZoom > 1.001f) return true; ShowPreview(); return true;
                 case Keys.S: Split(); return true;
                 case Keys.Delete: DeleteSel(); return true;
                 case Keys.Left: Step(-1); return true;
@@ -458,7 +286,7 @@ partial class NiceVideoMaker : Form
                         while ((line = sr.ReadLine()) != null) if (line.Length > 0) list.Add(line);
                     }
                     // File opening must run on the UI thread.
-                    if (!IsDisposed) BeginInvoke(new Action(delegate { QueueOpen(list.ToArray()); }));
+                    if (!IsDisposed) BeginInvoke(new Action(new OpenRequest { list = list, Owner = this }.Open));
                 }
             }
             catch { Thread.Sleep(200); }

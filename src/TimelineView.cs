@@ -428,7 +428,7 @@ class TimelineView : Control {
         menu.Items.Add("Dividi qui (audio e video)",null,delegate{ app.SplitAt(t); });
         menu.Items.Add("Separa / ripristina audio",null,delegate{ app.ToggleDetach(); });
         menu.Items.Add("Dissolvenza con il clip precedente (sì/no)",null,delegate{ app.ToggleTransition(); });
-        menu.Items.Add("Velocità del clip… (accelera / rallenta)",null,delegate{ app.ChangeSpeed(); });
+        menu.Items.Add("Velocità del clip… (accelera / rallenta)",null,delegate{ app.SpeedClicked(); });
         menu.Items.Add("Duplica",null,delegate{ app.DuplicateSel(); });
         menu.Items.Add("Azzera audio (taglio, punti, dissolvenze)",null,delegate{ app.ResetAudioSel(); });
         menu.Items.Add("Elimina",null,delegate{ app.DeleteSel(); });
