@@ -152,6 +152,8 @@ static class FfmpegRunner {
         Media m;
         lock (cache) return cache.TryGetValue(file, out m) ? m : null;
     }
+    // Media info once per file for the work below; Info itself always probes again.
+    static Media Known(string file) { return Cached(file) ?? Info(file); }
     static Media Probe(string file) {
         string text;
         var ms = new MemoryStream();
@@ -250,7 +252,7 @@ static class FfmpegRunner {
     /// </summary>
     public static Wave MakeWave(string file) {
         var w = new Wave();
-        if (!Info(file).HasAudio) return w;
+        if (!Known(file).HasAudio) return w;
         var peaks = new List<float>();
         // 8000 Hz mono 16 bit: 320 samples, 640 bytes, per 1/25 s.
         Ff("-i " + Quote(file) + " -map 0:a:0 -ac 1 -ar 8000 -f s16le -", s => {
@@ -273,7 +275,7 @@ static class FfmpegRunner {
     /// </summary>
     public static Strip MakeStrip(string file, double duration) {
         var s = new Strip { Step = Math.Max(1.0, duration / 300) };
-        if (Info(file).Width <= 0) return s;
+        if (Known(file).Width <= 0) return s;
         s.Frames = Bmps("-an -sn -i " + Quote(file) + " -map 0:v:0 -vf " + Quote("fps=1/" + F(s.Step) + ",scale=-2:56")).ToArray();
         return s;
     }
@@ -283,7 +285,7 @@ static class FfmpegRunner {
     /// Re-encodes src from..to at speed (pitch kept), reporting seconds of output written.
     /// </summary>
     public static void MakeSpeed(string src, double from, double to, double speed, string output, Action<double> progress) {
-        bool audio = Info(src).HasAudio;
+        bool audio = Known(src).HasAudio;
         string g = "[0:v:0]setpts=(PTS-STARTPTS)/" + F(speed) + "[v]";
         if (audio) {
             // atempo takes 0.5..2 per stage, so larger changes are chained.
@@ -296,7 +298,7 @@ static class FfmpegRunner {
         }
         Ff("-y -ss " + F(from) + " -t " + F(to - from) + " -i " + Quote(src) + " -filter_complex " + Quote(g)
             + " -map [v]" + (audio ? " -map [a] -c:a aac -b:a 192k" : "") + " -c:v libx264 -preset veryfast -crf 18 -pix_fmt yuv420p -movflags +faststart"
-            + " -progress pipe:1 -nostats " + Quote(output), Progress(progress));
+            + " -t " + F((to - from) / speed) + " -progress pipe:1 -nostats " + Quote(output), Progress(progress));
     }
 
     // volume × envelope over source time src+t, fades over len seconds, then delayed to 'at'.
@@ -326,7 +328,7 @@ static class FfmpegRunner {
         double total = 0;
         foreach (Clip c in clips) total += c.Dur;
         if (n == 0 || total <= 0) throw new Exception("Non c'è nessun video da esportare.");
-        Media m0 = Info(clips[0].File);
+        Media m0 = Known(clips[0].File);
         int W = m0.Width > 0 ? m0.Width : 1280, H = m0.Width > 0 ? m0.Height : 720;
         if (opt.Height > 0 && H > opt.Height) { W = (int)Math.Round((double)W * opt.Height / H); H = opt.Height; }
         W = Math.Max(2, W / 2 * 2); H = Math.Max(2, H / 2 * 2);
@@ -362,10 +364,10 @@ static class FfmpegRunner {
             g.Append("[v" + i + "];\n");
             if (cur == null) { cur = "v0"; len = frames; }
             else {
-                g.Append("[" + cur + "][v" + i + "]" + (D[i] > 0 ? "xfade=duration=" + F(D[i] / 30.0) + ":offset=" + F((len - D[i]) / 30.0) : "concat") + ",fps=30[x" + i + "];\n");
+                g.Append("[" + cur + "][v" + i + "]" + (D[i] > 0 ? "xfade=duration=" + F(D[i] / 30.0) + ":offset=" + F((len - D[i]) / 30.0) : "concat,settb=1/30") + "[x" + i + "];\n");
                 cur = "x" + i; len += frames - D[i];
             }
-            if (!c.NoAudio && Info(c.File).HasAudio) {
+            if (!c.NoAudio && Known(c.File).HasAudio) {
                 double ai = c.From + c.AudioTrimIn, ao = c.From + c.AOut;
                 g.Append("[" + k + ":a:0]atrim=start=" + F(ai - seek) + ":end=" + F(ao - seek) + ","
                     + Aud(c.Volume, c.Envelope, ai, c.AFadeIn, c.AFadeOut, ao - ai, S[i] / 30.0 + c.AudioTrimIn) + "[a" + k + "];\n");
@@ -373,12 +375,12 @@ static class FfmpegRunner {
             }
         }
         foreach (AClip a in aclips) {
-            if (a.Dur <= 0 || a.Start >= total || !Info(a.File).HasAudio) continue;
+            if (a.Dur <= 0 || a.Start >= total || !Known(a.File).HasAudio) continue;
             inp.Append(" -ss " + F(a.From) + " -t " + F(a.Dur) + " -i " + Quote(a.File));
             g.Append("[" + k + ":a:0]" + Aud(a.Volume, a.Envelope, a.From, a.FadeIn, a.FadeOut, a.Dur, a.Start) + "[a" + k + "];\n");
             mix.Add("a" + k++);
         }
-        if (!string.IsNullOrEmpty(music) && Info(music).HasAudio) {
+        if (!string.IsNullOrEmpty(music) && Known(music).HasAudio) {
             inp.Append(" -i " + Quote(music));
             g.Append("[" + k + ":a:0]" + Aud(musicVol, new List<EnvelopePoint>(), 0, 0, 0, total, 0) + "[a" + k + "];\n");
             mix.Add("a" + k++);
