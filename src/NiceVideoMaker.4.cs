@@ -218,10 +218,9 @@ partial class NiceVideoMaker : Form {
         // only the part being repainted is copied
         var area=Rectangle.Intersect(Rectangle.Ceiling(g.ClipBounds),new Rectangle(0,0,sz.Width,sz.Height));
         if(area.Width<1||area.Height<1)return;
-        // The cache is fully painted over black, so a plain copy replaces blending.
-        g.CompositingMode=CompositingMode.SourceCopy;
+        // The cache is fully painted over black, so it is drawn as it is (a SourceCopy draw shows
+        // nothing in Mono's double buffer).
         g.DrawImage(baseCache,area,area.X,area.Y,area.Width,area.Height,GraphicsUnit.Pixel);
-        g.CompositingMode=CompositingMode.SourceOver;
     }
 
     /// <summary>
