@@ -47,7 +47,8 @@ static class Gui
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
         {
             if (!f.Modal) continue;
-            Dialogs.Add(f.Text + ": " + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)));
+            var msg = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);   // Mono's MessageBox form
+            Dialogs.Add(f.Text + ": " + (msg != null ? msg.GetValue(f) : string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text))));
             var b = f.AcceptButton as Button ?? f.Controls.OfType<Button>().FirstOrDefault();
             if (b != null) b.PerformClick(); else f.Close();
         }
