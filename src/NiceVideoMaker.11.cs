@@ -186,7 +186,7 @@ internal partial class NiceVideoMaker : Form
             // The label and Reset show only at 150 px or more. The label leaves 26 px at the right
             // for the 22 px Reset button.
             owner.brightLbl.Visible = shown && usedBright >= 150;    // nei due estremi stretti resta solo la barra
-            owner.brightReset.Visible = owner.brightLbl.Visible;
+            owner.brightReset.Visible = shown && usedBright >= 150;
             owner.viewZoomBtn.Visible = showZoom;
             // ingombro A ⇄ B + barra eq + Reimposta a DESTRA (in quest'ordine).
             int rightReserve = zw + (shown ? (zw > 0 ? 8 : 0) + usedBright : 0);

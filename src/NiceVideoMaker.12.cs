@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 partial class NiceVideoMaker : Form {
-  public async void AddAudioFiles(string[] files, double start, int lane) {
+  public async Task AddAudioFiles(string[] files, double start, int lane) {
     if (Busy) return;
     var list = new List<AClip>();
     double at = start;
@@ -37,7 +37,7 @@ partial class NiceVideoMaker : Form {
       Media m;
       try { m = await Task.Run(() => FfmpegRunner.Info(f)); }
       catch (Exception ex) { SetStatus("Impossibile leggere " + Path.GetFileName(f) + ": " + ex.Message.Split('\n')[0]); continue; }
-      if (IsAudioExt(f) || m.Width <= 0) AddAudioFiles(new[] { f }, startupImport ? 0 : Playhead, 3);
+      if (IsAudioExt(f) || m.Width <= 0) await AddAudioFiles(new[] { f }, startupImport ? 0 : Playhead, 3);
       else {
         AddToPool(f, m);
         if (addToTimeline) {

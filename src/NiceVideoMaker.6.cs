@@ -240,7 +240,7 @@ partial class NiceVideoMaker : Form {
 
  public void ResetAudioSel() {
   if(AudioSel >= 0 && AudioSel < AClips.Count) { AClip a = AClips[AudioSel]; Edit(delegate(){ a.Volume = 1; a.FadeIn = 0; a.FadeOut = 0; a.Envelope.Clear(); a.Lane = 2; }); }
-  else if(Sel >= 0 && Sel < Clips.Count) { var c = Clips[Sel]; Edit(delegate(){ c.Volume = 1; c.AFadeIn = 0; c.AFadeOut = 0; c.Envelope.Clear(); }); }
+  else if(Sel >= 0 && Sel < Clips.Count) { var c = Clips[Sel]; Edit(delegate(){ c.Volume = 1; c.AFadeIn = 0; c.AFadeOut = 0; c.Envelope.Clear(); c.AFrom = 0; c.AudioTo = 1e9; }); }
  }
 
  // Split the clip-audio at time t (on the timeline) into two independent clips.
@@ -255,8 +255,9 @@ partial class NiceVideoMaker : Form {
    double at = a.From + (t - a.Start);
    right.Start = t; right.From = at;
    a.To = at;
-   // split the keyframes at the same instant
-   for(int k = a.Envelope.Count - 1; k >= 0; k--) { EnvelopePoint p = a.Envelope[k]; if(p.Time > at) { a.Envelope.RemoveAt(k); EnvelopePoint np = new EnvelopePoint(); np.Time = p.Time - at; np.Gain = p.Gain; right.Envelope.Add(np); } }
+   // split the keyframes at the same instant; the right part already holds them in its copy, in
+   // source time
+   for(int k = a.Envelope.Count - 1; k >= 0; k--) if(a.Envelope[k].Time > at) a.Envelope.RemoveAt(k);
    AClips.Insert(idx + 1, right);
    AudioSel = idx + 1;
   });

@@ -21,8 +21,8 @@ internal partial class NiceVideoMaker : Form
     {
         if (AudioSel < 0 || AudioSel >= AClips.Count) { SetStatus("Seleziona prima un clip audio."); return; }
         AClip a = AClips[AudioSel];
-        // 3 - Lane swaps lanes 1 and 2.
-        Edit(delegate { a.Lane = 3 - a.Lane; });
+        // 5 - Lane swaps lanes 2 and 3.
+        Edit(delegate { a.Lane = 5 - a.Lane; });
     }
 
     // idx del clip e secondo sorgente corrispondenti a una posizione sulla timeline
@@ -101,8 +101,8 @@ internal partial class NiceVideoMaker : Form
         if (Locate(Playhead, out idx, out src)) { Media m = FfmpegRunner.Cached(Clips[idx].File); if (m != null) fr = 1.0 / m.Fps; }
         // The extra thousandth of a frame pushes the target past the frame boundary so the floor
         // in SnapFrame lands on the intended frame. At 25 fps from 0.40: 0.40 + 0.04 + 0.00004 =
-        // 0.44004, which snaps to 0.44.
-        SetPlayhead(Playhead + dir * fr + (dir > 0 ? 0.001 : -0.001) * fr);
+        // 0.44004, which snaps to 0.44; back from 0.44: 0.40004, which snaps to 0.40.
+        SetPlayhead(Playhead + dir * fr + 0.001 * fr);
         timeline.EnsureVisible(Playhead);
     }
 

@@ -11,12 +11,14 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Runs the real main form on one UI thread, pumps its messages while a test waits, and answers
-// any dialog it opens (the text is kept in Dialogs, the answer is the first button: OK / Sì).
+// any dialog it opens (the text is kept in Dialogs; the answer is No where there is one, else the
+// dialog's accept button or its first one).
 static class Gui
 {
     static Thread thread;
     static Form host;
     public static readonly List<string> Dialogs = new List<string>();
+    static readonly HashSet<Form> answered = new HashSet<Form>();
 
     public static void Run(Action a)
     {
@@ -49,8 +51,11 @@ static class Gui
             if (!f.Modal) continue;
             var msg = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);   // Mono's MessageBox form
             Dialogs.Add(f.Text + ": " + (msg != null ? msg.GetValue(f) : string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text))));
-            var b = f.AcceptButton as Button ?? f.Controls.OfType<Button>().FirstOrDefault();
-            if (b != null) b.PerformClick(); else f.Close();
+            if (!answered.Add(f)) continue;
+            var buttons = f.Controls.OfType<Button>().ToList();
+            var b = buttons.FirstOrDefault(x => x.DialogResult == DialogResult.No) ?? f.AcceptButton as Button ?? buttons.FirstOrDefault();
+            // Pressed from the dialog's own queue, so a dialog that this press opens is answered too.
+            if (b != null) f.BeginInvoke(new Action(b.PerformClick)); else f.Close();
         }
     }
 
