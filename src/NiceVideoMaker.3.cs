@@ -172,8 +172,9 @@ internal partial class NiceVideoMaker : Form
             add.Add(new OClip{ File=f, Start=start, Duration=dur });
         }
         if (add.Count==0) { SetStatus("Non riesco a leggere l'immagine."); return; }
-        // A single Edit, so adding several images is undone in one step.
-        Edit(() => OClips.AddRange(add));
+        // A single Edit, so adding several images is undone in one step; the last one added is
+        // selected.
+        Edit(new ClipAppender { list = add, owner = this }.AppendClips);
         if (shortened)
             SetStatus("Immagine aggiunta: dura fino al fotogramma dell'immagine "
               + "successiva (" + FfmpegRunner.FormatTimecode(dur) + "); allungala trascinando il bordo destro.");

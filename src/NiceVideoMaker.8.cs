@@ -221,6 +221,7 @@ partial class NiceVideoMaker : Form
                 // there.
                 if (string.Equals(sameDir, full, StringComparison.OrdinalIgnoreCase)) return p;
                 string dest = Path.Combine(dir, Path.GetFileName(fu));
+                Directory.CreateDirectory(dir);
                 if (!File.Exists(dest)) File.Move(fu, dest);
                 else if (!string.Equals(Path.GetFullPath(dest), fu, StringComparison.OrdinalIgnoreCase)) File.Copy(fu, dest, true);
                 moved = true;
