@@ -15,7 +15,6 @@ public class AudioLaneTests
         Mouse(tl, "OnMouseDown", x0, y0); Mouse(tl, "OnMouseMove", x1, y1); Mouse(tl, "OnMouseUp", x1, y1);
     }
 
-    static void Key(NiceVideoMaker f, Keys k) { Gui.Call(f, "ProcessCmdKey", new Message(), k); }
 
     static NiceVideoMaker Open(out TimelineView tl)
     {
@@ -59,7 +58,7 @@ public class AudioLaneTests
             Drag(tl, bx, top + 35, bx + (2.0 - a.Start) * pps - 3, TimelineView.A2Top + 30);
             Assert.Equal(2, a.Lane);
             Assert.Equal(2.0, a.Start, 9);
-            Key(f, Keys.Z | Keys.Control);                          // each drag is one undo step
+            Gui.Key(f, Keys.Z | Keys.Control);                          // each drag is one undo step
             Assert.Equal(3, f.AClips[0].Lane);
             Assert.Equal(0.3, f.AClips[0].FadeIn, 0.01);
             Gui.Set(f, "dirty", false); f.Close();
@@ -84,7 +83,7 @@ public class AudioLaneTests
             a.Envelope.Add(new EnvelopePoint { Time = 1.0, Gain = 1 });
             a.Envelope.Add(new EnvelopePoint { Time = 1.2, Gain = 0 });
             f.SetPlayhead(a.Start + 0.5);
-            Key(f, Keys.S);
+            Gui.Key(f, Keys.S);
             Assert.Equal(2, f.AClips.Count);
             AClip r = f.AClips[1];
             Assert.Equal(0.5, r.From, 6);
@@ -94,15 +93,15 @@ public class AudioLaneTests
             Assert.Equal(0.0, r.Gain(1.4), 6);                     // still silent after the fade
             Assert.Equal(1, f.AudioSel);
 
-            Key(f, Keys.C | Keys.Control);
+            Gui.Key(f, Keys.C | Keys.Control);
             f.SetPlayhead(1.0);
-            Key(f, Keys.V | Keys.Control);
+            Gui.Key(f, Keys.V | Keys.Control);
             Assert.Equal(3, f.AClips.Count);
             Assert.Equal(1.0, f.AClips[2].Start, 6);
             Assert.Equal(r.From, f.AClips[2].From);
             Assert.Equal(r.To, f.AClips[2].To);
             Assert.Equal(2, f.AudioSel);
-            Key(f, Keys.D | Keys.Control);
+            Gui.Key(f, Keys.D | Keys.Control);
             Assert.Equal(4, f.AClips.Count);
             Assert.Equal(r.To, f.AClips[3].To);
             Assert.Equal(3, f.AudioSel);

@@ -37,7 +37,6 @@ public class DrawingTests
         return null;
     }
 
-    static void Key(NiceVideoMaker f, Keys k) { Gui.Call(f, "ProcessCmdKey", new Message(), k); }
 
     static uint Px(string file, double x, double y) { var im = ImageWarper.Load(file); return (uint)im.Pixels[(int)y * im.Width + (int)x]; }
 
@@ -74,9 +73,9 @@ public class DrawingTests
             Assert.Equal(0x80E62828u, Px(o.File, 160, 120));              // half opacity, default red
             Assert.Equal(0x80E62828u, Px(o.File, 160, 128));              // hard edge
             Assert.Equal(0u, Px(o.File, 160, 131));
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal(0u, Px(o.File, 160, 120));
-            Key(f, Keys.Y | Keys.Control);
+            Gui.Key(f, Keys.Y | Keys.Control);
             Assert.Equal(0x80E62828u, Px(o.File, 160, 120));
 
             Press(f, "Gomma (E)");
@@ -182,18 +181,18 @@ public class DrawingTests
             Assert.False(Gui.Get<bool>(f, "fActive"));
             Assert.Equal(0u, Px(o.File, 80, 60));
             Assert.Equal(0xFFE62828u, Px(o.File, 240, 60));
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal(0xFFE62828u, Px(o.File, 80, 60));
             Assert.Equal(0u, Px(o.File, 240, 60));
 
             Press(f, "Poligono (L)");
             foreach (var p in new[] { At(f, 50, 40), At(f, 110, 40), At(f, 80, 100) }) { Mouse(f, "PreviewMouseDown", p); Mouse(f, "PreviewMouseUp", p); }
-            Key(f, Keys.Return);
+            Gui.Key(f, Keys.Return);
             Assert.True(Gui.Get<bool>(f, "fActive"));
-            Key(f, Keys.Delete);
+            Gui.Key(f, Keys.Delete);
             Assert.False(Gui.Get<bool>(f, "fActive"));
             Assert.Equal(0u, Px(o.File, 80, 60));
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal(0xFFE62828u, Px(o.File, 80, 60));
             Gui.Set(f, "dirty", false); f.Close();
         });

@@ -72,6 +72,9 @@ static class Gui
         return true;
     }
 
+    /// <summary>A key as the form's ProcessCmdKey gets it.</summary>
+    public static void Key(NiceVideoMaker f, Keys k) { Call(f, "ProcessCmdKey", new Message(), k); }
+
     public static void Wait(int ms) { Until(() => false, ms); }
 
     public static NiceVideoMaker NewForm()

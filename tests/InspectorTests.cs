@@ -11,7 +11,6 @@ public class InspectorTests
         Gui.Call(c, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
     }
 
-    static void Key(NiceVideoMaker f, Keys k) { Gui.Call(f, "ProcessCmdKey", new Message(), k); }
 
     static T Ctl<T>(NiceVideoMaker f, string name) { return Gui.Get<T>(f, name); }
 
@@ -38,7 +37,7 @@ public class InspectorTests
             Mouse(vol, "OnMouseDown", 10, 10); Mouse(vol, "OnMouseMove", 60, 10); Mouse(vol, "OnMouseMove", vol.Width, 10); Mouse(vol, "OnMouseUp", vol.Width, 10);
             Assert.Equal(2.0, c.Volume);
             Assert.Equal("200%", Ctl<Label>(f, "volClipLbl").Text);
-            Key(f, Keys.Z | Keys.Control);                               // the whole drag is one undo step
+            Gui.Key(f, Keys.Z | Keys.Control);                               // the whole drag is one undo step
             c = f.Clips[1];
             Assert.Equal(1.0, c.Volume);
 
@@ -63,7 +62,7 @@ public class InspectorTests
             Gui.Call(f, "PreviewMouseMove", pv, new MouseEventArgs(MouseButtons.Left, 0, 300, 200, 0));
             Gui.Call(f, "PreviewMouseUp", pv, new MouseEventArgs(MouseButtons.Left, 0, 300, 200, 0));
             Assert.True(c.PosX > 0.25 && c.PosY > 0.55, c.PosX + " " + c.PosY);
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal(0.2, f.Clips[1].PosX);
             Gui.Set(f, "dirty", false); f.Close();
         });
@@ -122,7 +121,7 @@ public class InspectorTests
             Assert.Equal(2.0, c.Speed);
             Assert.Equal(1.0, c.Dur, 0.05);
             Assert.Equal(1.0, double.Parse(TestMedia.Probe(c.File, "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0.05);
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal(src, f.Clips[1].File);
             Assert.Equal(2.0, f.Clips[1].Dur, 0.05);
             Gui.Set(f, "dirty", false); f.Close();

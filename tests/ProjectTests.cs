@@ -7,7 +7,6 @@ using Xunit;
 
 public class ProjectTests
 {
-    static void Key(NiceVideoMaker f, Keys k) { Gui.Call(f, "ProcessCmdKey", new Message(), k); }
 
     static void Press(Control root, string text) { Find(root, text).PerformClick(); }
 
@@ -46,7 +45,7 @@ public class ProjectTests
             o.Keys.Add(new OKey { Time = 0.5, Corners = new float[] { .1f, .1f, .4f, .1f, .4f, .4f, .1f, .4f }, Opacity = 0.5 });
             Gui.Set(f, "projectPath", evp);
             Gui.Set(f, "dirty", true);
-            Key(f, Keys.S | Keys.Control);
+            Gui.Key(f, Keys.S | Keys.Control);
             Assert.False(Gui.Get<bool>(f, "dirty"));
             Assert.StartsWith("viaggio", f.Text);
 
@@ -85,7 +84,7 @@ public class ProjectTests
             string[] old = { o.File, o.Keys.Single().Img };
             Assert.All(old, x => Assert.Equal("pr_d_disegni", Path.GetFileName(Path.GetDirectoryName(x))));
             Gui.Set(f, "projectPath", evp);
-            Key(f, Keys.S | Keys.Control);
+            Gui.Key(f, Keys.S | Keys.Control);
             string[] now = { o.File, o.Keys.Single().Img };
             string dir = Path.Combine(Path.GetDirectoryName(evp), "gita_disegni");
             Assert.All(now, x => Assert.Equal(dir, Path.GetDirectoryName(x)));

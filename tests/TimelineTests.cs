@@ -17,7 +17,6 @@ public class TimelineTests
         Mouse(tl, "OnMouseDown", x0, y0); Mouse(tl, "OnMouseMove", x0 + (x1 - x0) / 2, y1); Mouse(tl, "OnMouseMove", x1, y1); Mouse(tl, "OnMouseUp", x1, y1);
     }
 
-    static void Key(NiceVideoMaker f, Keys k) { Gui.Call(f, "ProcessCmdKey", new Message(), k); }
 
     static string Order(NiceVideoMaker f) { return string.Join(",", f.Clips.Select(c => Path.GetFileName(c.File))); }
 
@@ -33,9 +32,9 @@ public class TimelineTests
             int y = TimelineView.VTop + 30;
             Drag(tl, tl.TimeToX(1.0), y, tl.TimeToX(2.9), y);          // the 2 s clip dropped past the 1 s one
             Assert.Equal("tl_b.mp4,tl_a.mp4", Order(f));
-            Key(f, Keys.Z | Keys.Control);
+            Gui.Key(f, Keys.Z | Keys.Control);
             Assert.Equal("tl_a.mp4,tl_b.mp4", Order(f));
-            Key(f, Keys.Y | Keys.Control);
+            Gui.Key(f, Keys.Y | Keys.Control);
             Assert.Equal("tl_b.mp4,tl_a.mp4", Order(f));
 
             double px = 60 / tl.PixelsPerSecond;                       // the right edge of the 1 s clip pulled 60 px left
@@ -43,14 +42,14 @@ public class TimelineTests
             Assert.Equal(1 - px, f.Clips[0].To, 1e-3);
 
             f.SelectClip(1); f.SetPlayhead(f.ClipStart(1) + 1.0);
-            Key(f, Keys.S);
+            Gui.Key(f, Keys.S);
             Assert.Equal(3, f.Clips.Count);
             Assert.Equal(f.Clips[1].To, f.Clips[2].From, 6);
             Assert.Equal(2.0, f.Clips[1].Dur + f.Clips[2].Dur, 6);
             Assert.Equal(2, f.Sel);
-            Key(f, Keys.Delete);
+            Gui.Key(f, Keys.Delete);
             Assert.Equal(2, f.Clips.Count);
-            Key(f, Keys.D | Keys.Control);
+            Gui.Key(f, Keys.D | Keys.Control);
             Assert.Equal(3, f.Clips.Count);
             Assert.Equal(f.Clips[1].From, f.Clips[2].From);
             Assert.Equal(f.Clips[1].To, f.Clips[2].To);
@@ -68,9 +67,9 @@ public class TimelineTests
             Gui.Import(f, a);
             var tl = Gui.Get<TimelineView>(f, "timeline");
             double p = tl.PixelsPerSecond;
-            Key(f, Keys.Oemplus);
+            Gui.Key(f, Keys.Oemplus);
             Assert.Equal(p * 1.3, tl.PixelsPerSecond, 6);
-            Key(f, Keys.OemMinus);
+            Gui.Key(f, Keys.OemMinus);
             Assert.Equal(p, tl.PixelsPerSecond, 6);
             Gui.Get<Slim>(f, "zoomBar").Value = 100;                   // the slider's top is 800 px/s
             Assert.Equal(800, tl.PixelsPerSecond, 6);
