@@ -49,7 +49,7 @@ partial class NiceVideoMaker : Form {
       }
     }
     if (wasEmpty && imported > 0) timeline.FitZoom(0.5);
-    SetStatus("Pronto.");
+    if (statusLbl.Text.EndsWith("...")) SetStatus("Pronto.");
     startupImport = false;
   }
 

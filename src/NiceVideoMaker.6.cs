@@ -218,11 +218,10 @@ partial class NiceVideoMaker : Form {
   // source.
   if(src <= c.From + 0.1 || src >= c.To - 0.1) { SetStatus("Posiziona il cursore all'interno di un clip per dividerlo."); return; }
   Edit(delegate() {
-   Clip right = c.Copy(); right.From = src;
+   new ClipSplitter { idx = idx, src = src, c = c, owner = this }.SplitClip();
+   Clip right = Clips[idx + 1];
    right.Zoom = 1; right.PosX = 0.5; right.PosY = 0.5;   // the zoom refers to the left part
-   c.To = src; Clips.Insert(idx + 1, right);
    double z = _z.Z(idx); _z.Insert(idx + 1, z);   // the part on the right starts from the same level as the original clip
-   Sel = idx + 1;
   });
  }
 
@@ -255,6 +254,7 @@ partial class NiceVideoMaker : Form {
    double at = a.From + (t - a.Start);
    right.Start = t; right.From = at;
    a.To = at;
+   right.FadeIn = 0; a.FadeOut = 0;   // no fade at the cut
    // split the keyframes at the same instant; the right part already holds them in its copy, in
    // source time
    for(int k = a.Envelope.Count - 1; k >= 0; k--) if(a.Envelope[k].Time > at) a.Envelope.RemoveAt(k);
@@ -275,7 +275,7 @@ partial class NiceVideoMaker : Form {
   if(m != null && !m.HasAudio) { SetStatus("Questo clip non ha audio."); return; }
   Edit(delegate() {
    c.NoAudio = true;
-   AClip a = new AClip() { File = c.File, From = c.From, To = c.To, Start = ClipStart(idx), Volume = c.Volume, Lane = 2 };
+   AClip a = new AClip() { File = c.File, From = c.From + c.AudioTrimIn, To = c.From + c.AOut, Start = ClipStart(idx) + c.AudioTrimIn, Volume = c.Volume, FadeIn = c.AFadeIn, FadeOut = c.AFadeOut, Lane = 2 };
    // Envelope points are copied into new objects, so edits to one envelope do not change the
    // other.
    foreach(EnvelopePoint q in c.Envelope) { EnvelopePoint nq = new EnvelopePoint(); nq.Time = q.Time; nq.Gain = q.Gain; a.Envelope.Add(nq); }

@@ -202,8 +202,9 @@ partial class NiceVideoMaker : Form
         return p;
     }
     // Dopo "Salva con nome": i disegni nati in cartelle di lavoro provvisorie si spostano nella cartella
-    // del progetto e i riferimenti si aggiornano, così il progetto resta autonomo.
-    void RelocatePaint()
+    // del progetto e i riferimenti si aggiornano, così il progetto resta autonomo. Quelli di un progetto già
+    // salvato (keep) si copiano, così il progetto di prima resta intatto.
+    void RelocatePaint(bool keep)
     {
         string dir = PaintTargetDir(false), full = Path.GetFullPath(dir).TrimEnd('\\');
         bool moved = false;
@@ -222,7 +223,7 @@ partial class NiceVideoMaker : Form
                 if (string.Equals(sameDir, full, StringComparison.OrdinalIgnoreCase)) return p;
                 string dest = Path.Combine(dir, Path.GetFileName(fu));
                 Directory.CreateDirectory(dir);
-                if (!File.Exists(dest)) File.Move(fu, dest);
+                if (!File.Exists(dest)) { if (keep) File.Copy(fu, dest); else File.Move(fu, dest); }
                 else if (!string.Equals(Path.GetFullPath(dest), fu, StringComparison.OrdinalIgnoreCase)) File.Copy(fu, dest, true);
                 moved = true;
                 // aggiorna il percorso annotato anche sulle chiavi: senza, un annullamento lo riporterebbe indietro
@@ -286,8 +287,8 @@ partial class NiceVideoMaker : Form
         // reports when that happened.
         bool snapped; double dur = NewOverlayDur(start, out snapped);
         Edit(new NewPaintLayerContext { path = path, start = start, dur = dur, Owner = this }.AddOverlay);
-        if (snapped) SetStatus("Il disegno dura fino al fotogramma del disegno successivo (" + FfmpegRunner.FormatTimecode(dur) + "); allungalo trascinando il bordo destro.");
         EnterPaint();
+        if (snapped) SetStatus("Il disegno dura fino al fotogramma del disegno successivo (" + FfmpegRunner.FormatTimecode(dur) + "); allungalo trascinando il bordo destro.");
     }
     void PaintSelected()
     {
@@ -444,6 +445,8 @@ partial class NiceVideoMaker : Form
         ShowApply(p, false);
         pSizeBar.ValueChanged += (s, e) => { pSize = pSizeBar.Value; PaintPanelSync(false); preview.Invalidate(); };
         pHardBar.ValueChanged += (s, e) => { pHard = pHardBar.Value / 100f; PaintPanelSync(false); preview.Invalidate(); };
+        pSizeBar.DragEnd += (s, e) => Settings.Set("PaintSize", (int)pSize);
+        pHardBar.DragEnd += (s, e) => Settings.Set("PaintHard", (int)(pHard * 100f));
         pOpBar.ValueChanged += (s, e) => { pOpac = pOpBar.Value; PaintPanelSync(false); };
         return p;
     }
@@ -454,7 +457,7 @@ partial class NiceVideoMaker : Form
         pApplyShown = show;
         int d = show ? 38 : -38;
         foreach (Control c in p.Controls)
-            if (c.Top >= pApplyTop && Array.IndexOf(pApplyBtns, c) < 0) c.Top += d;
+            if (c.Top - p.AutoScrollPosition.Y >= pApplyTop && Array.IndexOf(pApplyBtns, c) < 0) c.Top += d;
         foreach (var b in pApplyBtns) b.Visible = show;
     }
     void PaintPanelSync() { PaintPanelSync(true); }

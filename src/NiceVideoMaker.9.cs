@@ -364,8 +364,8 @@ partial class NiceVideoMaker {
             case Keys.B: SetTool(0); return true;
             // Scaling plus a fixed step keeps small sizes moving: 10 goes to 7, and with ] it goes
             // to 13.5.
-            case Keys.OemOpenBrackets: pSize = Math.Max(1, pSize * 0.8f - 1); PaintPanelSync(); preview.Invalidate(); return true;
-            case Keys.OemCloseBrackets: pSize = Math.Min(400, pSize * 1.25f + 1); PaintPanelSync(); preview.Invalidate(); return true;
+            case Keys.OemOpenBrackets: pSize = Math.Max(1, pSize * 0.8f - 1); Settings.Set("PaintSize", (int)pSize); PaintPanelSync(); preview.Invalidate(); return true;
+            case Keys.OemCloseBrackets: pSize = Math.Min(400, pSize * 1.25f + 1); Settings.Set("PaintSize", (int)pSize); PaintPanelSync(); preview.Invalidate(); return true;
         }
         return false;
     }

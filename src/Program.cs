@@ -90,6 +90,7 @@ partial class NiceVideoMaker : Form
     {
         // The user is asked for a path only on first save or on Save As. Cancelling returns with
         // projectPath unchanged.
+        bool wasSaved = projectPath != null;
         if (projectPath == null || saveAs)
         {
             var dlg = new SaveFileDialog();
@@ -103,7 +104,7 @@ partial class NiceVideoMaker : Form
 
         // These run before Serialize so the saved text reflects their result.
         FlushPaint();
-        RelocatePaint();
+        RelocatePaint(wasSaved);
         try
         {
             File.WriteAllText(projectPath, Serialize(), Encoding.UTF8);
@@ -190,6 +191,9 @@ partial class NiceVideoMaker : Form
     protected override bool ProcessCmdKey(ref Message msg, Keys k)
     {
         Control f = ActiveControl;
+        // The form's ActiveControl can be a container (the inspector's SplitContainer): the
+        // focused field is the innermost active control.
+        while (f is ContainerControl && ((ContainerControl)f).ActiveControl != null) f = ((ContainerControl)f).ActiveControl;
         // While a text, number or combo field has focus, plain keys go to that field instead of
         // the timeline.
         bool typing = (f is NumericUpDown) || (f is TextBox) || (f is ComboBox);

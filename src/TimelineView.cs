@@ -65,6 +65,7 @@ class TimelineView : Control {
     }
 
     private static string RulerLabel(double t,double major){
+        t+=1e-6;   // (t-total)*10 can fall a hair below a whole tenth: (7.8-7)*10 gives 7.99999...
         int total=(int)t, h=total/3600, m=(total/60)%60, s=total%60;
         string basic = h>0 ? h+":"+m.ToString("00")+":"+s.ToString("00") : m+":"+s.ToString("00");
         // Tenths are added only when major ticks are under a second apart: 75.36 s with major 0.5

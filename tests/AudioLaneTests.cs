@@ -82,10 +82,12 @@ public class AudioLaneTests
             AClip a = f.AClips[0];
             a.Envelope.Add(new EnvelopePoint { Time = 1.0, Gain = 1 });
             a.Envelope.Add(new EnvelopePoint { Time = 1.2, Gain = 0 });
+            a.FadeIn = 0.2; a.FadeOut = 0.3;
             f.SetPlayhead(a.Start + 0.5);
             Gui.Key(f, Keys.S);
             Assert.Equal(2, f.AClips.Count);
             AClip r = f.AClips[1];
+            Assert.Equal(new[] { 0.2, 0, 0, 0.3 }, new[] { a.FadeIn, a.FadeOut, r.FadeIn, r.FadeOut });   // no fade at the cut
             Assert.Equal(0.5, r.From, 6);
             Assert.Equal(a.Start + 0.5, r.Start, 6);
             Assert.Equal(1.0, r.Gain(0.8), 6);

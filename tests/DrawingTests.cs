@@ -147,6 +147,9 @@ public class DrawingTests
             Dot(f, 40, 40);                                             // off it: the video's colour
             var c = PColor(f);
             Assert.True(Math.Abs(c.R - 0x30) + Math.Abs(c.G - 0x60) + Math.Abs(c.B - 0xC0) < 12, c.ToString());
+            hex.Focus();                                                // a letter typed in the box is not the eraser key
+            Gui.Key(f, Keys.E);
+            Assert.Equal(0, Gui.Get<int>(f, "pTool"));
             Gui.Set(f, "dirty", false); f.Close();
         });
     }
@@ -161,10 +164,17 @@ public class DrawingTests
             var o = f.OClips.Single();
             Dot(f, 80, 60);
             Assert.Equal(0xFFE62828u, Px(o.File, 80, 60));
+            var panel = Gui.Get<Panel>(f, "paintPanel");
+            var colour = panel.Controls.OfType<Label>().Single(l => l.Text == "Colore");
+            int below = colour.Top;
+            panel.AutoScrollPosition = new Point(0, 150);                // the row opens under Rettangolo/Poligono, whatever the scroll
             Press(f, "Rettangolo (M)");
             Drag(f, At(f, 32, 24), At(f, 128, 96));
             Assert.True(Gui.Get<bool>(f, "fActive"));
             Assert.True(Find(f, "✔  Applica (Invio)").Visible);
+            panel.AutoScrollPosition = new Point(0, 0);
+            Assert.Equal(below + 38, colour.Top);
+            Assert.True(Find(f, "✔  Applica (Invio)").Top > Find(f, "Rettangolo (M)").Bottom);
             Func<PointF[]> quad = () => Gui.Get<PointF[]>(f, "fQuad");
             Drag(f, At(f, 128, 96), At(f, 176, 132));                     // a corner dragged twice as far from the centre
             Assert.InRange(quad()[1].X - quad()[0].X, 188, 196);
@@ -173,6 +183,7 @@ public class DrawingTests
             Assert.InRange(Math.Abs(quad()[1].Y - quad()[0].Y), 188, 196);
             Press(f, "✕  Annulla (Esc)");
             Assert.False(Gui.Get<bool>(f, "fActive"));
+            Assert.Equal(below, colour.Top);
             Assert.Equal(0xFFE62828u, Px(o.File, 80, 60));
 
             Drag(f, At(f, 32, 24), At(f, 128, 96));
@@ -234,6 +245,10 @@ public class DrawingTests
             Press(f, "✔  Fatto");
             using (var copy = new Bitmap(po.File)) Assert.Equal(0, copy.GetPixel(copy.Width / 2, copy.Height / 2).A);
             using (var orig = new Bitmap(png)) Assert.Equal(Color.FromArgb(204, 255, 0, 0), orig.GetPixel(32, 24));
+            f.SetPlayhead(0.5);                                         // a new layer cut short by the image at 1 s says so
+            Press(f, "✎  Disegno");
+            Assert.Equal(0.5, f.OClips.Last().Duration, 6);
+            Assert.StartsWith("Il disegno dura fino al fotogramma del disegno successivo", Gui.Get<Label>(f, "statusLbl").Text);
             Gui.Set(f, "dirty", false); f.Close();
         });
     }

@@ -21,6 +21,14 @@ public class ImportTests
             Assert.Equal(p, f.OClips.Single().File);
             var pool = Gui.Get<System.Windows.Forms.ListView>(f, "poolList");
             Assert.True(Gui.Until(() => pool.Items.Count == 2));
+
+            string fake = Path.Combine(TestMedia.Dir, "fake.mp4");          // an unreadable file is named in the status bar
+            File.WriteAllText(fake, "not a video");
+            Gui.Call(f, "HandleFileDrop", new[] { fake }, -1);
+            var status = Gui.Get<Label>(f, "statusLbl");
+            Assert.True(Gui.Until(() => !status.Text.EndsWith("...")));
+            Assert.StartsWith("Impossibile leggere fake.mp4", status.Text);
+            Assert.Single(f.Clips);
             Gui.Set(f, "dirty", false); f.Close();
         });
     }

@@ -49,6 +49,14 @@ public class InspectorTests
             Ctl<NumericUpDown>(f, "numAFo").Value = 0.3M;
             Ctl<NumericUpDown>(f, "numTrans").Value = 0.4M;
             Assert.Equal(new[] { 0.3, 0.9, 0.2, 0.1, 0.2, 0.3, 0.4 }, new[] { c.From, c.To, c.VFadeIn, c.VFadeOut, c.AFadeIn, c.AFadeOut, c.TransIn });
+            Ctl<NumericUpDown>(f, "numTo").Focus();                          // keys typed in a field stay in it
+            double ph = f.Playhead;
+            foreach (var k in new[] { Keys.Delete, Keys.End, Keys.Left }) Gui.Key(f, k);
+            Assert.Equal(2, f.Clips.Count);
+            Assert.Equal(ph, f.Playhead);
+            Ctl<TimelineView>(f, "timeline").Focus();
+            Gui.Key(f, Keys.End);
+            Assert.NotEqual(ph, f.Playhead);
 
             var zoom = Ctl<Slim>(f, "zoomClip");
             Mouse(zoom, "OnMouseDown", zoom.Width / 2, 10); Mouse(zoom, "OnMouseUp", zoom.Width / 2, 10);
@@ -75,14 +83,15 @@ public class InspectorTests
         {
             var f = Open();
             f.SelectClip(1);
+            Clip c = f.Clips[1];
+            c.AFrom = 0.2; c.AudioTo = 0.8; c.AFadeIn = 0.1; c.AFadeOut = 0.3;
             var detach = Ctl<Button>(f, "bDetach");
             detach.PerformClick();
-            Clip c = f.Clips[1];
+            c = f.Clips[1];
             Assert.True(c.NoAudio);
-            AClip a = f.AClips.Single();
+            AClip a = f.AClips.Single();                                    // the same sound, at the same time
             Assert.Equal(2, a.Lane);
-            Assert.Equal(2.0, a.Start);
-            Assert.Equal(c.To, a.To);
+            Assert.Equal(new[] { 2.2, 0.2, 0.8, 0.1, 0.3 }, new[] { a.Start, a.From, a.To, a.FadeIn, a.FadeOut });
             f.SelectClip(1);
             Assert.Equal("Ripristina audio nel clip", detach.Text);
             detach.PerformClick();

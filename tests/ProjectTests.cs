@@ -20,6 +20,20 @@ public class ProjectTests
         return null;
     }
 
+    static System.Collections.Generic.IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
+
+    // Saves through the program's own file dialog, typing path into it as soon as it opens.
+    static void Save(NiceVideoMaker f, Keys k, string path)
+    {
+        EventHandler type = (s, e) => { if (!f.Enabled) f.BeginInvoke(new Action(() => {
+            var d = Application.OpenForms.Cast<Form>().Last(x => x.Modal);
+            All(d).OfType<ComboBox>().First(c => c.Text == "progetto_video.evp").Text = path;
+            ((Button)d.AcceptButton).PerformClick(); })); };
+        f.EnabledChanged += type;
+        Gui.Key(f, k);
+        f.EnabledChanged -= type;
+    }
+
     static string Folder(string name) { return Directory.CreateDirectory(Path.Combine(TestMedia.Dir, name)).FullName; }
 
     static void Open(NiceVideoMaker f, string evp)
@@ -83,8 +97,7 @@ public class ProjectTests
             var o = f.OClips.Single();
             string[] old = { o.File, o.Keys.Single().Img };
             Assert.All(old, x => Assert.Equal("pr_d_disegni", Path.GetFileName(Path.GetDirectoryName(x))));
-            Gui.Set(f, "projectPath", evp);
-            Gui.Key(f, Keys.S | Keys.Control);
+            Save(f, Keys.S | Keys.Control, evp);                           // the first save moves them
             string[] now = { o.File, o.Keys.Single().Img };
             string dir = Path.Combine(Path.GetDirectoryName(evp), "gita_disegni");
             Assert.All(now, x => Assert.Equal(dir, Path.GetDirectoryName(x)));
@@ -92,6 +105,11 @@ public class ProjectTests
             Assert.All(old, x => Assert.False(File.Exists(x)));
             string text = File.ReadAllText(evp);
             Assert.All(now, x => Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes(x)), text));
+
+            Save(f, Keys.S | Keys.Control | Keys.Shift, Path.Combine(Folder("pr_copy"), "copia.evp"));   // Save As copies them
+            Assert.Equal(Path.Combine(TestMedia.Dir, "pr_copy", "copia_disegni"), Path.GetDirectoryName(o.File));
+            Assert.True(File.Exists(o.File));
+            Assert.All(now, x => Assert.True(File.Exists(x)));              // gita.evp keeps its own
             Gui.Set(f, "dirty", false); f.Close();
         });
     }

@@ -49,9 +49,14 @@ public class SettingsTests
                 var r = (RectangleF)Gui.Call(f, "ViewFrame");
                 int cx = (int)(r.X + r.Width / 2), cy = (int)(r.Y + r.Height / 2);
                 Mouse(pv, "OnMouseDown", cx, cy, MouseButtons.Right); Mouse(pv, "OnMouseMove", cx + 30, cy + 30, MouseButtons.Right); Mouse(pv, "OnMouseUp", cx + 30, cy + 30, MouseButtons.Right);
-                float size = Gui.Get<float>(f, "pSize");
-                Assert.True(size > 60, "size " + size);
+                Assert.True(Gui.Get<float>(f, "pSize") > 60);
                 Assert.Equal(0.4f, Gui.Get<float>(f, "pHard"), 3);
+                Gui.Key(f, Keys.OemCloseBrackets);                          // then ] and the hardness slider
+                float size = Gui.Get<float>(f, "pSize");
+                var hb = Gui.Get<Slim>(f, "pHardBar");
+                Mouse(hb, "OnMouseDown", hb.Width / 4, 5); Mouse(hb, "OnMouseUp", hb.Width / 4, 5);
+                float hard = hb.Value / 100f;
+                Assert.NotEqual(40, hb.Value);
                 Gui.Set(f, "dirty", false); f.Close();
 
                 Gui.Set(settings, "data", null);                             // a new run reads the file again
@@ -60,7 +65,7 @@ public class SettingsTests
                 Assert.Equal(bright, Gui.Get<Slim>(g, "brightBar").Value);
                 Assert.Equal((int)size, Gui.Get<float>(g, "pSize"));
                 Assert.Equal((int)size, Gui.Get<Slim>(g, "pSizeBar").Value);
-                Assert.Equal(0.4f, Gui.Get<float>(g, "pHard"), 3);
+                Assert.Equal(hard, Gui.Get<float>(g, "pHard"), 3);
                 g.Close();
             }
             finally

@@ -42,10 +42,13 @@ public class TimelineTests
             Assert.Equal(1 - px, f.Clips[0].To, 1e-3);
 
             f.SelectClip(1); f.SetPlayhead(f.ClipStart(1) + 1.0);
+            Clip c = f.Clips[1]; c.VFadeIn = 0.1; c.AFadeIn = 0.2; c.VFadeOut = 0.3; c.AFadeOut = 0.4;
             Gui.Key(f, Keys.S);
             Assert.Equal(3, f.Clips.Count);
             Assert.Equal(f.Clips[1].To, f.Clips[2].From, 6);
             Assert.Equal(2.0, f.Clips[1].Dur + f.Clips[2].Dur, 6);
+            Assert.Equal(new[] { 0.1, 0.2, 0, 0 }, new[] { f.Clips[1].VFadeIn, f.Clips[1].AFadeIn, f.Clips[1].VFadeOut, f.Clips[1].AFadeOut });   // no fade at the cut
+            Assert.Equal(new[] { 0, 0, 0.3, 0.4 }, new[] { f.Clips[2].VFadeIn, f.Clips[2].AFadeIn, f.Clips[2].VFadeOut, f.Clips[2].AFadeOut });
             Assert.Equal(2, f.Sel);
             Gui.Key(f, Keys.Delete);
             Assert.Equal(2, f.Clips.Count);
@@ -84,6 +87,7 @@ public class TimelineTests
             Mouse(tl, "OnMouseMove", tl.TimeToX(1.5), 10);
             Mouse(tl, "OnMouseUp", tl.TimeToX(1.5), 10);
             Assert.InRange(f.Playhead, 1.5 - 0.05, 1.5 + 0.01);
+            Assert.Equal("0:07.8", Gui.Call(typeof(TimelineView), "RulerLabel", 195 * 0.04, 0.2));   // the tick at 7.8 s
             Gui.Set(f, "dirty", false); f.Close();
         });
     }
