@@ -8,17 +8,7 @@ using Xunit;
 public class ProjectTests
 {
 
-    static void Press(Control root, string text) { Find(root, text).PerformClick(); }
-
-    static Button Find(Control root, string text)
-    {
-        foreach (Control c in root.Controls)
-        {
-            var b = c as Button != null && c.Text == text ? (Button)c : Find(c, text);
-            if (b != null) return b;
-        }
-        return null;
-    }
+    static void Press(Control root, string text) { All(root).OfType<Button>().First(b => b.Text == text).PerformClick(); }
 
     static System.Collections.Generic.IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
 
