@@ -335,10 +335,12 @@ static class FfmpegRunner {
 
         // Frame where each clip starts and frames of the crossfade with the previous clip (even,
         // half before the cut and half after, as the timeline draws it).
+        // T is the exact start, where the clip's audio goes.
         int[] S = new int[n + 1], D = new int[n + 1];
+        double[] T = new double[n];
         double t0 = 0;
         for (int i = 0; i < n; i++) {
-            S[i] = (int)Math.Round(t0 * 30);
+            S[i] = (int)Math.Round((T[i] = t0) * 30);
             if (i > 0 && clips[i].TransIn > .05) D[i] = 2 * (int)Math.Round(Math.Min(clips[i].TransIn, 0.9 * Math.Min(clips[i - 1].Dur, clips[i].Dur)) * 15);
             t0 += clips[i].Dur;
         }
@@ -370,7 +372,7 @@ static class FfmpegRunner {
             if (!c.NoAudio && Known(c.File).HasAudio) {
                 double ai = c.From + c.AudioTrimIn, ao = c.From + c.AOut;
                 g.Append("[" + k + ":a:0]atrim=start=" + F(ai - seek) + ":end=" + F(ao - seek) + ","
-                    + Aud(c.Volume, c.Envelope, ai, c.AFadeIn, c.AFadeOut, ao - ai, S[i] / 30.0 + c.AudioTrimIn) + "[a" + k + "];\n");
+                    + Aud(c.Volume, c.Envelope, ai, c.AFadeIn, c.AFadeOut, ao - ai, T[i] + c.AudioTrimIn) + "[a" + k + "];\n");
                 mix.Add("a" + k);
             }
         }

@@ -241,7 +241,7 @@ partial class NiceVideoMaker : Form
         {
             // Undo/redo entries and thumbnails still hold the old paths, so they are dropped once
             // any file has moved.
-            pUndoL.Clear(); pRedoL.Clear(); ovThumbs.Clear(); timeline.Invalidate(); preview.Invalidate();
+            pUndoL.Clear(); pRedoL.Clear(); undo.Clear(); redo.Clear(); ovThumbs.Clear(); timeline.Invalidate(); preview.Invalidate();
         }
     }
     // Scrive il bitmap del livello nel suo PNG subito, così sopravvive anche se
@@ -446,7 +446,7 @@ partial class NiceVideoMaker : Form
         pSizeBar.ValueChanged += (s, e) => { pSize = pSizeBar.Value; PaintPanelSync(false); preview.Invalidate(); };
         pHardBar.ValueChanged += (s, e) => { pHard = pHardBar.Value / 100f; PaintPanelSync(false); preview.Invalidate(); };
         pSizeBar.DragEnd += (s, e) => Settings.Set("PaintSize", (int)pSize);
-        pHardBar.DragEnd += (s, e) => Settings.Set("PaintHard", (int)(pHard * 100f));
+        pHardBar.DragEnd += (s, e) => Settings.Set("PaintHard", (int)Math.Round(pHard * 100f));
         pOpBar.ValueChanged += (s, e) => { pOpac = pOpBar.Value; PaintPanelSync(false); };
         return p;
     }

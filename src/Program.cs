@@ -230,7 +230,7 @@ partial class NiceVideoMaker : Form
                 // margin absorbs float error at 1x.
                 case Keys.Space: if (paintMode) return true; if (viewZoom > 1.001f) return true; ShowPreview(); return true;
                 case Keys.S: Split(); return true;
-                case Keys.Delete: DeleteSel(); return true;
+                case Keys.Delete: if (f == keyList) break; DeleteSel(); return true;
                 case Keys.Left: Step(-1); return true;
                 case Keys.Right: Step(1); return true;
                 case Keys.Left | Keys.Shift: SetPlayhead(Playhead - 1); timeline.EnsureVisible(Playhead); return true;

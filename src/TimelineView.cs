@@ -594,12 +594,13 @@ class TimelineView : Control {
                     if(Near(x,y,x0+cx*PixelsPerSecond,GainToY(c.Volume*c.Envelope[k].Gain))){ idx=i; pt=k; return 5; }
                 }
                 if(Math.Abs(x-ax0)<=6){ idx=i; return 6; }
-                if(Math.Abs(x-ax1)<=6){ idx=i; return 7; }
+                // Right of the cut the next clip's audio start wins; with none there the end is kept.
+                if(Math.Abs(x-ax1)<=6){ idx=i; if(x<=x1) return 7; }
                 // Curve hit: within 5 px vertically of the volume curve between the trim edges.
                 if(x>ax0 && x<ax1 && Math.Abs(y-GainToY(c.Gain(c.From+(x-x0)/PixelsPerSecond)))<=5){ idx=i; return 8; }
             }
         }
-        return None;
+        return idx>=0 ? 7 : None;
     }
 
     private Rectangle ARect(AClip a){

@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // The command-line modes and the plain start, run as the user runs them: the exe in its own mono.
@@ -36,6 +38,13 @@ public class CommandLineTests
     {
         var psi = new ProcessStartInfo("ffmpeg", "-v error -ss " + t.ToString(System.Globalization.CultureInfo.InvariantCulture) + " -i \"" + file + "\" -frames:v 1 -pix_fmt " + pixFmt + " -f rawvideo -") { UseShellExecute = false, RedirectStandardOutput = true };
         using (var p = Process.Start(psi)) { var ms = new MemoryStream(); p.StandardOutput.BaseStream.CopyTo(ms); p.WaitForExit(); return ms.ToArray(); }
+    }
+
+    // RMS level in dB of each 2 ms of the sound from a to b seconds.
+    static List<double> Rms(string file, string a, string b)
+    {
+        Run("ffmpeg", "-i \"" + file + "\" -af atrim=" + a + ":" + b + ",asetnsamples=n=96:p=0,astats=metadata=1:reset=1,ametadata=mode=print:key=lavfi.astats.Overall.RMS_level -f null -", out _, out string log);
+        return Regex.Matches(log, @"RMS_level=(\S+)").Cast<Match>().Select(m => double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : double.NegativeInfinity).ToList();
     }
 
     static string Project(string name, List<Clip> clips, List<OClip> oclips = null)
@@ -88,18 +97,22 @@ public class CommandLineTests
             File.ReadAllLines(outp));
     }
 
-    // Two clips (the second trimmed, black) render at the asked height as long as the timeline,
-    // with audio; brightness 25% lifts black to about a quarter of white.
+    // Two clips (the first cut off the 30 fps grid, the second trimmed, black) render at the asked
+    // height as long as the timeline, with its sound unbroken at the cut; brightness 25% lifts
+    // black to about a quarter of white.
     [Fact]
     public void RenderWritesTheTimelineAtTheAskedHeightAndBrightness()
     {
         string v = TestMedia.Video("cl_ren.mp4", 320, 240, 2), black = TestMedia.Make("cl_black.mp4", "-f lavfi -i color=black:size=320x240:rate=30:duration=2 -c:v libx264 -pix_fmt yuv420p -preset ultrafast");
-        string proj = Project("cl_ren.evp", new List<Clip> { new Clip { File = v, From = 0, To = 2 }, new Clip { File = black, From = 0.5, To = 1.5 } });
+        string proj = Project("cl_ren.evp", new List<Clip> { new Clip { File = v, From = 0, To = 1.02 }, new Clip { File = v, From = 1.02, To = 2 }, new Clip { File = black, From = 0.5, To = 1.5 } });
         string outp = Path.Combine(TestMedia.Dir, "cl_ren_out.mp4");
         Assert.Equal(0, RunExe("--render", proj, outp, "120", "25"));
         Assert.Equal(3.0, double.Parse(TestMedia.Probe(outp, "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 1);
         Assert.Equal("160\n120", TestMedia.Probe(outp, "stream=width,height").Replace("\r", ""));
         Assert.Contains("audio", TestMedia.Probe(outp, "stream=codec_type"));
+        var rms = Rms(outp, "0.98", "1.06");
+        Assert.Equal(40, rms.Count);
+        Assert.All(rms, db => Assert.InRange(db, -27, -21));           // the tone is at -24 dB
         Assert.InRange(Frame(outp, 2.5, "gray")[60 * 160 + 80], 45, 85);
     }
 

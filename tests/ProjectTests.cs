@@ -95,6 +95,8 @@ public class ProjectTests
             Assert.All(old, x => Assert.False(File.Exists(x)));
             string text = File.ReadAllText(evp);
             Assert.All(now, x => Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes(x)), text));
+            Gui.Key(f, Keys.Z | Keys.Control);                              // undo brings back no path of a moved file
+            Assert.True(File.Exists(f.OClips.Single().File));
 
             Save(f, Keys.S | Keys.Control | Keys.Shift, Path.Combine(Folder("pr_copy"), "copia.evp"));   // Save As copies them
             Assert.Equal(Path.Combine(TestMedia.Dir, "pr_copy", "copia_disegni"), Path.GetDirectoryName(o.File));

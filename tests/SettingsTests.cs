@@ -54,9 +54,10 @@ public class SettingsTests
                 Gui.Key(f, Keys.OemCloseBrackets);                          // then ] and the hardness slider
                 float size = Gui.Get<float>(f, "pSize");
                 var hb = Gui.Get<Slim>(f, "pHardBar");
-                Mouse(hb, "OnMouseDown", hb.Width / 4, 5); Mouse(hb, "OnMouseUp", hb.Width / 4, 5);
-                float hard = hb.Value / 100f;
-                Assert.NotEqual(40, hb.Value);
+                int hx = 0;                                                 // dragged to 59, which is 58.99999 as pHard * 100
+                Mouse(hb, "OnMouseDown", hx, 5);
+                while (hb.Value < 59) Mouse(hb, "OnMouseMove", ++hx, 5);
+                Mouse(hb, "OnMouseUp", hx, 5);
                 Gui.Set(f, "dirty", false); f.Close();
 
                 Gui.Set(settings, "data", null);                             // a new run reads the file again
@@ -65,7 +66,7 @@ public class SettingsTests
                 Assert.Equal(bright, Gui.Get<Slim>(g, "brightBar").Value);
                 Assert.Equal((int)size, Gui.Get<float>(g, "pSize"));
                 Assert.Equal((int)size, Gui.Get<Slim>(g, "pSizeBar").Value);
-                Assert.Equal(hard, Gui.Get<float>(g, "pHard"), 3);
+                Assert.Equal(59, Gui.Get<Slim>(g, "pHardBar").Value);
                 g.Close();
             }
             finally

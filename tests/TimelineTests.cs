@@ -40,6 +40,11 @@ public class TimelineTests
             double px = 60 / tl.PixelsPerSecond;                       // the right edge of the 1 s clip pulled 60 px left
             Drag(tl, tl.TimeToX(1.0) - 2, y, tl.TimeToX(1.0) - 2 - 60, y);
             Assert.Equal(1 - px, f.Clips[0].To, 1e-3);
+            double cut = tl.TimeToX(f.Clips[0].Dur); int ay = TimelineView.ATop + TimelineView.AudioHeight / 2;
+            Drag(tl, cut + 2, ay, cut + 32, ay);                       // right of the cut: the next clip's audio start
+            Assert.Equal(30 / tl.PixelsPerSecond, f.Clips[1].AudioTrimIn, 2);
+            Drag(tl, cut - 3, ay, cut - 33, ay);                       // left of it: this clip's audio end
+            Assert.Equal(f.Clips[0].Dur - 30 / tl.PixelsPerSecond, f.Clips[0].AOut, 2);
 
             f.SelectClip(1); f.SetPlayhead(f.ClipStart(1) + 1.0);
             Clip c = f.Clips[1]; c.VFadeIn = 0.1; c.AFadeIn = 0.2; c.VFadeOut = 0.3; c.AFadeOut = 0.4;
