@@ -72,8 +72,8 @@ static class Gui
         return true;
     }
 
-    /// <summary>A key as the form's ProcessCmdKey gets it.</summary>
-    public static void Key(NiceVideoMaker f, Keys k) { Call(f, "ProcessCmdKey", new Message(), k); }
+    /// <summary>A key as the form's ProcessCmdKey gets it; false when the form leaves it to the focused control.</summary>
+    public static bool Key(NiceVideoMaker f, Keys k) { return (bool)Call(f, "ProcessCmdKey", new Message(), k); }
 
     public static void Wait(int ms) { Until(() => false, ms); }
 

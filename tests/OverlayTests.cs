@@ -179,7 +179,7 @@ public class OverlayTests
 
             Drag(f, start, new PointF(start.X, start.Y + 30));         // Delete in the list takes the picked key, not the image
             keys.Focus(); keys.SelectedIndex = 1;
-            if (!(bool)Gui.Call(f, "ProcessCmdKey", new Message(), Keys.Delete)) Gui.Call(keys, "OnKeyDown", new KeyEventArgs(Keys.Delete));
+            if (!Gui.Key(f, Keys.Delete)) Gui.Call(keys, "OnKeyDown", new KeyEventArgs(Keys.Delete));
             Assert.Empty(o.Keys);
             Assert.Same(o, f.OClips.Single());
             Gui.Set(f, "dirty", false); f.Close();
