@@ -225,8 +225,9 @@ internal partial class NiceVideoMaker : Form
     static void SetNum(NumericUpDown n, double v)
     {
         // Clamping first keeps a value outside Minimum..Maximum from making NumericUpDown throw.
-        n.Value = (decimal)Math.Max((double)n.Minimum,
-          Math.Min((double)n.Maximum, v));
+        // The field holds the value rounded as shown, which ApplyKeyframe compares against.
+        n.Value = (decimal)Math.Round(Math.Max((double)n.Minimum,
+          Math.Min((double)n.Maximum, v)), n.DecimalPlaces);
     }
 
     Panel BuildOverlayInspector()

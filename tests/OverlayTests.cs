@@ -90,6 +90,9 @@ public class OverlayTests
 
             Btn(f, "Azzera deformazione").PerformClick();
             Assert.False(o.HasWarp);
+            Gui.Call(f, "SetPlayhead", 1.0);
+            Gui.Get<NumericUpDown>(f, "numODur").Value = 1.2m;  // only the length changes: no motion key
+            Assert.Empty(o.Keys);
             Btn(f, "✕  Elimina immagine").PerformClick();
             Assert.Empty(f.OClips);
             Gui.Set(f, "dirty", false); f.Close();
