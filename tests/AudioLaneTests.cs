@@ -15,7 +15,6 @@ public class AudioLaneTests
         Mouse(tl, "OnMouseDown", x0, y0); Mouse(tl, "OnMouseMove", x1, y1); Mouse(tl, "OnMouseUp", x1, y1);
     }
 
-
     static NiceVideoMaker Open(out TimelineView tl)
     {
         string v = TestMedia.Video("al_v.mp4", 320, 240, 2), a = TestMedia.Mp3("al_a.mp3", 1.5);

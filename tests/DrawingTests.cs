@@ -37,7 +37,6 @@ public class DrawingTests
         return null;
     }
 
-
     static uint Px(string file, double x, double y) { var im = ImageWarper.Load(file); return (uint)im.Pixels[(int)y * im.Width + (int)x]; }
 
     static Color PColor(NiceVideoMaker f) { return Gui.Get<Color>(f, "pColor"); }

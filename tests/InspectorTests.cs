@@ -11,7 +11,6 @@ public class InspectorTests
         Gui.Call(c, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
     }
 
-
     static T Ctl<T>(NiceVideoMaker f, string name) { return Gui.Get<T>(f, name); }
 
     static Button Btn(NiceVideoMaker f, string text) { return Ctl<Panel>(f, "inspector").Controls.OfType<Button>().Single(b => b.Text.StartsWith(text)); }

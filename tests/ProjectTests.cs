@@ -7,7 +7,6 @@ using Xunit;
 
 public class ProjectTests
 {
-
     static void Press(Control root, string text) { All(root).OfType<Button>().First(b => b.Text == text).PerformClick(); }
 
     static System.Collections.Generic.IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }

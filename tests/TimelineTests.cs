@@ -17,7 +17,6 @@ public class TimelineTests
         Mouse(tl, "OnMouseDown", x0, y0); Mouse(tl, "OnMouseMove", x0 + (x1 - x0) / 2, y1); Mouse(tl, "OnMouseMove", x1, y1); Mouse(tl, "OnMouseUp", x1, y1);
     }
 
-
     static string Order(NiceVideoMaker f) { return string.Join(",", f.Clips.Select(c => Path.GetFileName(c.File))); }
 
     [Fact]
