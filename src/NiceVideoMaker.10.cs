@@ -444,7 +444,17 @@ partial class NiceVideoMaker : Form
     // Il livello su cui si lavora: la base al primo fotogramma, altrimenti il livello al momento del cursore (una copia se non è animato).
     OClip OvWork(OClip o) { if (OvAtBase(o)) return o; SizeF fr = FrameDimsF(); OClip w = ImageWarper.KeyframeClipAt(o, OvRelTime(o), fr.Width, fr.Height); return ReferenceEquals(w, o) ? ImageWarper.Shadow(o) : w; }
     // Registra la posizione del livello di lavoro in un fotogramma chiave al momento del cursore.
-    void OvStore(OClip o, OClip work) { if (ReferenceEquals(o, work)) return; SizeF fr = FrameDimsF(); OKey k = EnsureKey(o, OvRelTime(o)); double Wf = fr.Width, Hf = fr.Height; k.Corners = ImageWarper.KeyQ(ImageWarper.RefQuad(work, Wf, Hf), Wf, Hf); k.Opacity = work.Opacity; RefreshKeyPanel(); }
+    void OvStore(OClip o, OClip work)
+    {
+        if (ReferenceEquals(o, work)) return; SizeF fr = FrameDimsF(); double Wf = fr.Width, Hf = fr.Height;
+        PointF[] q = ImageWarper.RefQuad(work, Wf, Hf), q0 = ImageWarper.RefQuad(o, Wf, Hf); string f0 = o.File;
+        OKey k = EnsureKey(o, OvRelTime(o));
+        // When EnsureKey grew a drawing's canvas, the move from the old base to the working copy is
+        // carried onto the grown base, so the key keeps the drawing's size.
+        double[] M = o.File != f0 ? ImageWarper.Homography(q0, q) : null;
+        if (M != null) { q = ImageWarper.RefQuad(o, Wf, Hf); for (int a = 0; a < 4; a++) q[a] = ImageWarper.ApplyH(M, q[a]); }
+        k.Corners = ImageWarper.KeyQ(q, Wf, Hf); k.Opacity = work.Opacity; RefreshKeyPanel();
+    }
     // Il fotogramma chiave all'istante t secondi dall'inizio del livello: quello vicino oppure uno nuovo.
     // Prima del primo fotogramma chiave di un disegno, la sua tela si allarga a tutto il fotogramma.
     OKey EnsureKey(OClip o, double t)

@@ -384,14 +384,15 @@ internal partial class NiceVideoMaker : Form
         public void ApplyKeyframe()
         {
             // Values are compared with the rounded displayed value, so untouched fields never
-            // overwrite full precision. Changing the start drops motion tracking.
+            // overwrite full precision. Changing the start drops motion tracking. The working copy
+            // is taken at the timing the fields were filled for, before a new start or length.
+            OClip w = owner.OvWork(o); bool kch = false;
             if (Math.Abs(Math.Round(o.Start, 2) - st) > 1e-9)
             {
                 if (o.HasTrack) DropTrack(o);
                 o.Start = Math.Max(0, st);
             }
             if (Math.Abs(Math.Round(o.Duration, 2) - du) > 1e-9) o.Duration = Math.Max(0.1, du);
-            OClip w = owner.OvWork(o); bool kch = false;
             // Position is compared in percent with one decimal. The keyframe is stored only when
             // position or rotation actually changed.
             if (Math.Abs(Math.Round(w.CenterX * 100, 1) - x * 100) > 1e-9) { w.CenterX = x; kch = true; }

@@ -44,6 +44,9 @@ partial class NiceVideoMaker : Form {
             dmin=Math.Min(dmin,Dist(m,pts[i]));}
         bool inside=InQuad(m,pts);
         if(handle<0&&!inside&&dmin>RotZone)return false;
+        // A drawing grows to the whole frame before its first key (EnsureKey); growing it before the
+        // working copy is taken keeps the whole drag on the grown layer, as on a drawing with keys.
+        if(!OvAtBase(a)&&!a.HasKeys&&IsPaintFile(a.File)){ExpandForPaint(a);pts=OvDisplayQuad(a);}
         // Keep the state before the drag for Commit on mouse up, and the starting values so each
         // move is measured from the press, not accumulated.
         ovBefore=Snap();ovStart=e.Location;ovWorkObj=OvWork(a);overlayStartX=ovWorkObj.CenterX;overlayStartY=ovWorkObj.CenterY;

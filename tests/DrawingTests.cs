@@ -96,6 +96,12 @@ public class DrawingTests
             Assert.True(im.Width < 220 && im.Height < 30, im.Width + "x" + im.Height);
             Assert.Equal(im.Width, q[1].X - q[0].X, 1);
             Assert.Equal(0x80E62828u, Px(o.File, 100 - Math.Round(q[0].X), 120 - Math.Round(q[0].Y)));
+            f.SetPlayhead(1.0);                                         // moved later: the grown canvas keeps the drawing's size at the key
+            Gui.Get<NumericUpDown>(f, "numOY").Value = 40;
+            var kq = ImageWarper.RefQuad(ImageWarper.KeyframeClipAt(o, 1.0, 320, 240), 320, 240);
+            q = ImageWarper.RefQuad(o, 320, 240);
+            Assert.Equal(q[1].X - q[0].X, kq[1].X - kq[0].X, 0);
+            Assert.InRange(kq.Average(p => p.Y) - q.Average(p => p.Y), -26, -22);
             Gui.Set(f, "dirty", false); f.Close();
         });
     }

@@ -185,6 +185,13 @@ public class OverlayTests
             if (!Gui.Key(f, Keys.Delete)) Gui.Call(keys, "OnKeyDown", new KeyEventArgs(Keys.Delete));
             Assert.Empty(o.Keys);
             Assert.Same(o, f.OClips.Single());
+
+            Drag(f, start, new PointF(start.X, start.Y + 30));         // a new start or length leaves the motion as it was
+            Gui.Call(f, "SetPlayhead", 0.5);
+            Gui.Get<NumericUpDown>(f, "numOStart").Value = 0.2m;
+            Gui.Get<NumericUpDown>(f, "numODur").Value = 0.3m;
+            Assert.Equal(1.0, o.Keys.Single().Time, 3);
+            Assert.Equal(0.5, o.CenterY, 6);
             Gui.Set(f, "dirty", false); f.Close();
         });
     }
