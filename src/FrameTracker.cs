@@ -30,7 +30,7 @@ internal static class FrameTracker {
                 if (got < fs) break;
                 frames.Add(f);
             }
-        } finally { try { if (!p.HasExited) p.Kill(); } catch { } }
+        } finally { try { if (!p.HasExited) p.Kill(); } catch { } p.Dispose(); }
         return frames;
     }
 

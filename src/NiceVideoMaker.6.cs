@@ -255,9 +255,10 @@ partial class NiceVideoMaker : Form {
    right.Start = t; right.From = at;
    a.To = at;
    right.FadeIn = 0; a.FadeOut = 0;   // no fade at the cut
-   // split the keyframes at the same instant; the right part already holds them in its copy, in
-   // source time
-   for(int k = a.Envelope.Count - 1; k >= 0; k--) if(a.Envelope[k].Time > at) a.Envelope.RemoveAt(k);
+   // split the keyframes at the same instant; the left part keeps the first point past the cut,
+   // so its curve runs on to the cut as before, and the right part already holds them all in its
+   // copy, in source time
+   for(int k = a.Envelope.Count - 1; k > 0; k--) if(a.Envelope[k - 1].Time > at) a.Envelope.RemoveAt(k);
    AClips.Insert(idx + 1, right);
    AudioSel = idx + 1;
   });

@@ -510,9 +510,9 @@ partial class NiceVideoMaker : Form
         // spaces or semicolons.
         if (t.StartsWith("rgb"))
             t = t.Substring(3).Trim('(', ')', ' ');
-        // Any text containing a comma or space is read only as three decimal components, each
-        // 0..255. It never falls through to hex.
-        if (t.IndexOf(',') >= 0 || t.IndexOf(' ') >= 0)
+        // Any text containing a comma, space or semicolon is read only as three decimal
+        // components, each 0..255. It never falls through to hex.
+        if (t.IndexOf(',') >= 0 || t.IndexOf(' ') >= 0 || t.IndexOf(';') >= 0)
         {
             var parts = t.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
             int r, g, b;

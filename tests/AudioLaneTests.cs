@@ -106,6 +106,11 @@ public class AudioLaneTests
             Assert.Equal(4, f.AClips.Count);
             Assert.Equal(r.To, f.AClips[3].To);
             Assert.Equal(3, f.AudioSel);
+            AClip d = f.AClips[3];                                     // a cut inside the fade keeps both halves on the curve
+            f.SetPlayhead(d.Start + 0.6);
+            Gui.Key(f, Keys.S);
+            Assert.Equal(0.75, d.Gain(1.05), 6);
+            Assert.Equal(0.25, f.AClips[4].Gain(1.15), 6);
             Gui.Set(f, "dirty", false); f.Close();
         });
     }
