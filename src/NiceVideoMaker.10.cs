@@ -451,8 +451,7 @@ partial class NiceVideoMaker : Form
         OKey k = EnsureKey(o, OvRelTime(o));
         // When EnsureKey grew a drawing's canvas, the move from the old base to the working copy is
         // carried onto the grown base, so the key keeps the drawing's size.
-        double[] M = o.File != f0 ? ImageWarper.Homography(q0, q) : null;
-        if (M != null) { q = ImageWarper.RefQuad(o, Wf, Hf); for (int a = 0; a < 4; a++) q[a] = ImageWarper.ApplyH(M, q[a]); }
+        if (o.File != f0) { double[] M = ImageWarper.Homography(q0, q); q = ImageWarper.RefQuad(o, Wf, Hf); for (int a = 0; a < 4; a++) q[a] = ImageWarper.ApplyH(M, q[a]); }
         k.Corners = ImageWarper.KeyQ(q, Wf, Hf); k.Opacity = work.Opacity; RefreshKeyPanel();
     }
     // Il fotogramma chiave all'istante t secondi dall'inizio del livello: quello vicino oppure uno nuovo.
