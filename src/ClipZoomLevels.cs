@@ -15,7 +15,7 @@ partial class NiceVideoMaker : Form
         public void RemoveAt(int i) { if (i >= 0 && i < levels.Count) levels.RemoveAt(i); }
     }
 
-    readonly ClipZoomLevels _z = new ClipZoomLevels();
+    readonly ClipZoomLevels zoomLevels = new ClipZoomLevels();
 
-    void ResetZ(int i) { if (i < _z.Len) { _z.RemoveAt(i); _z.Insert(i, 1.0); } }
+    void ResetZ(int i) { if (i < zoomLevels.Len) { zoomLevels.RemoveAt(i); zoomLevels.Insert(i, 1.0); } }
 }

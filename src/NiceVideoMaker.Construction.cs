@@ -114,7 +114,7 @@ partial class NiceVideoMaker : Form
     ImageList poolImgs;
     ToolTip tips = new ToolTip();
     bool uiSet;
-    string volBefore;
+    string sliderBefore;
     /// <summary>
     /// This initializer reads the saved preview brightness before the constructor body runs. A
     /// missing setting gives 0.
@@ -167,7 +167,7 @@ partial class NiceVideoMaker : Form
 
     readonly List<string> pendingOpen = new List<string>();
     Timer openTimer;
-    static System.Threading.Mutex single;
+    static System.Threading.Mutex singleInstanceMutex;
 
     // ---------------------------------------------------------------- paint
 
@@ -324,7 +324,7 @@ partial class NiceVideoMaker : Form
             e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         };
         DragDrop += (s, e) => HandleFileDrop((string[])e.Data.GetData(DataFormats.FileDrop), -1);
-        FormClosing += new FormClosingEventHandler(OnClosing);
+        FormClosing += new FormClosingEventHandler(HandleFormClosing);
         UpdateAll();
     }
 

@@ -63,7 +63,7 @@ partial class NiceVideoMaker : Form {
       // solo audio: miniatura con una finta forma d'onda
       var icon = new Bitmap(96, 54);
       using (var g = Graphics.FromImage(icon)) {
-        g.Clear(global::Theme.MusicC);
+        g.Clear(Theme.MusicC);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (var pen = new Pen(Color.FromArgb(200, 180, 160, 240), 2f)) {
           for (int i = 0; i < 24; i++) {
@@ -109,11 +109,11 @@ partial class NiceVideoMaker : Form {
         // clip ends the loop unless a newer request came in.
         if (!Locate(Playhead, out mi, out msrc)) continue;
         string localPath = Clips[mi].File;
-        System.Drawing.Bitmap bmp = null;
+        Bitmap bmp = null;
         Clip fxc = Clips[mi].Copy();       // congeliamo il clip così editare i controlli durante il calcolo non corrompe l'anteprima
-        var im = FfmpegRunner.Cached(Clips[0].File);
+        var fr = FfmpegRunner.Cached(Clips[0].File);
         int pH = viewZoom > 1.4f ? 1440 : 720;
-        int pW = im != null && im.Width > 0 && im.Height > 0 ? (int)Math.Round((double)pH * im.Width / im.Height) : (int)(pH * 16.0 / 9);
+        int pW = fr != null && fr.Width > 0 && fr.Height > 0 ? (int)Math.Round((double)pH * fr.Width / fr.Height) : (int)(pH * 16.0 / 9);
         // Rounds an odd width up to even, e.g. 1279 becomes 1280.
         pW += pW % 2;
         try { bmp = await Task.Run(() => FfmpegRunner.FrameFx(localPath, msrc, pW, pH, fxc)); }

@@ -67,8 +67,8 @@ partial class NiceVideoMaker : Form
         tips.SetToolTip(numPY, "Quale parte del video mostrare, in verticale: 0 = alto, 50 = centro, 100 = basso");
         zoomClip.DragStart += (s, e) => {
             // The snapshot is taken once at drag start and committed once at drag end, so a whole
-            // drag is a single undo step. volBefore is shared with the volume slider.
-            volBefore = Snap();
+            // drag is a single undo step. sliderBefore is shared with the volume slider.
+            sliderBefore = Snap();
             if (Sel >= 0 && Sel < Clips.Count && !Busy)
             {
                 zoomShow = true;
@@ -92,7 +92,7 @@ partial class NiceVideoMaker : Form
             preview.Invalidate();
         };
         zoomClip.DragEnd += (s, e) => {
-            Commit(volBefore);
+            Commit(sliderBefore);
             UpdateTitle();
             zoomShow = false;
             // The pan thumbnail is kept if a pan drag is still using it.
@@ -100,8 +100,8 @@ partial class NiceVideoMaker : Form
             preview.Invalidate();
         };
 
-        Button bFades = Btn("Azzera audio (taglio, punti volume, fade)", pad, y, 252, 28, Theme.BackgroundLight, () => ResetAudioSel(), "Ripristina l'audio del clip: toglie tagli, punti di volume e dissolvenze");
-        p.Controls.Add(bFades); y += 36;
+        Button bResetAudio = Btn("Azzera audio (taglio, punti volume, fade)", pad, y, 252, 28, Theme.BackgroundLight, () => ResetAudioSel(), "Ripristina l'audio del clip: toglie tagli, punti di volume e dissolvenze");
+        p.Controls.Add(bResetAudio); y += 36;
         bSpeed = Btn("Velocità del clip…", pad, y, 252, 30, Theme.BackgroundLight, () => SpeedClicked(), "Accelera o rallenta il clip (anche solo un tratto: prima dividilo con S). L'audio mantiene il tono");
         p.Controls.Add(bSpeed); y += 38;
         bDetach = Btn("Separa audio dal video", pad, y, 252, 30, Theme.AccentDark, () => ToggleDetach(), "Trasforma l'audio del clip in un clip indipendente (corsia AUDIO 2) che puoi spostare, tagliare ed eliminare da solo");
@@ -117,7 +117,7 @@ partial class NiceVideoMaker : Form
         bFrame = Btn("Fotogramma", pad + 130, y, 122, 32, Theme.BackgroundLight, () => SnapshotFrame(), "Salva il fotogramma corrente come immagine JPEG"); y += 48;
         p.Controls.AddRange(new Control[] { bSplit, bDup, bDel, bFrame });
         // These controls are enabled and disabled together by UpdateInspector.
-        clipCtrls = new Control[] { numFrom, numTo, volClip, numTrans, numVideoFadeIn, numVideoFadeOut, numAFi, numAFo, bFades, bSpeed, bSplit, bDup, bDel, bFrame };
+        clipCtrls = new Control[] { numFrom, numTo, volClip, numTrans, numVideoFadeIn, numVideoFadeOut, numAFi, numAFo, bResetAudio, bSpeed, bSplit, bDup, bDel, bFrame };
 
         // audio
         p.Controls.Add(new Panel { Left = pad, Top = y - 8, Width = 252, Height = 1, BackColor = Theme.Line });
@@ -128,12 +128,12 @@ partial class NiceVideoMaker : Form
         p.Controls.Add(Lbl("Clip audio: trascina per spostare, bordi per tagliare, S = dividi, Ctrl+D duplica, Ctrl+C / Ctrl+V copia e incolla.",
             pad, y, 252, Theme.Dim, Theme.CaptionFont));
 
-        foreach (Control c in new Control[] { clipName, volClip, bFades, bSpeed, bDetach }) c.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+        foreach (Control c in new Control[] { clipName, volClip, bResetAudio, bSpeed, bDetach }) c.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         volClipLbl.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
         numFrom.ValueChanged += (s, e) => ApplyRange();
         numTo.ValueChanged += (s, e) => ApplyRange();
-        volClip.DragStart += (s, e) => volBefore = Snap();
+        volClip.DragStart += (s, e) => sliderBefore = Snap();
         volClip.ValueChanged += (s, e) =>
         {
             if (uiSet) return;
@@ -154,7 +154,7 @@ partial class NiceVideoMaker : Form
             volClipLbl.Text = volClip.Value + "%";
             timeline.Invalidate();
         };
-        volClip.DragEnd += (s, e) => { Commit(volBefore); UpdateTitle(); };
+        volClip.DragEnd += (s, e) => { Commit(sliderBefore); UpdateTitle(); };
         return p;
     }
 
@@ -164,14 +164,14 @@ partial class NiceVideoMaker : Form
         bLib = Btn("▤  Libreria Media", 8, 5, 120, 28, Theme.BackgroundLight, () => ToggleLibrary(), "Apre o chiude la libreria media accanto alla timeline");
         bImg = Btn("＋  Immagine", 136, 5, 112, 28, Theme.BackgroundLight, () => PickOverlayImage(), "Aggiunge un'immagine (PNG trasparente) sopra il video, nel punto del cursore");
         Button bDraw = Btn("✎  Disegno", 256, 5, 100, 28, Theme.BackgroundLight, () => NewPaintLayer(), "Crea un disegno: un'immagine trasparente su cui dipingere con il pennello direttamente sopra il video");
-        Button bS = Btn("✂  Dividi", 360, 5, 90, 28, Theme.BackgroundLight, () => Split(), "Divide il clip nella posizione del cursore (S)");
-        Button bD = Btn("✕  Elimina", 456, 5, 90, 28, Theme.BackgroundLight, () => DeleteSel(), "Elimina il clip selezionato (Canc)");
-        Button bU = Btn("↶  Annulla", 552, 5, 90, 28, Theme.BackgroundLight, () => Undo(), "Annulla (Ctrl+Z)");
-        Button bR = Btn("↷  Ripeti", 648, 5, 80, 28, Theme.BackgroundLight, () => Redo(), "Ripeti (Ctrl+Y)");
-        Label hint = new Label { Left = 744, Top = 10, Width = 400, Height = 18, ForeColor = Theme.Dim, Font = Theme.CaptionFont, Text = "Clip: trascina / bordi = taglia   •   Audio: linea = volume   •   S = dividi" };
+        Button bSplit = Btn("✂  Dividi", 360, 5, 90, 28, Theme.BackgroundLight, () => Split(), "Divide il clip nella posizione del cursore (S)");
+        Button bDel = Btn("✕  Elimina", 456, 5, 90, 28, Theme.BackgroundLight, () => DeleteSel(), "Elimina il clip selezionato (Canc)");
+        Button bUndo = Btn("↶  Annulla", 552, 5, 90, 28, Theme.BackgroundLight, () => Undo(), "Annulla (Ctrl+Z)");
+        Button bRedo = Btn("↷  Ripeti", 648, 5, 80, 28, Theme.BackgroundLight, () => Redo(), "Ripeti (Ctrl+Y)");
+        Label tlHint = new Label { Left = 744, Top = 10, Width = 400, Height = 18, ForeColor = Theme.Dim, Font = Theme.CaptionFont, Text = "Clip: trascina / bordi = taglia   •   Audio: linea = volume   •   S = dividi" };
 
         // zoom preciso a destra (cursore + Adatta)
-        Label zl = new Label { Text = "Zoom", Width = 40, Top = 10, Height = 18, ForeColor = Theme.Dim, Font = Theme.CaptionFont };
+        Label zoomLbl = new Label { Text = "Zoom", Width = 40, Top = 10, Height = 18, ForeColor = Theme.Dim, Font = Theme.CaptionFont };
         zoomBar = new Slim { Min = 0, Max = 100, Default = -1, Width = 150, Top = 8, BackColor = Theme.BackgroundMid };
         zoomBar.ValueChanged += (s, e) => {
             if (uiSet) return;
@@ -180,7 +180,7 @@ partial class NiceVideoMaker : Form
             timeline.SetZoom(4.0 * Math.Pow(200.0, zoomBar.Value / 100.0), timeline.Width / 2);
         };
         Button bFit = Btn("Adatta", 0, 5, 64, 28, Theme.BackgroundLight, () => timeline.FitZoom(1.0), "Adatta la timeline alla finestra");
-        p.Controls.AddRange(new Control[] { bLib, bImg, bDraw, bS, bD, bU, bR, hint, zl, zoomBar, bFit });
+        p.Controls.AddRange(new Control[] { bLib, bImg, bDraw, bSplit, bDel, bUndo, bRedo, tlHint, zoomLbl, zoomBar, bFit });
 
         p.Resize += (s, e) => {
             // Right-aligns Adatta, the zoom slider and its label. The hint fills the space left
@@ -188,8 +188,8 @@ partial class NiceVideoMaker : Form
             int x = p.ClientSize.Width - 8 - bFit.Width;
             bFit.Left = x;
             zoomBar.Left = x - 8 - zoomBar.Width;
-            zl.Left = zoomBar.Left - zl.Width - 4;
-            hint.Width = Math.Max(200, zl.Left - 772);
+            zoomLbl.Left = zoomBar.Left - zoomLbl.Width - 4;
+            tlHint.Width = Math.Max(200, zoomLbl.Left - 772);
         };
         return p;
     }
@@ -247,7 +247,7 @@ partial class NiceVideoMaker : Form
         hint.Visible = Clips.Count == 0;
         // Senza clip spegni il livello video, così resta visibile il testo di aiuto.
         if (Clips.Count == 0) ShowFrameBitmap(null);
-        statusRight.Text = Clips.Count + (Clips.Count == 1 ? " clip" : " clip") + "  •  durata " + FfmpegRunner.FormatTimecode(Total);
+        statusRight.Text = Clips.Count + " clip  •  durata " + FfmpegRunner.FormatTimecode(Total);
         timeline.ClampScroll();
         timeline.Invalidate();
     }
@@ -303,8 +303,8 @@ partial class NiceVideoMaker : Form
             zoomClip.SetSilently((int)Math.Round(c.Zoom * 100));
             zoomClipLbl.Text = zoomClip.Value + "%";
             // PosX/PosY are fractions 0..1 shown as percent; 0.5 gives 50.
-            numPX.Value = (decimal)(double)Math.Round(c.PosX * 100);
-            numPY.Value = (decimal)(double)Math.Round(c.PosY * 100);
+            numPX.Value = (decimal)Math.Round(c.PosX * 100);
+            numPY.Value = (decimal)Math.Round(c.PosY * 100);
             numAFi.Enabled = numAFo.Enabled = volClip.Enabled = !c.NoAudio;
             if (c.NoAudio) bDetach.Text = "Ripristina audio nel clip";
         }

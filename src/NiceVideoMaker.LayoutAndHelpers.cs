@@ -40,9 +40,9 @@ internal partial class NiceVideoMaker : Form
             if (!same) { keyList.BeginUpdate(); keyList.Items.Clear(); foreach (string s in texts) keyList.Items.Add(s); keyList.EndUpdate(); }
             double rel = OvRelTime(oc);
             int ix = -1;
-            // A relative time below one frame at 60 fps selects row 0. A negative time, meaning
+            // A relative time below half a frame selects row 0. A negative time, meaning
             // the playhead is outside the overlay, selects nothing.
-            if (rel >= 0) { if (rel < 1.0 / 60) ix = 0; else { OKey k = oc.KeyNear(rel); if (k != null) ix = keyItems.IndexOf(k); } }
+            if (rel >= 0) { if (rel < FrameDur / 2) ix = 0; else { OKey k = oc.KeyNear(rel); if (k != null) ix = keyItems.IndexOf(k); } }
             keyList.SelectedIndex = ix;
             // Row 0 cannot be deleted.
             bKeyDel.Enabled = ix >= 1;
@@ -147,12 +147,12 @@ internal partial class NiceVideoMaker : Form
             // Width of the transport cluster: four small buttons, Play (54) and four gaps of 6.
             // With 40 px buttons that is 4×40+54+24 = 238; at the 34 px minimum it is 214.
             Func<int, int> rowW = bw => 4 * bw + bigW + 4 * gapB;
-            const int bright = 190;                                     // larghezza barra eq
+            const int brightBarW = 190;                                     // larghezza barra eq
             // tre tentativi: normale → tempo compatto → senza pulsante A ⇄ B
             bool compact = false, showZoom = true;
-            int bw2 = 40;
+            int maxBtnW = 40;
             int tw = 0, zw = 64;
-            int leftEdge = 0, bw3 = bw2, usedBright = bright;
+            int leftEdge = 0, btnW = maxBtnW, usedBright = brightBarW;
             string txt = "";
             // Each attempt first shrinks the eq bar in 10 px steps down to 90, then drops it. Next
             // it shrinks the buttons from 40 to 34 in 2 px steps. A failed first attempt switches
@@ -170,12 +170,12 @@ internal partial class NiceVideoMaker : Form
                 Func<int, int> rightW = b => zw + (b > 0 ? (zw > 0 ? 8 : 0) + b : 0);   // ingombro barra eq + pulsante A ⇄ B
                 Func<int, int> availW = b => w - 10 - rightW(b) - leftEdge - 12;
                 // larghezza pulsanti: ampio se c'è spazio, altrimenti solo il minimo
-                usedBright = bright;
+                usedBright = brightBarW;
                 while (usedBright > 90 && availW(usedBright) < rowW(34)) usedBright -= 10;
                 if (availW(usedBright) < rowW(34)) usedBright = 0;      // niente barra eq se non ce la si fa
-                bw3 = bw2;
-                while (bw3 > 34 && availW(usedBright) < rowW(bw3)) bw3 -= 2;
-                if (availW(usedBright) >= rowW(bw3)) break;
+                btnW = maxBtnW;
+                while (btnW > 34 && availW(usedBright) < rowW(btnW)) btnW -= 2;
+                if (availW(usedBright) >= rowW(btnW)) break;
                 if (att == 0) compact = true; else showZoom = false;
             }
             owner.timeCompact = compact;
@@ -201,25 +201,25 @@ internal partial class NiceVideoMaker : Form
                 owner.brightReset.Left = owner.transport.ClientSize.Width - 10 - 22;
             }
             int leftMin = 10 + tw + 12;														 // bordo sx del tempo
-            int rightMax = (showZoom ? owner.viewZoomBtn.Left : owner.transport.ClientSize.Width - 10 - rightReserve + (shown ? 0 : 0))
+            int rightMax = (showZoom ? owner.viewZoomBtn.Left : owner.transport.ClientSize.Width - 10 - rightReserve)
                            - 12;                                                             // free space to the left of barra eq
             // barra eq = all'estrema DESTRA, pulsante A ⇄ B proprio accanto.
             if (!(showZoom || !shown)) rightMax = owner.brightBar.Left - 12;
             else if (!showZoom) rightMax = owner.transport.ClientSize.Width - 10;
             // pulsanti di trasporto CENTRATI nello spazio libero tra le etichette e i
             // controlli viste (ppiù vicini ai rispettivi dati).
-            int cluster = rowW(bw3);
+            int cluster = rowW(btnW);
             // The cluster is centred on the whole panel width, then pushed left if it passes
             // rightMax. The time label's edge (leftMin) wins when both limits cannot be met.
             int bx = Math.Max(leftMin, (owner.transport.ClientSize.Width - cluster) / 2);
             if (bx + cluster > rightMax) bx = Math.Max(leftMin, rightMax - cluster);
-            bStart.Width = bPrev.Width = bNext.Width = bEnd.Width = bw3;
+            bStart.Width = bPrev.Width = bNext.Width = bEnd.Width = btnW;
             owner.playBtn.Width = bigW;
             bStart.Left = bx;
-            bPrev.Left = bStart.Left + bw3 + gapB;
-            owner.playBtn.Left = bPrev.Left + bw3 + gapB;
+            bPrev.Left = bStart.Left + btnW + gapB;
+            owner.playBtn.Left = bPrev.Left + btnW + gapB;
             bNext.Left = owner.playBtn.Left + bigW + gapB;
-            bEnd.Left = bNext.Left + bw3 + gapB;
+            bEnd.Left = bNext.Left + btnW + gapB;
         }
 
         public void OnLayoutRequested(object s, EventArgs e) { layoutTransport(); }
@@ -283,11 +283,11 @@ internal partial class NiceVideoMaker : Form
         if (!Locate(Playhead, out int idx, out double src) || Clips[idx] != c) src = c.From;
         Clip full = c.Copy(); full.Zoom = 1;
         string file = c.File;
-        Media media = FfmpegRunner.Cached(Clips[0].File);
+        Media fr = FfmpegRunner.Cached(Clips[0].File);
         int H = 240;
         // Height is fixed at 240 and width follows the first clip's aspect ratio. For example,
         // 1920×1080 gives 426.67, rounded to 427. Unknown size falls back to 426.
-        int W = media != null && media.Width > 0 && media.Height > 0 ? (int)Math.Round(H * (double)media.Width / media.Height) : 426;
+        int W = fr != null && fr.Width > 0 && fr.Height > 0 ? (int)Math.Round(H * (double)fr.Width / fr.Height) : 426;
         // Adds 1 to an odd width so the width is always even; 427 becomes 428.
         W += W % 2;
         try
@@ -473,29 +473,29 @@ internal partial class NiceVideoMaker : Form
         // Clips with separate audio are refused, so video and audio always change speed together.
         if (c.NoAudio) { MessageBox.Show(this, "Il clip ha l'audio separato (corsia AUDIO 2): ripristina prima l'audio nel clip, così video e audio cambiano velocità insieme.", "Nice Video Maker", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
         double cur = c.Sped ? c.Speed : 1.0;
-        double nsp;
+        double newSpeed;
         using (var dlg = new SpeedDialog(cur, c.Sped))
         {
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            nsp = dlg.Value;
+            newSpeed = dlg.Value;
         }
         // File e intervallo da cui nasce il clip (così il cambio di velocità è annullabile)
-        string of = c.Sped ? c.SpeedSrc : c.File;
+        string srcFile = c.Sped ? c.SpeedSrc : c.File;
         // Maps the clip's range back to the original source. Output time t of a sped file
         // corresponds to source time SpeedFrom + t × Speed. For example, SpeedFrom 10, From 2 and
         // Speed 2 give source second 14. This lets a repeat speed change or a reset always start
         // from the original file.
-        double ofr = c.Sped ? c.SpeedFrom + c.From * c.Speed : c.From;
-        double oto = c.Sped ? c.SpeedFrom + c.To * c.Speed : c.To;
+        double srcFrom = c.Sped ? c.SpeedFrom + c.From * c.Speed : c.From;
+        double srcTo = c.Sped ? c.SpeedFrom + c.To * c.Speed : c.To;
         Clip target = c;
         // A speed within 0.001 of 1 counts as normal speed. It only restores the original file and
         // range; an unsped clip is left unchanged.
-        if (Math.Abs(nsp - 1.0) < 1e-3)
+        if (Math.Abs(newSpeed - 1.0) < 1e-3)
         {
             if (!c.Sped) return;
             Edit(() =>
             {
-                target.File = of; target.From = ofr; target.To = oto;
+                target.File = srcFile; target.From = srcFrom; target.To = srcTo;
                 target.SpeedSrc = null; target.Speed = 1;
                 target.SpeedFrom = 0;
                 // The clip now points at a different file and timebase, so the audio range and
@@ -511,14 +511,14 @@ internal partial class NiceVideoMaker : Form
         string err = null;
         double newDur = 0;
         SetBusy(true); FfmpegRunner.ResetCancel();
-        SetStatus("Cambio velocità del clip (×" + nsp.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ")...");
+        SetStatus("Cambio velocità del clip (×" + newSpeed.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ")...");
         try
         {
             await Task.Run(() => {
                 // Progress is f divided by the expected output length. For example, a 20 s range
                 // at ×2 gives 10 s, so f = 5 reports 0.5. The 0.01 floor avoids dividing by zero,
                 // and Min keeps the value at or below 1.
-                FfmpegRunner.MakeSpeed(of, ofr, oto, nsp, outp, f => SetProgress(Math.Min(1.0, f / Math.Max(0.01, (oto - ofr) / nsp))));
+                FfmpegRunner.MakeSpeed(srcFile, srcFrom, srcTo, newSpeed, outp, f => SetProgress(Math.Min(1.0, f / Math.Max(0.01, (srcTo - srcFrom) / newSpeed))));
                 newDur = FfmpegRunner.Info(outp).Duration;
             });
         }
@@ -528,20 +528,20 @@ internal partial class NiceVideoMaker : Form
         // only for an error that was not a cancel.
         if (err != null || !File.Exists(outp))
         {
-            bool cx = FfmpegRunner.Cancelled;
+            bool cancelled = FfmpegRunner.Cancelled;
             try { File.Delete(outp); } catch { }
-            if (!cx && err != null) MessageBox.Show(this, err, "Nice Video Maker", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            if (!cancelled && err != null) MessageBox.Show(this, err, "Nice Video Maker", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             SetStatus("Cambio velocità annullato."); return;
         }
         // The clip may have been removed while the conversion ran; then nothing is applied.
         if (!Clips.Contains(target)) return;
         Edit(() =>
         {
-            target.SpeedSrc = of;
-            target.SpeedFrom = ofr;
-            target.Speed = nsp; target.File = outp; target.From = 0; target.To = newDur;
+            target.SpeedSrc = srcFile;
+            target.SpeedFrom = srcFrom;
+            target.Speed = newSpeed; target.File = outp; target.From = 0; target.To = newDur;
             target.AFrom = 0; target.AudioTo = 1e9; target.Envelope.Clear();
         });
-        SetStatus("Velocità ×" + nsp.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " applicata: il clip ora dura " + FfmpegRunner.FormatTimecode(newDur) + ".");
+        SetStatus("Velocità ×" + newSpeed.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " applicata: il clip ora dura " + FfmpegRunner.FormatTimecode(newDur) + ".");
     }
 }

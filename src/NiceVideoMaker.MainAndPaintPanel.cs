@@ -40,41 +40,41 @@ partial class NiceVideoMaker : Form
                     worst = Math.Max(worst, errA);
                 }
             // in inseguimento (riquadro fermo sulla scena)
-            for (int mode2 = 0; mode2 < 3; mode2++)
+            for (int mode = 0; mode < 3; mode++)
                 foreach (int corner in new int[] { 0, 1, 2, 3 })
                 {
-                    var o2 = new OClip {File = args[2], CenterX = 0.5, CenterY = 0.55, Scale = 0.3, Rot = 15, Mode = mode2, Follow = true};
+                    var o = new OClip {File = args[2], CenterX = 0.5, CenterY = 0.55, Scale = 0.3, Rot = 15, Mode = mode, Follow = true};
                     // The reference quad is stored normalised to the frame. In pixels it is
                     // 500..780 by 300..420.
-                    o2.Ref = new float[] {500f/W,300f/H, 780f/W,300f/H, 780f/W,420f/H, 500f/W,420f/H};
-                    o2.Track = new float[16];
-                    System.Array.Copy(o2.Ref, 0, o2.Track, 0, 8);
+                    o.Ref = new float[] {500f/W,300f/H, 780f/W,300f/H, 780f/W,420f/H, 500f/W,420f/H};
+                    o.Track = new float[16];
+                    System.Array.Copy(o.Ref, 0, o.Track, 0, 8);
                     // The second block of eight floats is the scene scaled by 1.1 about the frame
                     // centre (640,360) and shifted by (+50,+20). For example, corner (500,300)
                     // becomes (536,314).
                     for (int i = 0; i < 4; i++) // la scena si sposta e ingrandisce del 10%
                     {
-                        float dx0 = o2.Ref[2*i]*W-640, dy0 = o2.Ref[2*i+1]*H-360;
-                        o2.Track[8+2*i]   = (640 + 1.1f*dx0 + 50)/W;
-                        o2.Track[8+2*i+1] = (360 + 1.1f*dy0 + 20)/H;
+                        float dx0 = o.Ref[2*i]*W-640, dy0 = o.Ref[2*i+1]*H-360;
+                        o.Track[8+2*i]   = (640 + 1.1f*dx0 + 50)/W;
+                        o.Track[8+2*i+1] = (360 + 1.1f*dy0 + 20)/H;
                     }
                     double t = FrameDur;
-                    var qA = ImageWarper.QuadAt(o2, t, W, H);
+                    var qA = ImageWarper.QuadAt(o, t, W, H);
                     var ptB = new System.Drawing.PointF(qA[corner].X + 30, qA[corner].Y - 20);
                     // The point picked on screen at time t is mapped back into reference space,
                     // because SetCornerFromPoint works on the reference quad. The check then
                     // requires the on-screen corner at t to land on ptB.
-                    var egInv = ImageWarper.InverseAt(o2, t, W, H);
-                    var ptR = egInv(ptB);
-                    ImageWarper.SetCornerFromPoint(o2, corner, ptR, W, H);
-                    var qB = ImageWarper.QuadAt(o2, t, W, H);
+                    var inv = ImageWarper.InverseAt(o, t, W, H);
+                    var ptR = inv(ptB);
+                    ImageWarper.SetCornerFromPoint(o, corner, ptR, W, H);
+                    var qB = ImageWarper.QuadAt(o, t, W, H);
                     double errB = 0;
                     for (int c = 0; c < 4; c++)
                     {
                         double dx = qB[c].X - (c == corner?ptB.X:qA[c].X), dy = qB[c].Y - (c == corner?ptB.Y:qA[c].Y);
                         errB = Math.Max(errB, Math.Sqrt(dx*dx+dy*dy));
                     }
-                    rep.AppendLine("con inseguimento (modo " + mode2 + "): angolo " + corner + " errore max " + errB.ToString("0.0000") + " px");
+                    rep.AppendLine("con inseguimento (modo " + mode + "): angolo " + corner + " errore max " + errB.ToString("0.0000") + " px");
                     worst = Math.Max(worst, errB);
                 }
             rep.AppendLine("PEGGIORE: " + worst.ToString("0.0000") + " px");
@@ -96,7 +96,7 @@ partial class NiceVideoMaker : Form
                 System.IO.File.WriteAllText(args[2], SerializeProject(proj.Clips, proj.AClips, proj.OClips, proj.Music, proj.MusicVol), System.Text.Encoding.UTF8);
                 return 0;
             }
-            catch (Exception te) { System.IO.File.WriteAllText(args[2] + ".err", te.ToString()); return 1; }
+            catch (Exception ex) { System.IO.File.WriteAllText(args[2] + ".err", ex.ToString()); return 1; }
         }
         if (args.Length >= 3 && args[0] == "--dump")
         {
@@ -124,12 +124,12 @@ partial class NiceVideoMaker : Form
                 FfmpegRunner.Render(proj.Clips, proj.AClips, proj.OClips, proj.Music, proj.MusicVol, args[2], new RenderOpt { Height = rh, Crf = 23, Preset = "veryfast", Brightness = args.Length > 4 ? FfmpegRunner.ParseNumber(args[4]) / 100.0 : 0 }, null);
                 return 0;
             }
-            catch (Exception e0) { Console.Error.WriteLine(e0.Message); return 1; }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 1; }
         }
         // The mutex is created already owned. If another instance holds it, the arguments are
         // handed to that instance. If handing them over fails, this process carries on and starts
         // normally.
-        single = new System.Threading.Mutex(true, "NiceVideoMaker_SingleInstance_v1", out bool newMutex);
+        singleInstanceMutex = new System.Threading.Mutex(true, "NiceVideoMaker_SingleInstance_v1", out bool newMutex);
         if (!newMutex && SendToRunning(args)) return 0;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
@@ -144,7 +144,7 @@ partial class NiceVideoMaker : Form
         main.Shown += new LaunchState { splash = splash, Clock = splashWatch, main = main }.StartCloseTimer;
         Application.Run(main);
         // Keeps the mutex referenced, and so held, until the message loop ends.
-        GC.KeepAlive(single);
+        GC.KeepAlive(singleInstanceMutex);
         return 0;
     }
     // --- DISEGNO: le immagini che l'utente dipinge stanno in cartelle di lavoro, fuori dal progetto: gli si
@@ -179,7 +179,7 @@ partial class NiceVideoMaker : Form
     string PaintTargetDir(bool create = true)
     {
         string d;
-        // For a project saved as C:\v\trip.nvp the folder is C:\v\trip_disegni.
+        // For a project saved as C:\v\trip.evp the folder is C:\v\trip_disegni.
         if (projectPath != null)
             d = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(projectPath)), Path.GetFileNameWithoutExtension(projectPath) + "_disegni");
         else if (Clips.Count > 0 && File.Exists(Clips[0].File))
@@ -216,11 +216,11 @@ partial class NiceVideoMaker : Form
                 string fu = Path.GetFullPath(p), dd = Path.GetDirectoryName(fu);
                 if (!IsPaintFile(p)) return p;
                 // già nella cartella del progetto: niente da fare (anche con percorso relativo)
-                string sameDir = dd.TrimEnd('\\');
+                string fileDir = dd.TrimEnd('\\');
                 // Paths are compared in full form, case-insensitively and without a trailing
                 // backslash, so a relative path into the project folder also counts as already
                 // there.
-                if (string.Equals(sameDir, full, StringComparison.OrdinalIgnoreCase)) return p;
+                if (string.Equals(fileDir, full, StringComparison.OrdinalIgnoreCase)) return p;
                 string dest = Path.Combine(dir, Path.GetFileName(fu));
                 Directory.CreateDirectory(dir);
                 if (!File.Exists(dest)) { if (keep) File.Copy(fu, dest); else File.Move(fu, dest); }

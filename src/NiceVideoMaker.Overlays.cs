@@ -332,7 +332,7 @@ internal partial class NiceVideoMaker : Form
             OvEdit(() => OClips[OverlaySel].Mode = mi); };
         /* Dimensione e opacità: lo stato si fotografa all'inizio del
          * trascinamento. */
-        oScale.DragStart += (s,e) => volBefore = Snap();
+        oScale.DragStart += (s,e) => sliderBefore = Snap();
         /* Durante il trascinamento cambia l'immagine e l'etichetta a ogni
          * scatto senza fissare nulla nella storia: la modifica si mette
          * nella storia una volta sola, al rilascio. */
@@ -342,14 +342,14 @@ internal partial class NiceVideoMaker : Form
             m.Scale = oScale.Value/100.0; OvStore(o,m);
             oScaleLbl.Text = oScale.Value + "%"; preview.Invalidate(); };
         // The whole drag becomes one undo step, captured at DragStart.
-        oScale.DragEnd += (s,e) => { Commit(volBefore); UpdateTitle(); };
-        oOp.DragStart += (s,e) => volBefore = Snap();
+        oScale.DragEnd += (s,e) => { Commit(sliderBefore); UpdateTitle(); };
+        oOp.DragStart += (s,e) => sliderBefore = Snap();
         oOp.ValueChanged += (s,e) => {
             if (uiSet || OverlaySel<0 || OverlaySel>=OClips.Count) return;
             PausePlayback(); OClip o = OClips[OverlaySel]; OClip m = OvWork(o);
             m.Opacity = oOp.Value/100.0; OvStore(o,m);
             oOpLbl.Text = oOp.Value + "%"; preview.Invalidate(); };
-        oOp.DragEnd += (s,e) => { Commit(volBefore); UpdateTitle(); };
+        oOp.DragEnd += (s,e) => { Commit(sliderBefore); UpdateTitle(); };
         return p;
     }
 
@@ -458,11 +458,11 @@ internal partial class NiceVideoMaker : Form
 
         // No outline while painting with the brush.
         if (OverlaySel<0 || OverlaySel>=OClips.Count || paintMode) return;
-        OClip sel = OClips[OverlaySel];
-        if (Playhead < sel.Start-0.000001 || Playhead >= sel.End) return;
+        OClip selOv = OClips[OverlaySel];
+        if (Playhead < selOv.Start-0.000001 || Playhead >= selOv.End) return;
         // Contorno e angoli dell'immagine selezionata; durante la
         // rotazione anche l'angolo in gradi.
-        PointF[] pts = ImageWarper.QuadAt(sel, Playhead-sel.Start, w, h);
+        PointF[] pts = ImageWarper.QuadAt(selOv, Playhead-selOv.Start, w, h);
         for (int k=0;k<4;k++) pts[k] = new PointF(pts[k].X+x0, pts[k].Y+y0);
         var sm = g.SmoothingMode; g.SmoothingMode = SmoothingMode.AntiAlias;
         // A 3 px black line under a 1.5 px white one keeps the outline visible on light and dark
@@ -478,7 +478,7 @@ internal partial class NiceVideoMaker : Form
         if (ovMode==3) {
             // During a drag the rotation comes from the working copy. The invariant culture always
             // prints a dot, e.g. "12.5°".
-            string degs = (ovWorkObj ?? sel).Rot.ToString("0.#",
+            string degs = (ovWorkObj ?? selOv).Rot.ToString("0.#",
               System.Globalization.CultureInfo.InvariantCulture) + "°";
             PointF at = Centroid(pts); SizeF m = g.MeasureString(degs, Theme.BodyFontBold);
             g.FillRectangle(Brushes.Black, at.X-m.Width/2-4, at.Y-m.Height/2-2,

@@ -52,7 +52,7 @@ partial class NiceVideoMaker {
             pAdjSize0 = pSize;
             pAdjHard0 = pHard;
             preview.Capture = true;
-            preview.Cursor = PaintBlank();
+            preview.Cursor = BlankCursor();
             preview.Invalidate();
             return true;
         }
@@ -106,9 +106,9 @@ partial class NiceVideoMaker {
             preview.Invalidate();
             return true;
         }
-        if (Native.KeyDown(32)) { preview.Cursor = Cursors.Hand; return true; }   // barra spaziatrice: mano
+        if (Native.KeyDown((int)Keys.Space)) { preview.Cursor = Cursors.Hand; return true; }   // barra spaziatrice: mano
         if (Dropper()) { pHoverOk = ColorAt(e.Location, out pHover); preview.Cursor = Cursors.Cross; }
-        else preview.Cursor = PaintBlank();
+        else preview.Cursor = BlankCursor();
         // Both the old and the new cursor area are repainted. The 52 px minimum covers the colour
         // swatch drawn up to 40 px from the pointer.
         int rr = Math.Max(52, (int)Math.Ceiling(pSize / 2 * PaintScale(o, im)) + 14);
@@ -134,9 +134,9 @@ partial class NiceVideoMaker {
     }
 
     // contagocce: strumento scelto, Ctrl fuori dalla selezione, Alt sempre
-    bool Dropper() { return (pTool == 2 || pTool != 3 && Native.KeyDown(17)) || Native.KeyDown(18); }
+    bool Dropper() { return (pTool == 2 || pTool != 3 && Native.KeyDown((int)Keys.ControlKey)) || Native.KeyDown((int)Keys.Menu); }
 
-    Cursor PaintBlank() {
+    Cursor BlankCursor() {
         // This is a transparent 32x32 cursor that hides the pointer while the ring is drawn. It is
         // made once and reused.
         if (pBlankCur == null) using (Bitmap b = new Bitmap(32, 32)) pBlankCur = new Cursor(b.GetHicon());
@@ -247,18 +247,18 @@ partial class NiceVideoMaker {
                 // from im.Pixels, so repainting a pixel replaces its earlier blend instead of
                 // stacking on it.
                 int b = pBase[idx];
-                float B2 = (b >> 24 & 255) / 255f;
+                float Ba = (b >> 24 & 255) / 255f;
                 float outA;
                 if (erase) {
                     // cancellino: toglie, muove il bordo, non tocca il colore
-                    outA = B2 * (1 - Sa);
+                    outA = Ba * (1 - Sa);
                     im.Pixels[idx] = ((int)(outA * 255 + 0.5f) << 24) | (b & 0xFFFFFF);
                 } else {
                     // This is the straight-alpha "over" blend. outA is zero only when both the dab
                     // and the base are fully transparent.
-                    outA = Sa + B2 * (1 - Sa);
+                    outA = Sa + Ba * (1 - Sa);
                     if (outA <= 0) { im.Pixels[idx] = 0; continue; }
-                    float bk = B2 * (1 - Sa) / outA, sk = Sa / outA;
+                    float bk = Ba * (1 - Sa) / outA, sk = Sa / outA;
                     int outR = (int)(cr * sk + (b >> 16 & 255) * bk + 0.5f);
                     int outG = (int)(cg * sk + (b >> 8 & 255) * bk + 0.5f);
                     int outB = (int)(cb * sk + (b & 255) * bk + 0.5f);
@@ -383,13 +383,13 @@ partial class NiceVideoMaker {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         if (Dropper() && !pAdjust) {
             // metà sinistra il colore attuale, metà destra quello sotto al mouse
-            Rectangle r2 = new Rectangle(c.X + 14, c.Y + 14, 26, 26);
-            using (SolidBrush b = new SolidBrush(pColor)) g.FillPie(b, r2, 90, 180);
-            using (SolidBrush b = new SolidBrush(pHoverOk ? pHover : pColor)) g.FillPie(b, r2, 270, 180);
-            g.DrawEllipse(Pens.Black, r2);
-            r2.Inflate(-1, -1);
-            g.DrawEllipse(Pens.White, r2);
-            g.DrawLine(Pens.Black, r2.X + r2.Width / 2, r2.Y, r2.X + r2.Width / 2, r2.Bottom);
+            Rectangle swatch = new Rectangle(c.X + 14, c.Y + 14, 26, 26);
+            using (SolidBrush b = new SolidBrush(pColor)) g.FillPie(b, swatch, 90, 180);
+            using (SolidBrush b = new SolidBrush(pHoverOk ? pHover : pColor)) g.FillPie(b, swatch, 270, 180);
+            g.DrawEllipse(Pens.Black, swatch);
+            swatch.Inflate(-1, -1);
+            g.DrawEllipse(Pens.White, swatch);
+            g.DrawLine(Pens.Black, swatch.X + swatch.Width / 2, swatch.Y, swatch.X + swatch.Width / 2, swatch.Bottom);
         } else {
             using (Pen b = new Pen(Color.Black, 3)) g.DrawEllipse(b, c.X - r, c.Y - r, r * 2, r * 2);
             using (Pen p = new Pen(Color.White, 1.3f)) g.DrawEllipse(p, c.X - r, c.Y - r, r * 2, r * 2);

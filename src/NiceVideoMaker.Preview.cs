@@ -89,11 +89,11 @@ partial class NiceVideoMaker : Form {
             double cur=Math.Atan2(e.Y-c.Y,e.X-c.X);
             double da=cur-overlayStartAngle;
             while(da>Math.PI)da-=2*Math.PI;while(da<-Math.PI)da+=2*Math.PI;
-            double ny=ovRot0+da*180.0/Math.PI;
+            double deg=ovRot0+da*180.0/Math.PI;
             // Shift snaps to 15° steps.
-            if(Control.ModifierKeys.HasFlag(Keys.Shift))ny=Math.Round(ny/15)*15;
-            while(ny>180)ny-=360;while(ny<=-180)ny+=360;
-            wk.Rot=Math.Round(ny,1);
+            if(Control.ModifierKeys.HasFlag(Keys.Shift))deg=Math.Round(deg/15)*15;
+            while(deg>180)deg-=360;while(deg<=-180)deg+=360;
+            wk.Rot=Math.Round(deg,1);
         }
         OvStore(a,wk);PausePlayback();
         UpdateOvInspector();preview.Invalidate();
@@ -129,7 +129,7 @@ partial class NiceVideoMaker : Form {
         lastFrame=original;viewBmp=ApplyBright(original);
         // Dispose the old view only if it is a separate copy, otherwise the same bitmap would be
         // disposed twice.
-        if(oldView!=null&&oldView!=(object)old)oldView.Dispose();
+        if(oldView!=null&&oldView!=old)oldView.Dispose();
         if(old!=null)old.Dispose();
         preview.Invalidate();
     }
@@ -138,7 +138,7 @@ partial class NiceVideoMaker : Form {
         var old=viewBmp;
         viewBmp=ApplyBright(lastFrame);
         // Same check: don't dispose lastFrame when it was also the view.
-        if(old!=null&&(object)old!=lastFrame)old.Dispose();
+        if(old!=null&&old!=lastFrame)old.Dispose();
         preview.Invalidate();
     }
     SizeF FitSize() {
@@ -232,11 +232,10 @@ partial class NiceVideoMaker : Form {
     /// </summary>
     Clip PanClip(out int idx) { idx=-1;double p;if(Busy||playing||!Locate(Playhead,out idx,out p))return null;return Clips[idx].Zoom>1.001?Clips[idx]:null; }
     SizeF PreviewImageSize() {
-        var f=ViewFrame();//vista zoomata: zoom/pan si fanno sul riquadro del video
-        return f.Size;
+        return ViewFrame().Size;//vista zoomata: zoom/pan si fanno sul riquadro del video
     }
     void PreviewMouseDown(object s,MouseEventArgs e) {
-        if(e.Button==MouseButtons.Middle||(e.Button==MouseButtons.Left&&Native.KeyDown(0x20))) { //pan preview: tasto centrale oppure trascina con spazio premuto
+        if(e.Button==MouseButtons.Middle||(e.Button==MouseButtons.Left&&Native.KeyDown((int)Keys.Space))) { //pan preview: tasto centrale oppure trascina con spazio premuto
             viewPanning=true;vpStart=e.Location;viewPanStartX=viewPanX;viewPanStartY=viewPanY;preview.Capture=true;preview.Cursor=Cursors.Hand;return;}
         if(paintMode&&PaintDown(e))return;
         if(e.Button!=MouseButtons.Left)return;
@@ -256,15 +255,15 @@ partial class NiceVideoMaker : Form {
         if(paintMode&&PaintMove(e))return;
         if(ovMode!=0){PreviewOvMove(e);return;}
         if(!panning) {
-            if(Native.KeyDown(0x20)){preview.Cursor=Cursors.Hand;return;} //spazio premuto: la preview diventa un pan
+            if(Native.KeyDown((int)Keys.Space)){preview.Cursor=Cursors.Hand;return;} //spazio premuto: la preview diventa un pan
             int i;var c=OvHover(e)??(PanClip(out i)!=null?Cursors.Hand:Cursors.Default);
             preview.Cursor=c;return;}
         if(panIdx>=Clips.Count)return;var clp=Clips[panIdx];var img=PreviewImageSize();
         // PosX/PosY 0..1 span the spare width: at Zoom 2 on an 800 px frame an 800 px drag covers
         // the full range, at Zoom 1.5 it takes 1600 px. The floor of 0.01 avoids dividing by zero.
-        double confine=Math.Max(0.01,clp.Zoom-1);//quanto si può spostare l'immagine oltre il bordo
-        clp.PosX=Theme.Clamp(panPX0+(e.X-panStart.X)/(img.Width*confine),0,1);
-        clp.PosY=Theme.Clamp(panPY0+(e.Y-panStart.Y)/(img.Height*confine),0,1);
+        double spare=Math.Max(0.01,clp.Zoom-1);//quanto si può spostare l'immagine oltre il bordo
+        clp.PosX=Theme.Clamp(panPX0+(e.X-panStart.X)/(img.Width*spare),0,1);
+        clp.PosY=Theme.Clamp(panPY0+(e.Y-panStart.Y)/(img.Height*spare),0,1);
         FxLive();RequestFrame();preview.Invalidate();
     }
     void PreviewMouseUp(object s,MouseEventArgs e) {
@@ -282,12 +281,12 @@ partial class NiceVideoMaker : Form {
         int idx=panning?panIdx:zoomIdx;
         if(!panning&&!zoomShow)return;if(idx<0||idx>=Clips.Count)return;
         var c=Clips[idx];var g=e.Graphics;var img=PreviewImageSize();
-        float ir=ViewFrame().X,it=ViewFrame().Y;//origine (in coord. finestra) dell'immagine zoomata
+        float frameLeft=ViewFrame().X,frameTop=ViewFrame().Y;//origine (in coord. finestra) dell'immagine zoomata
         // Inset is 32% of the frame width, at least 150 px, with the frame's aspect ratio.
         float tw=Math.Max(150,img.Width*0.32f),th=tw*img.Height/img.Width;
         // Anchored 20 px from the bottom-right of whichever is smaller, frame or window.
-        float tx=Math.Min(ir+img.Width,preview.ClientSize.Width)-tw-20;//ancorato all'area immagine visibile, sempre dentro la finestra
-        float ty=Math.Min(it+img.Height,preview.ClientSize.Height)-th-20;
+        float tx=Math.Min(frameLeft+img.Width,preview.ClientSize.Width)-tw-20;//ancorato all'area immagine visibile, sempre dentro la finestra
+        float ty=Math.Min(frameTop+img.Height,preview.ClientSize.Height)-th-20;
         g.SmoothingMode=SmoothingMode.AntiAlias;g.InterpolationMode=InterpolationMode.HighQualityBicubic;
         g.FillRectangle(Brushes.Black,tx-6,ty-6,tw+12,th+12);g.FillRectangle(Brushes.White,tx-3,ty-3,tw+6,th+6);
         if(panThumb!=null)g.DrawImage(panThumb,tx,ty,tw,th);else using(var b=new SolidBrush(Theme.BackgroundDark))g.FillRectangle(b,tx,ty,tw,th);//thumb = frame nudo sotto gli effetti

@@ -111,7 +111,7 @@ partial class NiceVideoMaker : Form {
     if(f.Length >= 4) {
      OKey ky = new OKey(){ Time = Math.Max(0, FfmpegRunner.ParseNumber(f[0])), Opacity = Theme.Clamp(FfmpegRunner.ParseNumber(f[2]), 0, 1), Img = f[3].Length > 0 ? Base64Decode(f[3]) : null };
      // Corners are kept only when there are exactly 8 numbers.
-     if(f[1].Length > 0) { float[] qq = f[1].Split(',').Select(tt => (float)FfmpegRunner.ParseNumber(tt)).ToArray(); if(qq.Length == 8) ky.Corners = qq; }
+     if(f[1].Length > 0) { float[] corners = f[1].Split(',').Select(tt => (float)FfmpegRunner.ParseNumber(tt)).ToArray(); if(corners.Length == 8) ky.Corners = corners; }
      // A key with neither corners nor an image is discarded.
      if(ky.HasQ || ky.Img != null) o.Keys.Add(ky);
     }
@@ -183,12 +183,12 @@ partial class NiceVideoMaker : Form {
   if(ins == from || ins == from + 1) return;
   Edit(delegate(){
    Clip c = Clips[from]; Clips.RemoveAt(from);
-   // _z is moved together with Clips so each zoom value stays at its clip's index.
-   double z = _z.Z(from); _z.RemoveAt(from);
+   // zoomLevels is moved together with Clips so each zoom value stays at its clip's index.
+   double z = zoomLevels.Z(from); zoomLevels.RemoveAt(from);
    // Removing the clip first shifts later gaps. For example, from=2 and ins=5 inserts at index 4.
    int to = ins > from ? ins - 1 : ins;
    Clips.Insert(to, c);
-   _z.Insert(to, z);
+   zoomLevels.Insert(to, z);
    Sel = to;
   });
  }
@@ -221,7 +221,7 @@ partial class NiceVideoMaker : Form {
    new ClipSplitter { idx = idx, src = src, c = c, owner = this }.SplitClip();
    Clip right = Clips[idx + 1];
    right.Zoom = 1; right.PosX = 0.5; right.PosY = 0.5;   // the zoom refers to the left part
-   double z = _z.Z(idx); _z.Insert(idx + 1, z);   // the part on the right starts from the same level as the original clip
+   zoomLevels.Insert(idx + 1, zoomLevels.Z(idx));   // the part on the right starts from the same level as the original clip
   });
  }
 
@@ -303,11 +303,11 @@ partial class NiceVideoMaker : Form {
  public void DeleteSel() {
   if(Busy) return;
   // The order of priority is overlay first, then audio, then video.
-  if(OverlaySel >= 0 && OverlaySel < OClips.Count) { int oi5 = OverlaySel; Edit(delegate(){ OClips.RemoveAt(oi5); OverlaySel = -1; }); return; }
+  if(OverlaySel >= 0 && OverlaySel < OClips.Count) { int oi = OverlaySel; Edit(delegate(){ OClips.RemoveAt(oi); OverlaySel = -1; }); return; }
   if(AudioSel >= 0 && AudioSel < AClips.Count) { int ai = AudioSel; Edit(delegate(){ AClips.RemoveAt(ai); AudioSel = -1; }); return; }
   if(Sel < 0 || Sel >= Clips.Count) return;
   int i = Sel;
-  Edit(delegate(){ Clips.RemoveAt(i); if(Sel >= 0 && Sel < _z.Len) _z.RemoveAt(i); });
+  Edit(delegate(){ Clips.RemoveAt(i); if(Sel >= 0 && Sel < zoomLevels.Len) zoomLevels.RemoveAt(i); });
  }
 
  void CopyAudio() { if(AudioSel >= 0 && AudioSel < AClips.Count) { aClipboard = AClips[AudioSel].Copy(); SetStatus("Clip audio copiato: Ctrl+V lo incolla alla posizione del cursore."); } }
@@ -320,12 +320,12 @@ partial class NiceVideoMaker : Form {
  }
 
  public void DuplicateSel() {
-  if(OverlaySel >= 0 && OverlaySel < OClips.Count) { int oi5 = OverlaySel; Edit(delegate(){ OClip o = OClips[oi5].Copy(); o.Start = Playhead; OClips.Add(o); OverlaySel = OClips.Count - 1; }); return; }
+  if(OverlaySel >= 0 && OverlaySel < OClips.Count) { int oi = OverlaySel; Edit(delegate(){ OClip o = OClips[oi].Copy(); o.Start = Playhead; OClips.Add(o); OverlaySel = OClips.Count - 1; }); return; }
   if(AudioSel >= 0 && AudioSel < AClips.Count) { int ai = AudioSel; Edit(delegate(){ AClip a = AClips[ai].Copy(); a.Start = Playhead; AClips.Add(a); AudioSel = AClips.Count - 1; }); return; }
   DuplicateVideo();
  }
 
- void DuplicateVideo() { int i = Sel; if(i < 0 || i >= Clips.Count) return; Edit(delegate(){ Clip cp = Clips[i].Copy(); double z = i < _z.Len ? _z.Z(i) : 1.0; Clips.Insert(i + 1, cp); _z.Insert(i + 1, z); Sel = i + 1; }); }
+ void DuplicateVideo() { int i = Sel; if(i < 0 || i >= Clips.Count) return; Edit(delegate(){ Clip cp = Clips[i].Copy(); double z = i < zoomLevels.Len ? zoomLevels.Z(i) : 1.0; Clips.Insert(i + 1, cp); zoomLevels.Insert(i + 1, z); Sel = i + 1; }); }
 
  void ApplyRange() {
   if(uiSet || Busy) return;
@@ -349,8 +349,8 @@ partial class NiceVideoMaker : Form {
    Clip c = new Clip(); c.File = file; c.From = 0; c.To = m.Duration; c.Volume = 1; c.TransIn = trans;
    Clips.Insert(index, c);
    // Appending past the last clip uses a zoom level of 1.0.
-   double z = index < _z.Len ? _z.Z(index) : 1.0;   // the added video takes on the zoom level of the one it is inserted over
-   _z.Insert(index, z);
+   double z = index < zoomLevels.Len ? zoomLevels.Z(index) : 1.0;   // the added video takes on the zoom level of the one it is inserted over
+   zoomLevels.Insert(index, z);
   });
   Playhead = ClipStart(index); UpdateTime(); timeline.EnsureVisible(Playhead); RequestFrame();
  }

@@ -77,7 +77,7 @@ partial class NiceVideoMaker : Form
             // a.mp4:  audio presente,  volume 80%".
             sb.AppendLine((i + 1) + ". " + Path.GetFileName(c.File) + ":  "
                 + (m == null || m.HasAudio ? (c.NoAudio ? "audio separato" : "audio presente") : "il file NON ha audio")
-                + ",  volume " + Math.Round(c.Volume * 100) + "%" + (c.AudioTrimmedPublic ? ",  audio tagliato" : ""));
+                + ",  volume " + Math.Round(c.Volume * 100) + "%" + (c.AudioTrimmed ? ",  audio tagliato" : ""));
         }
         sb.AppendLine("Clip audio nelle corsie AUDIO 2 e 3: " + AClips.Count);
         return sb.ToString();
@@ -148,7 +148,7 @@ partial class NiceVideoMaker : Form
     }
 
 
-    void OnClosing(object s, FormClosingEventArgs e)
+    void HandleFormClosing(object s, FormClosingEventArgs e)
     {
         // Cancelling the save question keeps the window open.
         if (!ConfirmDiscard()) { e.Cancel = true; return; }

@@ -31,7 +31,7 @@ partial class NiceVideoMaker : Form {
         job.Owner = this;
         FlushPaint();
         // The job gets its own lists of copies rather than the live timeline lists.
-        job.Clips2 = Clips.Select(c => c.Copy()).ToList();
+        job.VideoClips = Clips.Select(c => c.Copy()).ToList();
         job.AudioClips = AClips.Select(c => c.Copy()).ToList();
         job.OverlayClips = OClips.Select(c => c.Copy()).ToList();
         job.Music = null; job.MusicVolume = 1;
@@ -117,11 +117,11 @@ partial class NiceVideoMaker : Form {
             int missing = 0;
             var nc = new List<Clip>();
             SetStatus("Apro il progetto...");
-            foreach (var x in d.Clips) {
+            foreach (var c in d.Clips) {
                 // A file counts as missing both when it is absent and when probing it throws.
-                if (!File.Exists(x.File)) missing++; else {
+                if (!File.Exists(c.File)) missing++; else {
                     try {
-                        Clip c = x; Media m = await Task.Run(() => FfmpegRunner.Info(c.File));
+                        Media m = await Task.Run(() => FfmpegRunner.Info(c.File));
                         // Clamps the saved end to the file's real duration and drops the clip if
                         // nothing remains: From 10, To 30 on an 8 s file gives To 8, and the clip
                         // is skipped.
@@ -131,15 +131,15 @@ partial class NiceVideoMaker : Form {
                 }
             }
             var na = new List<AClip>();
-            foreach (var x in d.AClips) {
-                if (!File.Exists(x.File)) missing++; else {
-                    try { AClip a = x; Media m = await Task.Run(() => FfmpegRunner.Info(a.File)); a.To = Math.Min(a.To, m.Duration); if (a.To > a.From) na.Add(a); }
+            foreach (var a in d.AClips) {
+                if (!File.Exists(a.File)) missing++; else {
+                    try { Media m = await Task.Run(() => FfmpegRunner.Info(a.File)); a.To = Math.Min(a.To, m.Duration); if (a.To > a.From) na.Add(a); }
                     catch { missing++; }
                 }
             }
             // Overlays are only checked for existence, never probed, and do not add to the missing
             // count.
-            var ocl = d.OClips.Where(oc0 => File.Exists(oc0.File)).ToList();
+            var ocl = d.OClips.Where(oc => File.Exists(oc.File)).ToList();
             PausePlayback();
             ShowFrameLayer();
             // Project state is replaced only here, after the file has been read and parsed, so a
@@ -186,7 +186,7 @@ partial class NiceVideoMaker : Form {
         internal sealed class SplashCloseTimer {
             public LaunchState Owner;
             public System.Windows.Forms.Timer CloseTimer;
-            public void OnTick(object s2, EventArgs e2) {
+            public void OnTick(object s, EventArgs e) {
                 // Stopped first so the splash is closed only once.
                 CloseTimer.Stop();
                 Owner.splash.Close();

@@ -79,7 +79,7 @@ partial class NiceVideoMaker : Form
     {
         selMouse = e.Location;
         // With the space bar held the move returns before any selection change.
-        if (Native.KeyDown(0x20))
+        if (Native.KeyDown((int)Keys.Space))
         {
             preview.Cursor = Cursors.Hand;              // barra spaziatrice premuta
             return true;
@@ -181,14 +181,14 @@ partial class NiceVideoMaker : Form
             pPoly.Clear(); selMode = 0; preview.Capture = false; preview.Invalidate();
             return true;
         }
-        if (k == Keys.Return || k == Keys.Return)
+        if (k == Keys.Return)
         {
             if (fActive) { CommitFloat(); return true; }
             // Enter closes a polygon of three or more points, like a double click.
             if (pTool == 3 && pSelPoly && pPoly.Count >= 3)
             {
-                OClip o0 = PaintTarget(); OvImage im0 = o0 != null ? ImageWarper.Load(o0.File) : null;
-                if (im0 != null) FinishPoly(o0, im0); return true;
+                OClip o = PaintTarget(); OvImage im = o != null ? ImageWarper.Load(o.File) : null;
+                if (im != null) FinishPoly(o, im); return true;
             }
             // With pTool 3 the key is consumed even when there is nothing to do.
             return pTool == 3;
@@ -232,9 +232,9 @@ partial class NiceVideoMaker : Form
             using (Pen dash = new Pen(Color.White, 1.5f) { DashStyle = DashStyle.Dash })
                 g.DrawLines(dash, pl.ToArray());
             // The first vertex is marked as the target that closes the polygon.
-            PointF fe = pl[0];
-            g.FillRectangle(Brushes.White, fe.X - 4, fe.Y - 4, 8, 8);
-            g.DrawRectangle(Pens.Black, fe.X - 4, fe.Y - 4, 8, 8);
+            PointF first = pl[0];
+            g.FillRectangle(Brushes.White, first.X - 4, first.Y - 4, 8, 8);
+            g.DrawRectangle(Pens.Black, first.X - 4, first.Y - 4, 8, 8);
         }
         // Restores the caller's smoothing mode saved above.
         g.SmoothingMode = smo;
@@ -259,14 +259,14 @@ partial class NiceVideoMaker : Form
         if (M == null) return false;
         PointF[] corr = { ImageWarper.ApplyH(M, new PointF(r.Left, r.Top)), ImageWarper.ApplyH(M, new PointF(r.Right, r.Top)),
                          ImageWarper.ApplyH(M, new PointF(r.Right, r.Bottom)), ImageWarper.ApplyH(M, new PointF(r.Left, r.Bottom)) };
-        double sK = o.Scale * Wf;                       // larghezza del livello in pixel del fotogramma
-        double f = sK / im.Width;                       // fattore di un pixel della tela, in pixel del fotogramma
-        double cos1 = Math.Cos(o.Rot * Math.PI / 180.0), sin1 = Math.Sin(o.Rot * Math.PI / 180.0);
+        double layerW = o.Scale * Wf;                       // larghezza del livello in pixel del fotogramma
+        double f = layerW / im.Width;                       // fattore di un pixel della tela, in pixel del fotogramma
+        double cs = Math.Cos(o.Rot * Math.PI / 180.0), sn = Math.Sin(o.Rot * Math.PI / 180.0);
         // Offset of the new rectangle's centre from the old one, in frame pixels. Example: canvas
-        // 200 wide, Scale 0.25, Wf 1280 gives sK 320 and f 1.6, so a centre moved 20 canvas pixels
+        // 200 wide, Scale 0.25, Wf 1280 gives layerW 320 and f 1.6, so a centre moved 20 canvas pixels
         // right is 32 frame pixels, then rotated by Rot.
         double dxc = ((r.Left + r.Right) / 2.0 - im.Width / 2.0) * f, dyc = ((r.Top + r.Bottom) / 2.0 - im.Height / 2.0) * f;
-        double ncx = o.CenterX * Wf + dxc * cos1 - dyc * sin1, ncy = o.CenterY * Hf + dxc * sin1 + dyc * cos1;
+        double ncx = o.CenterX * Wf + dxc * cs - dyc * sn, ncy = o.CenterY * Hf + dxc * sn + dyc * cs;
         // Size follows f, so Scale = nw / Wf keeps one canvas pixel the same size on the frame.
         double nw = r.Width * f, nh = r.Height * f;
         float[] nwarp = null;
@@ -279,10 +279,10 @@ partial class NiceVideoMaker : Form
             double[,] tgt = { { -nw / 2.0, -nh / 2.0 }, { nw / 2.0, -nh / 2.0 }, { nw / 2.0, nh / 2.0 }, { -nw / 2.0, nh / 2.0 } };
             for (int k = 0; k < 4; k++)
             {
-                double cx = ncx + tgt[k, 0] * cos1 - tgt[k, 1] * sin1, cy = ncy + tgt[k, 0] * sin1 + tgt[k, 1] * cos1;
+                double cx = ncx + tgt[k, 0] * cs - tgt[k, 1] * sn, cy = ncy + tgt[k, 0] * sn + tgt[k, 1] * cs;
                 double dx = corr[k].X - cx, dy = corr[k].Y - cy;
-                nwarp[2 * k] = (float)((dx * cos1 + dy * sin1) / nw);
-                nwarp[2 * k + 1] = (float)((-dx * sin1 + dy * cos1) / nw);
+                nwarp[2 * k] = (float)((dx * cs + dy * sn) / nw);
+                nwarp[2 * k + 1] = (float)((-dx * sn + dy * cs) / nw);
             }
         }
         // The new array starts at zero, which is fully transparent; only the overlap with the old
@@ -322,11 +322,11 @@ partial class NiceVideoMaker : Form
                 for (int a = 0; a < 4; a++) q[a] = new PointF((float)(k.Corners[2 * a] * Wf), (float)(k.Corners[2 * a + 1] * Hf));
                 // Maps the old canvas onto this key's quad; the new rectangle's corners through it
                 // give the key quad for the new canvas.
-                double[] W2 = ImageWarper.Homography(from, q);
-                if (W2 != null)
+                double[] M = ImageWarper.Homography(from, q);
+                if (M != null)
                 {
                     PointF[] qn = new PointF[4];
-                    for (int a = 0; a < 4; a++) qn[a] = ImageWarper.ApplyH(W2, to[a]);
+                    for (int a = 0; a < 4; a++) qn[a] = ImageWarper.ApplyH(M, to[a]);
                     k.Corners = ImageWarper.KeyQ(qn, Wf, Hf);
                 }
             }
@@ -485,8 +485,8 @@ partial class NiceVideoMaker : Form
         OKey near = o.KeyNear(t);
         if (near != null && near.Img != null) return null;
         // Taken before the key is created so one undo removes both.
-        string m = Snap();                                // stato da ripristinare se si annulla
-        OKey k2 = EnsureKey(o, t);
+        string before = Snap();                                // stato da ripristinare se si annulla
+        OKey key = EnsureKey(o, t);
         SizeF fr = FrameDimsF();
         OClip at = ImageWarper.KeyframeClipAt(o, t, fr.Width, fr.Height);      // il disegno così com’è in questo momento
         OvImage bm = ImageWarper.Load(at.File); if (bm == null) return null;
@@ -494,10 +494,10 @@ partial class NiceVideoMaker : Form
         // The pixels are cloned so the new redraw does not share its array with the source.
         OvImage nb = new OvImage { Width = bm.Width, Height = bm.Height, Pixels = (int[])bm.Pixels.Clone() };
         try { SavePx(nb, file); }
-        catch (Exception ex) { SetStatus("Non riesco a creare il fotogramma chiave del disegno: " + ex.Message); if (near == null) o.Keys.Remove(k2); return null; }
+        catch (Exception ex) { SetStatus("Non riesco a creare il fotogramma chiave del disegno: " + ex.Message); if (near == null) o.Keys.Remove(key); return null; }
         ImageWarper.Put(file, nb);
-        k2.Img = file;
-        Commit(m); UpdateTitle(); RefreshKeyPanel(); timeline.Invalidate();
+        key.Img = file;
+        Commit(before); UpdateTitle(); RefreshKeyPanel(); timeline.Invalidate();
         SetStatus("Fotogramma chiave creato a +" + t.ToString("0.00", CultureInfo.InvariantCulture) + " s: il disegno cambia da qui in poi (si vede nell'elenco a destra).");
         return PaintTarget();
     }

@@ -166,7 +166,7 @@ class Clip {
     /// <summary>
     /// The 0.001 tolerance keeps rounding noise from counting as a trim.
     /// </summary>
-    public bool AudioTrimmedPublic { get { return AudioTrimIn > 0.001 || AOut < Dur - 0.001; } }
+    public bool AudioTrimmed { get { return AudioTrimIn > 0.001 || AOut < Dur - 0.001; } }
     /// <summary>
     /// Audio start offset within the clip, clamped so at least 0.1 s of audio remains. Example:
     /// From=10, To=20, AFrom=12 gives 2; AFrom=25 gives 9.9.

@@ -6,12 +6,12 @@ partial class NiceVideoMaker {
         public string output;
         public RenderOpt Options;
         public NiceVideoMaker Owner;
-        public List<Clip> Clips2;
+        public List<Clip> VideoClips;
         public List<AClip> AudioClips;
         public List<OClip> OverlayClips;
         public string Music;
         public double MusicVolume = 1;
-        // Length of the edit (the timeline's Total); Render computes the same sum from Clips2.
+        // Length of the edit (the timeline's Total); Render computes the same sum from VideoClips.
         public double total;
 
         /// <summary>
@@ -20,7 +20,7 @@ partial class NiceVideoMaker {
         /// </summary>
         public void Run() {
             FfmpegRunner.ResetCancel();
-            FfmpegRunner.Render(Clips2, AudioClips, OverlayClips, Music, MusicVolume, output, Options, Owner.SetProgress);
+            FfmpegRunner.Render(VideoClips, AudioClips, OverlayClips, Music, MusicVolume, output, Options, Owner.SetProgress);
             Owner.SetProgress(-1);
         }
     }

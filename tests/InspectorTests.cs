@@ -101,7 +101,7 @@ public class InspectorTests
             c.AFrom = 0.3; c.AudioTo = 0.8; c.AFadeIn = 0.2; c.AFadeOut = 0.2; c.Volume = 0.5;
             c.Envelope.Add(new EnvelopePoint { Time = 0.5, Gain = 0.2 });
             Btn(f, "Azzera audio").PerformClick();
-            Assert.False(c.AudioTrimmedPublic);
+            Assert.False(c.AudioTrimmed);
             Assert.Equal(new[] { 0.0, 0.0, 1.0 }, new[] { c.AFadeIn, c.AFadeOut, c.Volume });
             Assert.Empty(c.Envelope);
             Gui.Set(f, "dirty", false); f.Close();
