@@ -6,8 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Resources;
-using System.Drawing;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Media;
 using System.Xml.Serialization;
@@ -71,10 +69,10 @@ class SpeedDialog : Form {
         ok.FlatAppearance.BorderSize = 0; cancel.FlatAppearance.BorderSize = 0;
         Controls.AddRange(new Control[] { ok, cancel }); AcceptButton = ok; CancelButton = cancel;
         // The reset button appears only for a clip that already has a speed change.
-        if (sped) { Button rm = new Button { Text = "Originale", Left = 20, Top = 152, Width = 100, Height = 34, FlatStyle = FlatStyle.Flat, BackColor = Theme.BackgroundLight, ForeColor = Theme.Text }; rm.FlatAppearance.BorderSize = 0;
+        if (sped) { Button reset = new Button { Text = "Originale", Left = 20, Top = 152, Width = 100, Height = 34, FlatStyle = FlatStyle.Flat, BackColor = Theme.BackgroundLight, ForeColor = Theme.Text }; reset.FlatAppearance.BorderSize = 0;
             // This button has no DialogResult of its own, so it sets the form's, which closes the
             // dialog as OK with Value 1.
-            rm.Click += (s, e) => { num.Value = 1; DialogResult = DialogResult.OK; }; Controls.Add(rm); }
+            reset.Click += (s, e) => { num.Value = 1; DialogResult = DialogResult.OK; }; Controls.Add(reset); }
     }
 }
 

@@ -39,11 +39,11 @@ internal static class FrameTracker {
     public static float[] TrackOne(List<byte[]> fr, int W, int H, int refIdx, PointF p0, Func<bool> cancel) {
         int nF = fr.Count;
         var path = new float[2 * nF];
-        int R = 10, W2 = 21;
+        int R = 10, W2 = 2 * R + 1;
         var tpl = new float[W2 * W2];
         // The position is clamped so the 21x21 patch stays inside the frame; the path still
         // records the unrounded p0.
-        int rx = Clamp((int)Math.Round(p0.X), 10, W - 10 - 1), ry = Clamp((int)Math.Round(p0.Y), 10, H - 10 - 1);
+        int rx = Clamp((int)Math.Round(p0.X), R, W - R - 1), ry = Clamp((int)Math.Round(p0.Y), R, H - R - 1);
         Patch(fr[refIdx], W, rx, ry, R, tpl);
         path[2 * refIdx] = p0.X; path[2 * refIdx + 1] = p0.Y;
         for (int dir = 0; dir < 2; dir++) {
@@ -131,7 +131,7 @@ internal static class FrameTracker {
         int margin = 17; // отступ от краёв кадра
         int x0 = (int)Math.Max(margin, qq.Min(p => p.X)), x1 = (int)Math.Min(W - margin - 1, qq.Max(p => p.X));
         int y0 = (int)Math.Max(margin, qq.Min(p => p.Y)), y1 = (int)Math.Min(H - margin - 1, qq.Max(p => p.Y));
-        // Харрис по ячейкам сетки 4x4, строго в выпуклой области
+        // Smallest eigenvalue per cell of a 4x4 grid, strictly inside the convex area
         const int cols = 4, rows = 4;
         var best = new PointF[cols * rows]; var bestR = new float[cols * rows]; var seen = new bool[cols * rows];
         if (x1 > x0 && y1 > y0) {
@@ -149,10 +149,10 @@ internal static class FrameTracker {
                 // sIy]]. It is large only where the image changes strongly in two directions, so
                 // edges and flat areas score low.
                 double rr = Math.Sqrt(Math.Max(0.0, tr * tr / 4.0 - det));
-                float harris = (float)(tr / 2.0 - rr);
+                float minEig = (float)(tr / 2.0 - rr);
                 int gc = Math.Min(cols - 1, (x - x0) * cols / (x1 - x0 + 1)), gr = Math.Min(rows - 1, (y - y0) * rows / (y1 - y0 + 1));
                 int cell = gr * cols + gc;
-                if (!seen[cell] || harris > bestR[cell]) { seen[cell] = true; bestR[cell] = harris; best[cell] = new PointF(x, y); }
+                if (!seen[cell] || minEig > bestR[cell]) { seen[cell] = true; bestR[cell] = minEig; best[cell] = new PointF(x, y); }
             }
         }
         float topR = 0; for (int i = 0; i < cols * rows; i++) if (seen[i] && bestR[i] > topR) topR = bestR[i];
@@ -183,22 +183,22 @@ internal static class FrameTracker {
         if (n == 0) return A;
         double rx = r.Average(q => q.X), ry = r.Average(q => q.Y), px = p.Average(q => q.X), py = p.Average(q => q.Y);
         if (n == 1) { A.tx = px - rx; A.ty = py - ry; return A; }
-        double sSR = 0, sSI = 0, sV = 0, sD2 = 0, varX = 0, covX = 0, varY = 0, sUX = 0, sUY = 0, sVX = 0, sVY = 0;
+        double sSR = 0, sSI = 0, sV = 0, sD2 = 0, varX = 0, covXY = 0, varY = 0, sUX = 0, sUY = 0, sVX = 0, sVY = 0;
         for (int i = 0; i < n; i++) {
             double x = r[i].X - rx, y = r[i].Y - ry, u = p[i].X - px, v = p[i].Y - py;
             sSR += x * u + y * v; sSI += x * v - y * u; sV += x * x + y * y; sD2 += u * u + v * v;
-            varX += x * x; covX += x * y; varY += y * y;
+            varX += x * x; covXY += x * y; varY += y * y;
             sUX += u * x; sUY += u * y; sVX += v * x; sVY += v * y;
         }
         if (sV < 1e-9) { A.tx = px - rx; A.ty = py - ry; return A; }
-        double det = varX * varY - covX * covX;
+        double det = varX * varY - covXY * covXY;
         // Когда точек достаточно (6+) и они не вырождены, считаем центрированную
         // матрицу методом наименьших квадратов; иначе — подобие.
         if (n >= 6 && det > 1e-6 * (varX + varY) * (varX + varY)) {
-            A.M11 = (sUX * varY - sUY * covX) / det;
-            A.M12 = (sUY * varX - sUX * covX) / det;
-            A.M21 = (sVX * varY - sVY * covX) / det;
-            A.M22 = (sVY * varX - sVX * covX) / det;
+            A.M11 = (sUX * varY - sUY * covXY) / det;
+            A.M12 = (sUY * varX - sUX * covXY) / det;
+            A.M21 = (sVX * varY - sVY * covXY) / det;
+            A.M22 = (sVY * varX - sVX * covXY) / det;
         } else {
             double sc = Math.Sqrt(sD2 / sV), th = Math.Atan2(sSI, sSR);
             A.M11 = sc * Math.Cos(th); A.M12 = -sc * Math.Sin(th); A.M21 = sc * Math.Sin(th); A.M22 = sc * Math.Cos(th);
@@ -218,20 +218,20 @@ internal static class FrameTracker {
         var tpls = new float[nP][];
         var alive = new bool[nP];
         int nAlive = 0;
-        int R = 10, W2 = 21;
+        int R = 10, W2 = 2 * R + 1;
         for (int j = 0; j < nP; j++) {
             paths[j] = new float[2 * nF]; tpls[j] = new float[W2 * W2];
             // This is decided once from the reference position. A point within 12 px of the border
             // is never searched and always follows the model.
             alive[j] = refPts[j].X >= R + 2 && refPts[j].X <= W - R - 1 - 2 && refPts[j].Y >= R + 2 && refPts[j].Y <= H - R - 1 - 2;
             if (alive[j]) nAlive++;
-            int rx = Clamp((int)Math.Round(refPts[j].X), 10, W - 10 - 1), ry = Clamp((int)Math.Round(refPts[j].Y), 10, H - 10 - 1);
+            int rx = Clamp((int)Math.Round(refPts[j].X), R, W - R - 1), ry = Clamp((int)Math.Round(refPts[j].Y), R, H - R - 1);
             Patch(fr[refIdx], W, rx, ry, R, tpls[j]);
             paths[j][2 * refIdx] = refPts[j].X; paths[j][2 * refIdx + 1] = refPts[j].Y;
         }
         // At least three inliers are needed, or all alive points when there are fewer, but never
         // less than one.
-        int minA = Math.Max(1, Math.Min(3, nAlive));
+        int minInliers = Math.Max(1, Math.Min(3, nAlive));
         // Both passes together cover every frame except the reference, which is nF-1 steps.
         int done = 0, total = Math.Max(1, nF - 1);
         for (int dir = 0; dir < 2; dir++) {
@@ -246,7 +246,7 @@ internal static class FrameTracker {
             for (int k = refIdx + step; k >= 0 && k < nF; k += step) {
                 if (cancel != null && cancel()) return paths;
                 var got = new PointF[nP];
-                var inl = new bool[nP];
+                var found = new bool[nP];
                 var sadn = new float[nP];
                 // 1) независимый поиск каждой точки от её предыдущей позиции
                 for (int j = 0; j < nP; j++) {
@@ -267,15 +267,15 @@ internal static class FrameTracker {
                     }
                     float per = bestSad / (W2 * W2);
                     if (per > 38f) continue;  // окклюзия
-                    float fx2 = bx, fy2 = by;
-                    if (bx > R && bx < W - R - 1) { float qm = Sad(fr[k], W, bx - 1, by, R, tpl[j], float.MaxValue), qp = Sad(fr[k], W, bx + 1, by, R, tpl[j], float.MaxValue); float den = qm - 2 * bestSad + qp; if (den > 1e-3f) fx2 = bx + 0.5f * (qm - qp) / den; }
-                    if (by > R && by < H - R - 1) { float qm = Sad(fr[k], W, bx, by - 1, R, tpl[j], float.MaxValue), qp = Sad(fr[k], W, bx, by + 1, R, tpl[j], float.MaxValue); float den = qm - 2 * bestSad + qp; if (den > 1e-3f) fy2 = by + 0.5f * (qm - qp) / den; }
-                    fx2 = Math.Max(bx - 1f, Math.Min(bx + 1f, fx2)); fy2 = Math.Max(by - 1f, Math.Min(by + 1f, fy2));
-                    got[j] = new PointF(fx2, fy2); inl[j] = true; sadn[j] = per;
+                    float fx = bx, fy = by;
+                    if (bx > R && bx < W - R - 1) { float qm = Sad(fr[k], W, bx - 1, by, R, tpl[j], float.MaxValue), qp = Sad(fr[k], W, bx + 1, by, R, tpl[j], float.MaxValue); float den = qm - 2 * bestSad + qp; if (den > 1e-3f) fx = bx + 0.5f * (qm - qp) / den; }
+                    if (by > R && by < H - R - 1) { float qm = Sad(fr[k], W, bx, by - 1, R, tpl[j], float.MaxValue), qp = Sad(fr[k], W, bx, by + 1, R, tpl[j], float.MaxValue); float den = qm - 2 * bestSad + qp; if (den > 1e-3f) fy = by + 0.5f * (qm - qp) / den; }
+                    fx = Math.Max(bx - 1f, Math.Min(bx + 1f, fx)); fy = Math.Max(by - 1f, Math.Min(by + 1f, fy));
+                    got[j] = new PointF(fx, fy); found[j] = true; sadn[j] = per;
                 }
                 // 2) подгонка общей модели к отслеженному страхует точку, которая соскользнула
                 var ii = new List<int>();
-                for (int j = 0; j < nP; j++) if (inl[j]) ii.Add(j);
+                for (int j = 0; j < nP; j++) if (found[j]) ii.Add(j);
                 AffineModel mdl = null;
                 // Each round refits after dropping the single worst residual, and below three
                 // points no outlier test is made. Example: residuals 0.5, 0.8, 1, 9 give a median
@@ -287,22 +287,22 @@ internal static class FrameTracker {
                     if (ii.Count < 3) break;
                     var d = ii.Select(j => Dist(mdl.Apply(refPts[j]), got[j])).ToList();
                     // порог: три медианы невязки, но не меньше 2.5 px
-                    var sorted = d.OrderBy(v => v).ElementAt(d.Count / 2);
-                    double tau = Math.Max(2.5, 3.0 * sorted);
+                    var median = d.OrderBy(v => v).ElementAt(d.Count / 2);
+                    double tau = Math.Max(2.5, 3.0 * median);
                     double worst = d.Max();
                     if (worst <= tau) break;
                     ii.RemoveAt(d.IndexOf(worst));  // наихудший выброс
                 }
                 float mdlDx = 0, mdlDy = 0;
-                if (ii.Count < minA) {
+                if (ii.Count < minInliers) {
                     // Надёжных точек мало — экстраполируем по предыдущей скорости с затуханием.
                     if (vel == null) {
                         vel = new PointF[nP];
                         // Velocity comes from up to the last 8 steps of the trail and is then held
                         // for the whole gap.
-                        int days = Math.Min(8, trail.Count - 1);
+                        int span = Math.Min(8, trail.Count - 1);
                         miss = 0;
-                        for (int j = 0; j < nP; j++) vel[j] = days >= 1 ? new PointF((trail[trail.Count - 1][j].X - trail[trail.Count - 1 - days][j].X) / days, (trail[trail.Count - 1][j].Y - trail[trail.Count - 1 - days][j].Y) / days) : new PointF(0, 0);
+                        for (int j = 0; j < nP; j++) vel[j] = span >= 1 ? new PointF((trail[trail.Count - 1][j].X - trail[trail.Count - 1 - span][j].X) / span, (trail[trail.Count - 1][j].Y - trail[trail.Count - 1 - span][j].Y) / span) : new PointF(0, 0);
                     }
                     // Velocity is scaled by 0.998^miss; after 100 missed frames the factor is
                     // about 0.82.
@@ -321,18 +321,18 @@ internal static class FrameTracker {
                 // Cleared so the next gap estimates a fresh velocity.
                 vel = null;
                 // 3) инлайеры берут найденную позицию, выбросы — позицию по модели
-                var insSet = new bool[nP]; foreach (int j in ii) insSet[j] = true;
+                var isInlier = new bool[nP]; foreach (int j in ii) isInlier[j] = true;
                 for (int j = 0; j < nP; j++) {
                     // Outliers and points without a match are placed by the model from their
                     // reference position.
-                    var p2 = insSet[j] ? got[j] : mdl.Apply(refPts[j]);
+                    var p2 = isInlier[j] ? got[j] : mdl.Apply(refPts[j]);
                     mdlDx += p2.X - cur[j].X; mdlDy += p2.Y - cur[j].Y;
                     cur[j] = p2;
                     paths[j][2 * k] = p2.X; paths[j][2 * k + 1] = p2.Y;
-                    if (insSet[j] && sadn[j] < 22f) {
-                        int rx = Clamp((int)Math.Round(p2.X), 10, W - 10 - 1), ry = Clamp((int)Math.Round(p2.Y), 10, H - 10 - 1);
+                    if (isInlier[j] && sadn[j] < 22f) {
+                        int rx = Clamp((int)Math.Round(p2.X), R, W - R - 1), ry = Clamp((int)Math.Round(p2.Y), R, H - R - 1);
                         var np = new float[W2 * W2]; Patch(fr[k], W, rx, ry, R, np);
-                        for (int i2 = 0; i2 < np.Length; i2++) tpl[j][i2] = 0.92f * tpl[j][i2] + 0.08f * np[i2];
+                        for (int i = 0; i < np.Length; i++) tpl[j][i] = 0.92f * tpl[j][i] + 0.08f * np[i];
                     }
                 }
                 lastDx = 0.5f * lastDx + 0.5f * mdlDx / nP;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 static class OvExport
@@ -22,10 +23,10 @@ static class OvExport
         double s = Math.Round(Math.Max(0, o.Start) * 30) / 30,
                e = Math.Round(Math.Min(total, o.End) * 30) / 30;
         // Drops empty or sub-frame spans; a single frame (0.0333 s) passes.
-        if (e - s < 0.030000000000000002) return null;
+        if (e - s < 0.03) return null;
         Item it = new Item { Clip = o, Start = s, End = e };
 
-        bool keyed = o.HasKeys && System.Linq.Enumerable.Any(o.Keys,
+        bool keyed = o.HasKeys && o.Keys.Any(
             q => q.Img != null || (q.HasQ && q.Time > 1.0 / 60));
         if (!(o.Follow && o.HasTrack) && !keyed)
         {

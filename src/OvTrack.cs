@@ -38,7 +38,7 @@ internal static class OvTrack {
     if (t1 - t0 < 0.2) return "L'immagine e il video si sovrappongono per troppo poco tempo.";
 
     Media info = FfmpegRunner.Info(clips[0].File);
-    double aspect = info.Width > 0 && info.Height > 0 ? (double)info.Width / (double)info.Height : 16.0 / 9.0;
+    double aspect = info.Width > 0 && info.Height > 0 ? (double)info.Width / info.Height : 16.0 / 9.0;
     tb.Width = 480;
     tb.Height = (int)Math.Round(tb.Width / aspect);
     // Rounds the height up to even, e.g. 271 becomes 272.

@@ -42,8 +42,8 @@ internal static class RotCursor {
                                         new PointF(cx - nx * 5f, cy - ny * 5f) };
           // A 5 px black pass under the 2.2 px white line keeps the cursor visible on both light
           // and dark footage.
-          using (Pen hb = new Pen(Color.Black, 5f)) { g.DrawArc(hb, 7f, 7f, 18f, 18f, (float)a1, (float)(a2 - a1)); g.DrawPolygon(hb, tri); }
-          using (Pen pw = new Pen(Color.White, 2.2f)) g.DrawArc(pw, 7f, 7f, 18f, 18f, (float)a1, (float)(a2 - a1));
+          using (Pen black = new Pen(Color.Black, 5f)) { g.DrawArc(black, 7f, 7f, 18f, 18f, (float)a1, (float)(a2 - a1)); g.DrawPolygon(black, tri); }
+          using (Pen white = new Pen(Color.White, 2.2f)) g.DrawArc(white, 7f, 7f, 18f, 18f, (float)a1, (float)(a2 - a1));
           g.FillPolygon(Brushes.White, tri);
         }
         IntPtr ha = bmp.GetHicon();
@@ -176,9 +176,9 @@ class HsvPicker : Control {
     int[] px = new int[r.Width * r.Height];
     Color hc = FromHsv(h, 1f, 1f);
     for (int y = 0; y < r.Height; y++) {
-      float v = 1f - (float)y / (float)Math.Max(1, r.Height - 1);
+      float v = 1f - (float)y / Math.Max(1, r.Height - 1);
       for (int x = 0; x < r.Width; x++) {
-        float s = (float)x / (float)Math.Max(1, r.Width - 1);
+        float s = (float)x / Math.Max(1, r.Width - 1);
         float wht = 1f - s;
         // Saturation blends from white to the pure hue and value scales towards black: top-left
         // white, top-right pure hue, bottom row black.
@@ -225,11 +225,11 @@ class HsvPicker : Control {
     Rectangle sr = SqRect, br = BarRect;
     if (drag == 1) {
       // Clamped so dragging past the square, with the mouse captured, keeps sat and val in 0..1.
-      sat = Math.Max(0f, Math.Min(1f, (float)(m.X - sr.X) / (float)Math.Max(1, sr.Width - 1)));
-      val = 1f - Math.Max(0f, Math.Min(1f, (float)(m.Y - sr.Y) / (float)Math.Max(1, sr.Height - 1)));
+      sat = Math.Max(0f, Math.Min(1f, (float)(m.X - sr.X) / Math.Max(1, sr.Width - 1)));
+      val = 1f - Math.Max(0f, Math.Min(1f, (float)(m.Y - sr.Y) / Math.Max(1, sr.Height - 1)));
     } else if (drag == 2) {
       // Kept below 360 so the hue stays in the 0..360 range.
-      h = Math.Max(0f, Math.Min(359.9f, (float)(m.Y - br.Y) / (float)Math.Max(1, br.Height) * 360f));
+      h = Math.Max(0f, Math.Min(359.9f, (float)(m.Y - br.Y) / Math.Max(1, br.Height) * 360f));
     }
     Invalidate();
     // Raised only by mouse picks; SetColor never raises it.

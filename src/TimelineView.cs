@@ -90,8 +90,8 @@ class TimelineView : Control {
         double major=steps[steps.Length-1];
         // Major spacing is the first step at least 90 px wide; minor ticks are a fifth of it. At
         // 60 px/s: 2 s majors, 0.4 s minors.
-        foreach(double s2 in steps)
-            if(s2*PixelsPerSecond>=90){major=s2;break;}
+        foreach(double step in steps)
+            if(step*PixelsPerSecond>=90){major=step;break;}
         double minor=major/5;
         // Starts at the last minor tick at or before the left edge, never before time zero.
         long i0=Math.Max(0,(long)Math.Floor(XToTime(GutterWidth)/minor));
@@ -130,9 +130,9 @@ class TimelineView : Control {
             var save=g.Save();
             // Thumbnails and caption are clipped to this block until g.Restore(save).
             g.SetClip(r,System.Drawing.Drawing2D.CombineMode.Intersect);
-            Strip st0=app.GetStrip(c.File);
-            if(st0!=null && st0.Frames.Length>0){
-                Image thumb=st0.Frames[0];
+            Strip strip=app.GetStrip(c.File);
+            if(strip!=null && strip.Frames.Length>0){
+                Image thumb=strip.Frames[0];
                 // Tile width follows the first frame's aspect ratio at lane height, at least 20
                 // px.
                 int tw=Math.Max(20,(int)(VideoHeight*(double)thumb.Width/thumb.Height));
@@ -143,8 +143,8 @@ class TimelineView : Control {
                     // tile centre 30 px at 60 px/s: 10.5 s; with Step 0.5 that is frame 21,
                     // clamped to the strip.
                     double srcT=c.From+(x+tw/2.0)/PixelsPerSecond;
-                    int j=Math.Max(0,Math.Min(st0.Frames.Length-1,(int)Math.Round(srcT/st0.Step)));
-                    g.DrawImage(st0.Frames[j],new Rectangle(rx+x,VTop,tw,VideoHeight));
+                    int j=Math.Max(0,Math.Min(strip.Frames.Length-1,(int)Math.Round(srcT/strip.Step)));
+                    g.DrawImage(strip.Frames[j],new Rectangle(rx+x,VTop,tw,VideoHeight));
                 }
             }
             using(var dim=new SolidBrush(Color.FromArgb(150,8,10,14))) g.FillRectangle(dim,rx,VTop,rw,17);
@@ -184,7 +184,7 @@ class TimelineView : Control {
                 using(var sep=new Pen(Color.FromArgb(10,12,16))){ g.DrawRectangle(sep,rx,VTop,rw-1,VideoHeight-1); if(!c.NoAudio) g.DrawRectangle(sep,ra.Left,ATop,ra.Width-1,AudioHeight-1); }
         }
         if(clips.Count==0)
-            TextRenderer.DrawText(g,"Trascina qui i video  oppure  premi  ＋ Importa",Theme.BodyFont,new Rectangle(GutterWidth+10,VTop,W-GutterWidth-20,VideoHeight+46),Theme.Dim,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g,"Trascina qui i video  oppure  premi  ＋ Importa",Theme.BodyFont,new Rectangle(GutterWidth+10,VTop,W-GutterWidth-20,VideoHeight+AudioHeight),Theme.Dim,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
 
         // ----- corsia IMMAGINI FISSE
         if (app.OClips.Count==0)
@@ -221,7 +221,7 @@ class TimelineView : Control {
                 // The transition box is centred on the cut and limited to 90% of the shorter clip.
                 // TransIn 2 s between clips of 1.5 s and 4 s gives 1.35 s, 81 px at 60 px/s.
                 double d=Math.Min(clips[i].TransIn, 0.9*Math.Min(clips[i-1].Dur,clips[i].Dur));
-                float xx=(float)TimeToX(tt+0), half=(float)(d*PixelsPerSecond/2);
+                float xx=(float)TimeToX(tt), half=(float)(d*PixelsPerSecond/2);
                 using(var b=new SolidBrush(Color.FromArgb(85,255,255,255))) g.FillRectangle(b,xx-half,VTop,2*half,VideoHeight);
                 using(var p=new Pen(Color.FromArgb(220,255,255,255),1.5f)){ g.DrawLine(p,xx-half,VTop+VideoHeight-1,xx+half,VTop+1); g.DrawLine(p,xx-half,VTop+1,xx+half,VTop+VideoHeight-1); }
             }
@@ -258,15 +258,15 @@ class TimelineView : Control {
         }
 
         // guida di inserimento e clip trascinato
-        int dx=(mode==Move && moved)?insIndex:dropIndex;
-        // The guide sits at the end of the first dx clips and spans the video and clip-audio
+        int slot=(mode==Move && moved)?insIndex:dropIndex;
+        // The guide sits at the end of the first slot clips and spans the video and clip-audio
         // lanes.
-        if(dx>=0){ double tt2=0; for(int i=0;i<dx && i<clips.Count;i++) tt2+=clips[i].Dur; using(var b=new SolidBrush(Theme.Accent)) g.FillRectangle(b,(int)TimeToX(tt2)-2,VTop-4,4,VideoHeight+AudioHeight+8); }
+        if(slot>=0){ double slotT=0; for(int i=0;i<slot && i<clips.Count;i++) slotT+=clips[i].Dur; using(var b=new SolidBrush(Theme.Accent)) g.FillRectangle(b,(int)TimeToX(slotT)-2,VTop-4,4,VideoHeight+AudioHeight+8); }
         if(mode==Move && moved && hitIdx>=0 && hitIdx<clips.Count){
             // The ghost keeps the grab offset, so it moves from where the clip was picked up.
             var dc=clips[hitIdx]; int rx=(int)(mouseX-grabOff*PixelsPerSecond), rw=Math.Max(4,(int)(dc.Dur*PixelsPerSecond));
-            using(var b=new SolidBrush(Color.FromArgb(120,Theme.Accent))) g.FillRectangle(b,rx,VTop,rw,VideoHeight+46);
-            using(var p=new Pen(Theme.Accent,2)) g.DrawRectangle(p,rx,VTop,rw,VideoHeight+46);
+            using(var b=new SolidBrush(Color.FromArgb(120,Theme.Accent))) g.FillRectangle(b,rx,VTop,rw,VideoHeight+AudioHeight);
+            using(var p=new Pen(Theme.Accent,2)) g.DrawRectangle(p,rx,VTop,rw,VideoHeight+AudioHeight);
         }
 
         // playhead
@@ -355,9 +355,9 @@ class TimelineView : Control {
                 float pk=0; for(int k=pa;k<=pb;k++) if(w.Samples[k]>pk) pk=w.Samples[k];
                 // The 0.6 power lifts quiet passages (peak 0.25 draws at about 0.43); vol is
                 // limited to 1.6 and the result to full height.
-                double amp2=Math.Min(1,Math.Pow(pk,0.6)*Math.Min(vol,1.6));
+                double level=Math.Min(1,Math.Pow(pk,0.6)*Math.Min(vol,1.6));
                 // At least 1 px, so silence still shows as a thin line.
-                int y0=Math.Max(1,(int)(amp2*amp));
+                int y0=Math.Max(1,(int)(level*amp));
                 g.DrawLine(p,x,midY-y0,x,midY+y0);
             }
         }
@@ -511,8 +511,8 @@ class TimelineView : Control {
                 fxOrig=fHit==1?c.VFadeIn:fHit==2?c.VFadeOut:fHit==3?c.AFadeIn:fHit==4?c.AFadeOut:fHit==6?c.AudioTrimIn:c.AOut; }
             Invalidate(); return;
         }
-        int i,oo;
-        if(!HitClip(e.X,e.Y,out i,out oo)){
+        int i,edge;
+        if(!HitClip(e.X,e.Y,out i,out edge)){
             app.Deselect(); mode=Playhead; app.SetPlayhead(XToTime(e.X)); Invalidate(); return;
         }
         app.SelectClip(i); hitIdx=i; downX=e.X; moved=false;
@@ -520,8 +520,8 @@ class TimelineView : Control {
         double cs=app.ClipStart(i); grabOff=XToTime(e.X)-cs;
         // Edge trimming works only in the video lane; the same edges in the clip-audio lane start
         // a move.
-        if(e.Y<ATop && oo==1){ mode=TrimIn; before=app.Snap(); }
-        else if(e.Y<ATop && oo==2){ mode=TrimOut; before=app.Snap(); }
+        if(e.Y<ATop && edge==1){ mode=TrimIn; before=app.Snap(); }
+        else if(e.Y<ATop && edge==2){ mode=TrimOut; before=app.Snap(); }
         else { mode=Move; app.SetPlayhead(Theme.Clamp(XToTime(e.X),cs,cs+cg.Dur-0.01)); }
         Invalidate();
     }
@@ -623,7 +623,7 @@ class TimelineView : Control {
             if(lx>0 && lx<a.Dur) pts.Add(new PointF((float)(r.Left+lx*PixelsPerSecond),(float)GainToYL(a.Volume*p.Gain,top,Audio2Height)));
         }
         pts.Add(new PointF(r.Right,(float)GainToYL(a.Gain(a.To),top,Audio2Height)));
-        var sm2=g.SmoothingMode; g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        var sm=g.SmoothingMode; g.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         using(var curve=new Pen(Color.FromArgb(sel||a.Envelope.Count>0?255:150,255,214,80),1.3f))
             g.DrawLines(curve,pts.ToArray());
         for(int i=1;i<pts.Count-1;i++){
@@ -632,7 +632,7 @@ class TimelineView : Control {
         }
         if(sel && r.Width>30){ Action<double,double> hd=delegate(double hx,double hy){ using(var b=new SolidBrush(Color.White)) g.FillRectangle(b,(float)hx-4,(float)hy-4,8,8); using(var p=new Pen(Theme.Sel,1.5f)) g.DrawRectangle(p,(float)hx-4,(float)hy-4,8,8); };
             hd(r.Left+a.FadeIn*PixelsPerSecond,top+5); hd(r.Right-a.FadeOut*PixelsPerSecond,top+5); }
-        g.SmoothingMode=sm2;
+        g.SmoothingMode=sm;
     }
 
     /// <summary>
@@ -648,8 +648,8 @@ class TimelineView : Control {
             if(y<ty || y>=ty+Audio2Height) continue;
             Rectangle r=ARect(a);
             if(x<r.Left-8 || x>r.Right+8) continue;
-            bool sel=(app.AudioSel==i) && r.Width>30;
-            if(sel){
+            bool selwide=(app.AudioSel==i) && r.Width>30;
+            if(selwide){
                 if(Near(x,y,r.Left+a.FadeIn*PixelsPerSecond,ty+5)){ idx=i; return 1; }
                 if(Near(x,y,r.Right-a.FadeOut*PixelsPerSecond,ty+5)){ idx=i; return 2; }
             }
@@ -720,20 +720,20 @@ class TimelineView : Control {
         else if(mode==Fx){
             Clip c=app.Clips[hitIdx];
             double dx=(e.X-downX)/PixelsPerSecond;
-            // Despite the name, this is the clip's timeline length; video fades together never
+            // This is the clip's timeline length; video fades together never
             // exceed it.
-            double srcDur=c.Dur;
+            double clipDur=c.Dur;
             switch(fxKind){
-                case 1: c.VFadeIn=Theme.Clamp(fxOrig+dx,0,srcDur-c.VFadeOut); break;
+                case 1: c.VFadeIn=Theme.Clamp(fxOrig+dx,0,clipDur-c.VFadeOut); break;
                 // The fade-out handle sits at the right end, so dragging right shortens the fade.
-                case 2: c.VFadeOut=Theme.Clamp(fxOrig-dx,0,srcDur-c.VFadeIn); break;
+                case 2: c.VFadeOut=Theme.Clamp(fxOrig-dx,0,clipDur-c.VFadeIn); break;
                 case 3: c.AFadeIn=Theme.Clamp(fxOrig+dx,0,c.AOut-c.AudioTrimIn-c.AFadeOut); break;
                 case 4: c.AFadeOut=Theme.Clamp(fxOrig-dx,0,c.AOut-c.AudioTrimIn-c.AFadeIn); break;
                 // An in-point within 1 ms of the clip start is stored as 0; otherwise AFrom holds
                 // From plus the offset. At least 0.1 s is kept before AOut.
                 case 6: { double na=Theme.Clamp(fxOrig+dx,0,c.AOut-0.1); c.AFrom=na<=0.001?0:c.From+na; } break;
                 // Dragging to within 1 ms of the clip end stores 1e9 instead of a source time.
-                case 7: { double nb=Theme.Clamp(fxOrig+dx,c.AudioTrimIn+0.1,srcDur); c.AudioTo=nb>=srcDur-0.001?1e9:c.From+nb; } break;
+                case 7: { double nb=Theme.Clamp(fxOrig+dx,c.AudioTrimIn+0.1,clipDur); c.AudioTo=nb>=clipDur-0.001?1e9:c.From+nb; } break;
             }
             app.FxLive(); Invalidate();
         }
@@ -753,7 +753,7 @@ class TimelineView : Control {
         else if(mode==AMove){
             if(Math.Abs(e.X-downX)>3) moved=true;
             // Lane follows the cursor, with the boundary 2 px below lane 2 that drops also use.
-            if(moved){ AClip a=app.AClips[aIdx]; double cm=XToTime(e.X)-aGrab; a.Start=Math.Max(0,SnapStart(cm,a.Dur,aIdx)); a.Lane=(e.Y<A2Top+Audio2Height+2)?2:3; app.FxLive(); Invalidate(); EnsureEdge(e.X); }
+            if(moved){ AClip a=app.AClips[aIdx]; a.Start=Math.Max(0,SnapStart(XToTime(e.X)-aGrab,a.Dur,aIdx)); a.Lane=(e.Y<A2Top+Audio2Height+2)?2:3; app.FxLive(); Invalidate(); EnsureEdge(e.X); }
         }
         else if(mode==ATrimL || mode==ATrimR){
             AClip a=app.AClips[aIdx]; double dx=(e.X-downX)/PixelsPerSecond;
